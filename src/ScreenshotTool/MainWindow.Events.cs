@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using ScreenshotTool.Drawing;
 using ScreenshotTool.Models;
-using ScreenshotTool.Native;
 using ScreenshotTool.Services;
 using System;
 using System.ComponentModel;
@@ -42,7 +41,7 @@ using WpfModifierKeys = System.Windows.Input.ModifierKeys;
 using WpfDragEventArgs = System.Windows.DragEventArgs;
 using WpfDragDrop = System.Windows.DragDrop;
 using WpfDragDropEffects = System.Windows.DragDropEffects;
-using WpfImageSourceConverter = System.Windows.Media.Imaging.ImageSourceConverter;
+using WpfImageSourceConverter = System.Windows.Media.ImageSourceConverter;
 using WpfTextBox = System.Windows.Controls.TextBox;
 
 namespace ScreenshotTool;

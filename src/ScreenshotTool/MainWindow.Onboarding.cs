@@ -7,11 +7,10 @@ using System.Threading.Tasks;
 using System.Windows;
 using ScreenshotTool.Models;
 using ScreenshotTool.Services;
-using ScreenshotTool.Services.CloudUpload;
 using ScreenshotTool.Views;
 using Clipboard = System.Windows.Clipboard;
 using Application = System.Windows.Application;
-using Pen = ScreenshotTool.Models.Pen;
+using Pen = System.Windows.Media.Pen;
 
 namespace ScreenshotTool;
 

@@ -167,7 +167,7 @@ public class CalloutDto : AnnotationDto
 // A drawn UI control — a decoration with no image behind it.
 public class UiElementDto : AnnotationDto
 {
-    public string Element { get; set; } = nameof(UiElement.ButtonFilled);
+    public string Element { get; set; } = nameof(Drawing.UiElementAnnotation.UiKind.ButtonFilled);
     public double X { get; set; }
     public double Y { get; set; }
     public double Width { get; set; }
@@ -178,6 +178,97 @@ public class UiElementDto : AnnotationDto
     public string Accent { get; set; } = "#FF2563EB";
     public bool Checked { get; set; } = true;
     public double Value { get; set; } = .6;
+}
+
+public class ArrowDto : AnnotationDto
+{
+    public double StartX { get; set; }
+    public double StartY { get; set; }
+    public double EndX { get; set; }
+    public double EndY { get; set; }
+    public string Color { get; set; } = "#FFFF0000";
+    public double Thickness { get; set; } = 4;
+    public string HeadStyle { get; set; } = "End";
+    public string HeadShape { get; set; } = "Triangle";
+}
+
+public class EllipseDto : AnnotationDto
+{
+    public double StartX { get; set; }
+    public double StartY { get; set; }
+    public double EndX { get; set; }
+    public double EndY { get; set; }
+    public string Stroke { get; set; } = "#FFFF0000";
+    public double StrokeThickness { get; set; } = 2;
+    public string Fill { get; set; } = "#FFFF0000";
+    public double FillOpacity { get; set; } = 1;
+    public bool Dashed { get; set; }
+    public bool Filled { get; set; }
+}
+
+public class HighlighterDto : AnnotationDto
+{
+    public double StartX { get; set; }
+    public double StartY { get; set; }
+    public double EndX { get; set; }
+    public double EndY { get; set; }
+    public string Color { get; set; } = "#FFFFEB3B";
+    public double Opacity { get; set; } = .5;
+    public double BorderThickness { get; set; }
+    public string BorderColor { get; set; } = "#FF000000";
+}
+
+public class BlurDto : AnnotationDto
+{
+    public double StartX { get; set; }
+    public double StartY { get; set; }
+    public double EndX { get; set; }
+    public double EndY { get; set; }
+    public double Intensity { get; set; } = 14;
+    public string? Style { get; set; }
+}
+
+// A pasted picture; its pixels travel as base64 PNG, pooled by ImageRef in the document's Images.
+public class ImageDto : AnnotationDto
+{
+    public double X { get; set; }
+    public double Y { get; set; }
+    public double Width { get; set; }
+    public double Height { get; set; }
+    public string ImageData { get; set; } = "";
+    public string? ImageRef { get; set; }
+}
+
+public class SpotlightDto : AnnotationDto
+{
+    public double StartX { get; set; }
+    public double StartY { get; set; }
+    public double EndX { get; set; }
+    public double EndY { get; set; }
+    public double Darkness { get; set; } = .55;
+    public string? Shape { get; set; }
+}
+
+public class MagnifierDto : AnnotationDto
+{
+    public double SrcX { get; set; }
+    public double SrcY { get; set; }
+    public double SrcW { get; set; } = 1;
+    public double SrcH { get; set; } = 1;
+    public double X { get; set; }
+    public double Y { get; set; }
+    public double Zoom { get; set; } = 2;
+    public bool Circle { get; set; } = true;
+}
+
+public class StickerDto : AnnotationDto
+{
+    public double X { get; set; }
+    public double Y { get; set; }
+    public double Size { get; set; } = 48;
+    public string Emoji { get; set; } = "";
+    // only vector stickers carry a colour
+    public string? Color { get; set; }
 }
 
 public class BrowserMemory

@@ -361,8 +361,8 @@ public static class ScreenshotProject
         if (image == null)
             throw new InvalidDataException(L.T("msg.FileDamaged"));
 
-        var screenshot = new Screenshot { FilePath = path, Image = image };
-        screenshot.CapturedAt = ResolveCapturedAt(path, meta) ?? File.GetLastWriteTime(path);
+        var screenshot = new Screenshot { FilePath = path, Image = image,
+            CapturedAt = ResolveCapturedAt(path, meta) ?? File.GetLastWriteTime(path) };
         screenshot.CanvasBackground = meta?.CanvasBackground;
         return new ProjectContent
         {

@@ -105,7 +105,7 @@ namespace ScreenshotTool.Tools
             if (e.ClickCount == 2 && hit != null)
             {
                 if (hit is TextAnnotation text)      { text.BeginEdit(false);     return; }
-                if (hit is CalloutAnnotation cal) { cal.BeginEdit(isNew: false); return; }
+                if (hit is CalloutAnnotation cal) { cal.BeginEdit(false); return; }
                 if (hit is StepAnnotation stepAnn) { stepAnn.BeginEdit();       return; }
                 if (hit is UiElementAnnotation uiAnn) { uiAnn.BeginEdit();       return; }
             }

@@ -49,7 +49,7 @@ public class TextTool : ToolBase
         // Double-click an existing Text box to edit it in place.
         if (e.ClickCount == 2 && Editor.FindAnnotationAt(pos) is TextAnnotation existing)
         {
-            existing.BeginEdit(fresh: false);
+            existing.BeginEdit(false);
             return;
         }
 
@@ -87,7 +87,7 @@ public class TextTool : ToolBase
         Editor.UndoStack.Push(new AddAnnotationAction(Editor, text));
         Editor.SetSelection(text);
         Editor.MarkSelectionJustPlaced();
-        text.BeginEdit(fresh: false);
+        text.BeginEdit(false);
         // One-shot by default — keep the tool switched for chained placements (Shift+click).
         if ((Keyboard.Modifiers & ModifierKeys.Shift) == 0)
             Editor.CurrentTool = ToolType.Selection;

@@ -3,11 +3,9 @@ using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using ScreenshotTool.Capture;
 using ScreenshotTool.Drawing;
 using ScreenshotTool.History;
 using ScreenshotTool.History.Actions;
-using ScreenshotTool.Infrastructure;
 using ScreenshotTool.Services;
 using ScreenshotTool.Tools;
 using WinFormsClipboard = System.Windows.Forms.Clipboard;
@@ -181,7 +179,7 @@ public partial class EditorCanvas : UserControl
         var partsAction = BrowserPartsStep(p => { p.Offset(-x, -y); return p; }, w, h);
         if (partsAction != null) actions.Add(partsAction);
 
-        SetRegionSelection(null, notify: false);
+        SetRegionSelection(null);
         SetSelection(null);
         // Replace + shift + canvas padding are one undo step: one Ctrl+Z
         // restores pixels, positions and padding together.
@@ -264,7 +262,7 @@ public partial class EditorCanvas : UserControl
         }
 
         UndoStack.Do(action);
-        SetRegionSelection(null, notify: false);
+        SetRegionSelection(null);
     }
 
     private List<Annotation> AnnotationsInside(Rect imageRect)

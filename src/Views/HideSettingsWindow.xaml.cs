@@ -30,6 +30,93 @@ namespace ScreenshotTool.Views
 
         public Button UnmuteButton { get; }
 
+        /// <summary>The messages this window can bring back after "don't show again".</summary>
+        private static readonly string[] HideMuteKeys =
+            [MainWindow.MuteBrowser, MainWindow.MuteFound, MainWindow.MuteOffer, MainWindow.MuteTemplates];
+
+        public HideSettingsWindow(bool textAvailable)
+        {
+            var s = SettingsService.Current;
+            Title = L.T("settings.WhatToHideButton");
+            Width = 460;
+            SizeToContent = SizeToContent.Height;
+            ResizeMode = ResizeMode.NoResize;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            ShowInTaskbar = false;
+            FlowDirection = L.IsRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+            SetResourceReference(BackgroundProperty, "ChromeBackground");
+            SetResourceReference(ForegroundProperty, "ChromeForeground");
+
+            var root = new StackPanel { Margin = new Thickness(16) };
+            var kinds = new StackPanel { Margin = new Thickness(12, 0, 0, 0) };
+            var binder = new SettingsBinder { s = s, kindsPanel = kinds, mutedKeys = HideMuteKeys, owner = this };
+
+            // Text found in the picture: needs text recognition.
+            root.Children.Add(AddWhenRow(Heading(L.T("hide.TextGroup"), true), "text", TextIndex(s), binder.SetTextMode,
+                first: true, canBeOff: true));
+            binder.AddKind("hide.kind.Email", "name@example.com", binder.GetHideEmails, binder.SetHideEmails);
+            binder.AddKind("hide.kind.Phone", "+1 555 0100", binder.GetHidePhones, binder.SetHidePhones);
+            binder.AddKind("hide.kind.Ip", "192.168.0.10", binder.GetHideIpAddresses, binder.SetHideIpAddresses);
+            binder.AddKind("hide.kind.Cards", "4111 1111 1111 1111", binder.GetHideCardsAndAccounts, binder.SetHideCardsAndAccounts);
+            binder.AddKind("hide.kind.Ids", "AB 123456 C", binder.GetHideIdNumbers, binder.SetHideIdNumbers);
+            binder.AddKind("hide.kind.Secrets", "https://…?token=…", binder.GetHideSecretLinks, binder.SetHideSecretLinks);
+            binder.AddKind("hide.kind.Codes", "482 913", binder.GetHideCodes, binder.SetHideCodes);
+            kinds.IsEnabled = TextIndex(s) != WhenOff;
+            root.Children.Add(kinds);
+            if (!textAvailable)
+            {
+                When["text"].IsEnabled = false;
+                kinds.IsEnabled = false;
+            }
+
+            // The browser's own bars: when, and which ones.
+            root.Children.Add(AddWhenRow(Heading(L.T("hide.BrowserGroup")), "browser",
+                s.BrowserOnRequest ? WhenOnRequest : WhenAuto, binder.SetBrowserMode));
+            var parts = new StackPanel { Margin = new Thickness(12, 0, 0, 0) };
+            foreach (var part in new[] { BrowserParts.Tabs, BrowserParts.Address, BrowserParts.Bookmarks,
+                         BrowserParts.Extensions, BrowserParts.Profile })
+            {
+                var box = new CheckBox
+                {
+                    Content = L.T("browser.part." + part),
+                    IsChecked = s.EffectiveBrowserParts().HasFlag(part),
+                    Margin = new Thickness(0, 2, 0, 2),
+                };
+                box.Click += new BrowserPartBinder { part = part, box = box, binder = binder }.OnClick;
+                BrowserChecks[part] = box;
+                parts.Children.Add(box);
+            }
+            root.Children.Add(parts);
+
+            // Templates: the user's saved patterns.
+            root.Children.Add(AddWhenRow(Heading(L.T("hide.TemplatesGroup")), "templates", TemplatesIndex(s),
+                binder.SetTemplatesMode, canBeOff: true));
+            When["templates"].IsEnabled = s.AnnotationPatterns.Count > 0;
+
+            OfferCheck = new CheckBox { Content = L.T("settings.OfferHide"), IsChecked = s.OfferHideSensitive, Margin = new Thickness(0, 16, 0, 0) };
+            OfferCheck.Click += binder.OnOfferClick;
+            root.Children.Add(OfferCheck);
+
+            UnmuteButton = new Button { Content = L.T("hide.Unmute"), Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 0) };
+            UnmuteButton.IsEnabled = binder.mutedKeys.Any(s.MutedMessages.Contains);
+            UnmuteButton.Click += (_, _) =>
+            {
+                s.MutedMessages.RemoveAll(binder.mutedKeys.Contains);
+                Save();
+                UnmuteButton.IsEnabled = false;
+            };
+            var close = new Button { Content = L.T("common.Close"), Padding = new Thickness(12, 4, 12, 4), IsCancel = true, IsDefault = true };
+            close.Click += OnCloseClick;
+            root.Children.Add(new StackPanel
+            {
+                Orientation = Orientation.Horizontal,
+                HorizontalAlignment = HorizontalAlignment.Right,
+                Margin = new Thickness(0, 16, 0, 0),
+                Children = { UnmuteButton, close },
+            });
+            Content = root;
+        }
+
         /// <summary>The ComboBox index matching the stored settings for text, templates and browser.</summary>
         public static int TextIndex(AppSettings s)
         {

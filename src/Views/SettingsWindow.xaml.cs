@@ -327,7 +327,7 @@ namespace ScreenshotTool.Views
             DoubleClickTextHintLabel.Text = L.T("settings.DoubleClickTextHint");
             // The double-click text option is only offered where text recognition is available.
             DoubleClickTextCheck.Visibility = DoubleClickTextHintLabel.Visibility =
-                Imaging.TextRecognition.IsAvailable ? Visibility.Visible : Visibility.Collapsed;
+                Services.Imaging.TextRecognition.IsAvailable ? Visibility.Visible : Visibility.Collapsed;
             CopyOnCaptureCheck.Content = L.T("settings.CopyOnCapture");
             CopyOnCaptureHintLabel.Text = L.T("settings.CopyOnCaptureHint");
             RememberPerAppCheck.Content = L.T("settings.RememberPerApp");
@@ -679,7 +679,7 @@ namespace ScreenshotTool.Views
         /// The one way to create the tips window, owned by this window and told which features are available.
         /// </summary>
         public TipsWindow MakeTipsWindow() => new(EditorCanvas.OneClickAvailable,
-            _settings.CaptureDoubleClickText && Imaging.TextRecognition.IsAvailable) { Owner = this };
+            _settings.CaptureDoubleClickText && Services.Imaging.TextRecognition.IsAvailable) { Owner = this };
 
         private void OpenTips()
         {
@@ -791,7 +791,7 @@ namespace ScreenshotTool.Views
             HideSettingsButton.Click += (_, _) =>
             {
                 if (!FreeTier.Require("pro.AutoHide")) return;
-                new HideSettingsWindow(Imaging.TextRecognition.IsAvailable) { Owner = this }.ShowDialog();
+                new HideSettingsWindow(Services.Imaging.TextRecognition.IsAvailable) { Owner = this }.ShowDialog();
                 RefreshPrivacySummary();
                 Changed?.Invoke("");
             };

@@ -21,8 +21,6 @@ using ScreenshotTool.History;
 using ScreenshotTool.History.Actions;
 using ScreenshotTool.Drawing;
 using ScreenshotTool.Tools;
-using ScreenshotTool.Utility;
-using ScreenshotTool.Utils;
 using ScreenshotTool.Views;
 using Button = System.Windows.Controls.Button;
 using Clipboard = System.Windows.Clipboard;

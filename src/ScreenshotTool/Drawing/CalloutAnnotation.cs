@@ -42,6 +42,7 @@ public class CalloutAnnotation : Annotation, INumbered
         Arrow,
         Circle,
         Line,
+        None,
     }
 
     /// <summary>The side of the rectangle the merged triangle tail leaves from.</summary>
@@ -109,7 +110,7 @@ public class CalloutAnnotation : Annotation, INumbered
         if (_badgeHost == null) return;
         var color = _borderThickness > 0 ? _borderColor : _textColor;
         _badge.Place(_numbered, _number, new Rect(_position.X, _position.Y, _boxWidth, MeasureBoxHeight()), _badgeSpot,
-            _alignment, _display.FontSize, color, ownerIsTransparent: false, _badgeShape);
+            _alignment, _display.FontSize, color, outside: false, _badgeShape);
     }
 
     private void EnsureBadgeChild()
@@ -470,6 +471,7 @@ public class CalloutAnnotation : Annotation, INumbered
                 CalloutTailStyle.Arrow => BuildArrowGeometry(boxHeight),
                 CalloutTailStyle.Circle => BuildCircleTailGeometry(boxHeight),
                 CalloutTailStyle.Line => BuildLineTailGeometry(boxHeight),
+                CalloutTailStyle.None => Geometry.Empty,
                 _ => BuildTriangleTailGeometry(boxHeight),
             };
             _arrow.Visibility = Visibility.Visible;

@@ -66,6 +66,46 @@ public sealed class ScrollStitchSession
     public int LeftWidth => _leftW;
     public int RightWidth => _rightW;
 
+    /// <summary>What one appended frame did: how many rows it added, and whether the join was a guess.</summary>
+    public readonly record struct StepResult(int Offset, bool Uncertain);
+
+    /// <summary>Taller than this the picture is not grown any further.</summary>
+    public const int MaxStripHeight = 60000;
+    private const int StallAfter = 3;
+    private bool _noPlates;
+    private int _skippedInRow;
+
+    public int FrameCount { get; private set; }
+    public StepResult LastResult { get; private set; }
+    /// <summary>The last few frames added nothing: the page has reached its end.</summary>
+    public bool Stalled => _skippedInRow >= StallAfter;
+    /// <summary>The picture reached its largest height.</summary>
+    public bool Full => StripHeight >= MaxStripHeight;
+
+    /// <summary>
+    /// Adds the next frame as the capture goes, with the fixed bands looked for unless findPlates
+    /// is off, and records what it did for the progress display.
+    /// </summary>
+    public FrameStatus Append(BitmapSource frame, bool findPlates)
+    {
+        if (!findPlates && FrameCount == 0)
+        {
+            _noPlates = true;
+            _headerH = 0;
+        }
+        FrameCount++;
+        if (Full)
+        {
+            LastResult = new StepResult(0, false);
+            return FrameStatus.Skipped;
+        }
+        int before = StripHeight, relaxedBefore = _relaxedJoins;
+        var status = Add(frame);
+        _skippedInRow = status == FrameStatus.Skipped ? _skippedInRow + 1 : 0;
+        LastResult = new StepResult(StripHeight - before, _relaxedJoins > relaxedBefore || status == FrameStatus.FullAppended);
+        return status;
+    }
+
     public FrameStatus Add(BitmapSource frame)
     {
         _rawFirst ??= frame;
@@ -116,6 +156,7 @@ public sealed class ScrollStitchSession
     private bool TryRedetect(out FrameStatus status)
     {
         status = _lastStatus;
+        if (_noPlates) return false;
         if (_redetects >= 3 || _all.Count < 4 || _all.Count >= KeepForRedetect)
             return false;
         var regions = DetectFixedRegions(_all.Skip(1).TakeLast(8).ToList(), false);
@@ -548,7 +589,7 @@ public sealed class ScrollStitchSession
             return FrameStatus.Skipped;
 
         int oldH = _strip.PixelHeight;
-        var next = Append(_strip, cropped);
+        var next = ScrollingCaptureStitcher.Append(_strip, cropped);
         // How much was actually added.
         int added = next.PixelHeight - oldH;
         if (added <= 0) return FrameStatus.Skipped;

@@ -13,7 +13,6 @@ using ScreenshotTool.History;
 using ScreenshotTool.History.Actions;
 using ScreenshotTool.Services;
 using ScreenshotTool.Settings;
-using ScreenshotTool.ViewModels;
 
 namespace ScreenshotTool.Views;
 

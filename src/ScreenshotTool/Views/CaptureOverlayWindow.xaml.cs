@@ -585,8 +585,7 @@ public partial class CaptureOverlayWindow : Window
             double sy = (double)mon.Height / Math.Max(1, snap.PixelHeight);
             var mapped = rects.Select(c =>
             {
-                var m = c;
-                m.Rect = new Int32Rect(mon.X + (int)Math.Round(c.Rect.X * sx), mon.Y + (int)Math.Round(c.Rect.Y * sy), (int)Math.Round(c.Rect.Width * sx), (int)Math.Round(c.Rect.Height * sy));
+                var m = c with { Rect = new Int32Rect(mon.X + (int)Math.Round(c.Rect.X * sx), mon.Y + (int)Math.Round(c.Rect.Y * sy), (int)Math.Round(c.Rect.Width * sx), (int)Math.Round(c.Rect.Height * sy)) };
                 return m;
             }).ToList();
             Dispatcher.BeginInvoke(() => { _imageRects = mapped; });

@@ -9,7 +9,6 @@ using ScreenshotTool.History;
 using ScreenshotTool.History.Actions;
 using ScreenshotTool.Models;
 using ScreenshotTool.Services;
-using ScreenshotTool.Shapes;
 using ScreenshotTool.Tools;
 
 namespace ScreenshotTool.Views;

@@ -472,7 +472,7 @@ public partial class EditorCanvas
             if (target == null && drawn.Height <= 60 && drawn.Width <= 400
                 && DetectAt(middle) is { } hit)
             {
-                target = SnappedTo(tool, drawn, hit.Rect);
+                target = SnappedTo(tool, drawn, hit.Item);
             }
             if (target is not { } rect)
             {
@@ -514,7 +514,7 @@ public partial class EditorCanvas
             frozen.Freeze();
         }
 
-        var taken = _annotations.OfType<BlurAnnotation>().Select(b => b.Bounds).ToList();
+        var taken = _annotations.OfType<BlurAnnotation>().Select(b => BoundsOf(b)).ToList();
         foreach (var start in await Task.Run(() => BlurCenter.FindElsewhere(frozen, crop)))
         {
             var place = new Rect(start.X, start.Y, crop.Width, crop.Height);

@@ -7,10 +7,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using ScreenshotTool.Drawing;
-using ScreenshotTool.Extensions;
 using ScreenshotTool.Services;
 using ScreenshotTool.Services.Imaging;
-using ScreenshotTool.Services.RegionPlacement;
+using static ScreenshotTool.Services.RegionPlacement;
 using ScreenshotTool.Tools;
 
 namespace ScreenshotTool.Views

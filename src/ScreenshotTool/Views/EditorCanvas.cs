@@ -344,7 +344,7 @@ public partial class EditorCanvas : UserControl
             }
             else
             {
-                UndoStack.Do(WithStepRenumber(new RemoveAnnotationAction(this, hit), hit));
+                UndoStack.Do(WithStepRenumber(new RemoveAnnotationAction(this, hit), new[] { hit }));
             }
         };
 

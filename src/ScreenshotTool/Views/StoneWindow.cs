@@ -237,7 +237,7 @@ public sealed class StoneWindow : Window
 
     private Button ActionButton(string icon, string tip, Action act)
     {
-        UIElement graphic = Icons.Make(icon, 15, 1.75) ?? new TextBlock { Text = tip, Foreground = Brushes.White, FontSize = 11 };
+        UIElement graphic = (UIElement?)Icons.Make(icon, 15, 1.75) ?? new TextBlock { Text = tip, Foreground = Brushes.White, FontSize = 11 };
         if (graphic is Path path) path.Stroke = Brushes.White;
         var hover = new SolidColorBrush(Color.FromArgb(0, 255, 255, 255));
         var face = new Border

@@ -32,6 +32,10 @@ public static class AnnotationSerializer
         Damaged,
         /// <summary>Lock contention/IO — sidecar plausibly exists; caller must NOT clear.</summary>
         Busy,
+        /// <summary>The own-name sidecar parses, but its root is no annotations document.</summary>
+        Root,
+        /// <summary>The name callers use for <see cref="Damaged"/>: the JSON cannot be parsed.</summary>
+        Unreadable = Damaged,
     }
 
     /// <summary>Resolved sidecar path plus its loaded document or failure reason.</summary>
@@ -181,6 +185,8 @@ public static class AnnotationSerializer
         // a foreign ".json" is no sidecar at all — neither valid nor damaged to report
         if (path != overridePath && IsForeignJson(json))
             return new SidecarRead(SidecarStatus.None, overridePath, null);
+        if (path == overridePath && IsForeignJson(json))
+            return new SidecarRead(SidecarStatus.Root, path, null);
         var doc = DeserializeFromJson(json);
         return new SidecarRead(doc != null ? SidecarStatus.Loaded : SidecarStatus.Damaged, path, doc);
     }

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ScreenshotTool.Drawing.StepAnnotation;
+using static ScreenshotTool.Drawing.StepAnnotation;
 using ScreenshotTool.Services;
 
 // Grid picker for the Step tool's style. It looks after its own popup,

@@ -194,6 +194,45 @@ public static class VideoFiles
     }
 
     /// <summary>
+    /// Cuts the part between <paramref name="start"/> and <paramref name="end"/> into a new file
+    /// beside the clip (<see cref="TrimmedPath"/>) and returns its path; the clip itself stays.
+    /// </summary>
+    public static async Task<string> TrimAsync(string path, TimeSpan start, TimeSpan end)
+    {
+        StorageFile source = await StorageFile.GetFileFromPathAsync(path);
+        MediaClip clip = await MediaClip.CreateFromFileAsync(source);
+        TimeSpan length = clip.OriginalDuration;
+        if (end <= start || end > length) end = length;
+        if (end - start < MinTrimLength) throw new VideoRecorderException("video.TrimFailed", null);
+        clip.TrimTimeFromStart = start;
+        clip.TrimTimeFromEnd = length - end;
+        var composition = new MediaComposition();
+        composition.Clips.Add(clip);
+
+        string targetPath = TrimmedPath(path);
+        string directory = Path.GetDirectoryName(targetPath)!;
+        string partialName = Path.GetFileName(targetPath) + ".partial";
+        string partialPath = Path.Combine(directory, partialName);
+        try
+        {
+            var folder = await StorageFolder.GetFolderFromPathAsync(directory);
+            StorageFile partial = await folder.CreateFileAsync(partialName, CreationCollisionOption.ReplaceExisting);
+            var result = await composition.RenderToFileAsync(partial, MediaTrimmingPreference.Precise);
+            if (result != Windows.Media.Transcoding.TranscodeFailureReason.None || LooksBroken(partialPath))
+            {
+                ErrorLog.LogMessage("[video] trim: " + result);
+                throw new VideoRecorderException("video.TrimFailed", null);
+            }
+            File.Move(partialPath, targetPath);
+            return targetPath;
+        }
+        finally
+        {
+            try { if (File.Exists(partialPath)) File.Delete(partialPath); } catch { }
+        }
+    }
+
+    /// <summary>
     /// Length of a clip that has already been written to disk, read back from it.
     /// </summary>
     public static async System.Threading.Tasks.Task<TimeSpan> ClipDurationAsync(string path)

@@ -5,7 +5,6 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using ScreenshotTool.Drawing;
-using ScreenshotTool.Drawing.Effects;
 using ScreenshotTool.History;
 using ScreenshotTool.History.Actions;
 using ScreenshotTool.Services;

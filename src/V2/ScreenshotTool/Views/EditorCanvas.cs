@@ -63,7 +63,7 @@ public partial class EditorCanvas : UserControl
         }
 
         _renderSavedOffset = (EditorScroll.HorizontalOffset, EditorScroll.VerticalOffset);
-        var sx = EditorScale.ScaleX, sy = EditorScale.ScaleY;
+        double sx = EditorScale.ScaleX, sy = EditorScale.ScaleY;
         EditorScale.ScaleX = 1.0;
         EditorScale.ScaleY = 1.0;
         return (sx, sy, true);

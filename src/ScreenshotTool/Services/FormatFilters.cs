@@ -1,0 +1,12 @@
+namespace ScreenshotTool.Services;
+
+/// <summary>Switches for how captured frames are filtered before they are put together.</summary>
+public static class FormatFilters
+{
+    /// <summary>
+    /// Whether a scrolling capture looks for the screen's fixed plates (header, footer and side bars that stay
+    /// put while the page scrolls) and keeps them out of the stitched picture. On unless
+    /// SCREENSLINGER_SCROLL_PLATES=0, the way SCREENSLINGER_SCROLL_DEBUG switches the frame dump.
+    /// </summary>
+    public static bool IsScreenPlatesEnabled() => Environment.GetEnvironmentVariable("SCREENSLINGER_SCROLL_PLATES") != "0";
+}
