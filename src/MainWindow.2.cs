@@ -15,11 +15,6 @@ public partial class MainWindow : Window
         Canvas, Toolbar, Pane, Popup
     }
 
-    public enum CtrlCTarget
-    {
-        WholeImage, Region, Objects
-    }
-
     public static class ShellIcon
     {
         public const int Stop = 27;

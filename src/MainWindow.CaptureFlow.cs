@@ -206,7 +206,7 @@ public partial class MainWindow : Window
                 _editedSinceCaptureCopy = false;
                 Editor.LoadScreenshot(screenshot);
                 Editor.ZoomToFitWidthWhenReady();
-                if (hidingScope != null) SetHidingCover(show: true);
+                if (hidingScope != null) SetHidingCover(on: true);
                 if (!stayMinimized)
                     shownEarly = ShowEditorRightAway(action, wasVisible, previousState);
         }
@@ -232,7 +232,7 @@ public partial class MainWindow : Window
             if (IsInEditor(screenshot) && !await HideSensitiveTextInEditorAsync(screenshot, early?.Text))
                 barsDone = false;
             // Until now the frozen screen image covered the editor.
-            SetHidingCover(show: false);
+            SetHidingCover(on: false);
             skipped = SkippedHiding(screenshot);
             if (hideMayApply && !skipped)
             {
@@ -297,7 +297,7 @@ public partial class MainWindow : Window
         else
         {
             if (!FinishFirstCaptureCoach(action == "Editor"))
-                ShowTrialNudgeIfDue(opensSocialClick: action is "Copy" or "Save");
+                ShowTrialNudgeIfDue(afterOtherToast: action is "Copy" or "Save");
             ShowEditorTipIfDue(openInEditor, action);
         }
 
@@ -326,7 +326,7 @@ public partial class MainWindow : Window
         {
             WindowLayoutService.RestoredForThisCapture = false;
             UncloakAfterCapture();
-            SetHidingCover(show: false);
+            SetHidingCover(on: false);
             _hidingShot = null;
             _hidingScopeNow = null;
 
@@ -465,7 +465,7 @@ public partial class MainWindow : Window
             {
                 s.OfferHideIgnored = 0;
                 if (!ReferenceEquals(Editor.CurrentScreenshot, shot)) return;
-                if (await OcrRedactSensitiveAsync(announceWhenNothing: true) &&
+                if (await OcrRedactSensitiveAsync(interactive: true) &&
                     ReferenceEquals(Editor.CurrentScreenshot, shot))
                     CopyScreenshot();      // ctrl+C would copy the same clean shot again
             });
@@ -483,7 +483,7 @@ public partial class MainWindow : Window
             ExportService.OvertakeCopyMany();
             // Failure here or in the retry must keep the explicit bubble below.
             ClipboardRetry.Capture.Start(data,
-                onSuccess: () =>
+                copied: () =>
                 {
                     try { _captureCopySequence = AppClipboard.Current.Sequence(); }
                     catch { _captureCopySequence = 0; }
@@ -491,12 +491,12 @@ public partial class MainWindow : Window
                         ToastCopiedWithAgain(() => image,
                             hidden ? L.T("capture.CopiedHidden") : null);
                 },
-                onGaveUp: () =>
+                gaveUp: () =>
                 {
                     ErrorLog.LogMessage("[capture] the clipboard stayed busy, the capture was not copied");
                     ToastWindow.ShowToast(L.T("capture.NotCopied"));
                 },
-                onOvertaken: () => ToastWindow.ShowToast(
+                overtaken: () => ToastWindow.ShowToast(
                     L.T("toast.CopyOvertaken")));
         }
         catch (Exception ex)

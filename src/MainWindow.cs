@@ -90,7 +90,7 @@ public partial class MainWindow
       ErrorLog.LogMessage($"[bookmarks] blurred {added.Count} bookmarks bar(s)");
       // The first times a person sees something new, so they can find it and
       // mute that kind afterwards.
-      ToastWindow.ShowFirstTimes("browser-parts", BrowserPartsMessage(found.Select(f => f.Part)), muteGroup: MuteBrowser);
+      ToastWindow.ShowFirstTimes("browser-parts", BrowserPartsMessage(found.Select(f => f.Part)), muteKey: MuteBrowser);
       return complete;
     }
     catch (Exception ex)
@@ -163,7 +163,6 @@ public partial class MainWindow
   // "Proven safe before it is handed over"
   // ===========================================================
   // A capture is made public only once the work that makes it safe has answered.
-  private sealed record EarlyHiding(Task<(List<(BrowserParts Part, Rect Area)> Found, bool Checked)>? Bars, Task<List<Rect>?>? Text);
 
   private static EarlyHiding StartHiding(BitmapSource image, Int32Rect captureOnScreen,
     Task<(List<(BrowserParts Part, Rect Area)> Found, bool Checked)>? browser)
@@ -202,7 +201,7 @@ public partial class MainWindow
     // Only the first times, so that frequent uses are not one long notice
     // about the same thing. The setting to stop them is reached from there.
     ToastWindow.ShowFirstTimes("hidden-found",
-      string.Format(L.T("ocr.Redacted"), count), muteGroup: MuteFound);
+      string.Format(L.T("ocr.Redacted"), count), muteKey: MuteFound);
   }
 
   /// <summary>
@@ -306,7 +305,7 @@ public partial class MainWindow
       var partsTask = wanted != BrowserParts.None
         ? Task.Run(async () =>
         {
-          var (found, ok) = await (early?.Bars ?? Task.Run(() => BrowserPartsFinder.FindChecked(captureOnScreen, wanted, 2500)));
+          var (found, ok) = await (early?.Parts ?? Task.Run(() => BrowserPartsFinder.FindChecked(captureOnScreen, wanted, 2500)));
           return (found.Select(f => f.Area).ToList(), ok);
         })
         : Task.FromResult((new List<Rect>(), true));

@@ -310,7 +310,7 @@ public partial class MainWindow : Window
                     || Editor.ShotImageMissing || Editor.ShotAnnotationsUnreadable)
                     return null;
                 Editor.CommitAllEdits();
-                var flat = ExportService.RenderFlattened(Editor, useRawPixels: false);
+                var flat = ExportService.RenderFlattened(Editor, clearSelection: false);
                 if (flat.CanFreeze && !flat.IsFrozen) flat.Freeze();
                 return flat;
             });
@@ -359,7 +359,7 @@ public partial class MainWindow : Window
             else if (oldShot != null)
             {
                 bool originalGone;
-                try { originalGone = ScreenshotStorage.Delete(oldShot, recordUndo: false); }
+                try { originalGone = ScreenshotStorage.Delete(oldShot, keepForUndo: false); }
                 catch (Exception ex) { ErrorLog.LogException(ex, "Video.TrimDeleteOriginal"); originalGone = false; }
                 if (originalGone) History.NotifyRenamedElsewhere(oldShot, newShot);
                 else

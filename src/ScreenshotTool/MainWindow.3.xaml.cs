@@ -258,7 +258,7 @@ public partial class MainWindow : Window
         GlobalHotkeyService.Instance.HotkeyPressed += OnGlobalHotkeyPressed;
         GlobalHotkeyService.Instance.SelfieHotkeyPressed += OnSelfieHotkeyPressed;
         GlobalHotkeyService.Instance.QuickHotkeyPressed += () =>
-            Dispatcher.BeginInvoke(new Action(async () => await PerformCaptureAsync(selectRegion: false, delaySeconds: 0, mode: "Copy", forRecording: false)));
+            Dispatcher.BeginInvoke(new Action(async () => await PerformCaptureAsync(keepWindowVisible: false, delaySeconds: 0, afterCaptureOverride: "Copy")));
         GlobalHotkeyService.Instance.RecordHotkeyPressed += () => Dispatcher.BeginInvoke(new Action(() => ToggleVideoRecordingAsync()));
         GlobalHotkeyService.Instance.ScrollHotkeyPressed += () => Dispatcher.BeginInvoke(new Action(() => PerformScrollingCaptureAsync()));
         GlobalHotkeyService.Instance.Register(this, SettingsService.Current.GlobalHotkey, SettingsService.Current.QuickCopyHotkey, RecordHotkeyIfEnabled(), SettingsService.Current.TakeOverHotkey, SettingsService.Current.ScrollHotkey);
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
         if (App.StartInTray && App.PendingFiles.Length == 0)
         {
             // Launched from Windows startup (silent): stay in the tray.
-            HideToTray(backgroundTimer: false);
+            HideToTray(explain: false);
             WindowState = WindowState.Normal;
             ShowInTaskbar = true;
         }

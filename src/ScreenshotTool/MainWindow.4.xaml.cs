@@ -38,8 +38,8 @@ public partial class MainWindow
     }
 
     private sealed partial record EarlyHiding(
-        Task<(List<(BrowserParts, Rect)>, bool)> Parts,
-        Task<List<Rect>> Text);
+        Task<(List<(BrowserParts Part, Rect Area)> Found, bool Checked)>? Parts,
+        Task<List<Rect>?>? Text);
 
     private void OnThumbnailSelected(Screenshot screenshot)
     {
@@ -293,7 +293,7 @@ public partial class MainWindow
             FolderChanged();
         if (_cleanupRequested)
         {   _cleanupRequested = false;
-            _ = RunCleanupAsync(silent: true);
+            _ = RunCleanupAsync(now: true);
         }
 
         if (dlg.RestartRequested)

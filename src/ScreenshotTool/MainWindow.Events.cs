@@ -321,7 +321,7 @@ public partial class MainWindow
                         CutRegion(Editor.RegionSelection!.Value);
                         break;
                     case CtrlCTarget.Objects:
-                        Editor.CutSelected(() => CopySelectedAnnotations(asCut: true));
+                        Editor.CutSelected(() => CopySelectedAnnotations(forCut: true));
                         break;
                 }
                 e.Handled = true;

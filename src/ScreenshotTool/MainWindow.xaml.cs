@@ -13,7 +13,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Forms;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media.Animation;
@@ -30,7 +29,7 @@ using ScreenshotTool.Views;
 
 namespace ScreenshotTool
 {
-    public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector
+    public partial class MainWindow : Window
     {
         /// <summary>
         /// Puts the undo steps at the top of a viewer's right-click menu: newest first, each one

@@ -22,8 +22,6 @@ namespace ScreenshotTool;
 /// </summary>
 public partial class MainWindow
 {
-    public sealed record PatternPlacement(AnnotationDto Annotation, Rect Bounds);
-    public sealed record PatternPlan(List<PatternPlacement> Placements, int Missed, int Hideables, int HideablesHit);
 
     /// <summary>
     /// Pure half of reapply (the UI half drives the canvas): relocate each pattern's annotations to

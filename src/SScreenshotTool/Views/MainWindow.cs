@@ -402,7 +402,7 @@ public partial class MainWindow
             if (!DeletedShots.CanRestore) return;
             int n = DeletedShots.LastGroupCount;
             ToastWindow.ShowToast(n == 1 ? L.T("delete.Done1") : string.Format(L.T("delete.DoneN"), n),
-                                  actionText: L.T("btn.Undo"), onAction: () => RestoreDeletedShots());
+                                  actionText: L.T("btn.Undo"), action: () => RestoreDeletedShots());
         });
     }
 

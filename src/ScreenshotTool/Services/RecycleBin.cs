@@ -105,7 +105,8 @@ public static class RecycleBin
         public string? lpszProgressTitle;
     }
 
-    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    // 64-bit shellapi.h packs on 8, so cbSize is followed by padding (24 bytes in all).
+    [StructLayout(LayoutKind.Sequential)]
     private struct SHQUERYRBINFO
     {
         public int cbSize;

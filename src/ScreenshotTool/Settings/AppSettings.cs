@@ -70,6 +70,12 @@ public class AppSettings
     public int? PropertiesFloatTopPx { get; set; }
     public double PropertiesFloatWidth { get; set; }
     public double PropertiesFloatHeight { get; set; }
+    // The main window's last place (corner in device pixels) and size
+    public int? MainWindowLeftPx { get; set; }
+    public int? MainWindowTopPx { get; set; }
+    public double MainWindowWidth { get; set; }
+    public double MainWindowHeight { get; set; }
+    public bool MainWindowMaximized { get; set; }
 
     // Tool presets last used (null = none saved yet)
     public List<ArrowPreset>? ArrowPresets { get; set; }

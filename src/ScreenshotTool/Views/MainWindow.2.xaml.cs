@@ -6,8 +6,6 @@ namespace ScreenshotTool;
 
 public partial class MainWindow : Window
 {
-    private sealed partial record EarlyHiding;
-
     // Satu hantu corak teks: sama ada dipulihkan dari anotasi tersimpan, atau dibina semula dari
     // kawasan sahaja bila tiada anotasi tersimpan.
     public sealed record PatternPlacement(AnnotationDto? Dto, Rect Bounds);

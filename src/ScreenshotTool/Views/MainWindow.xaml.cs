@@ -52,7 +52,7 @@ public partial class MainWindow : System.Windows.Window
         View.ScrollingCaptureWindow? dlg;
         try
         {
-            var result = await View.MultiMonitorCapture.SelectRegionAsync(allowMultiple: true);
+            var result = await View.MultiMonitorCapture.SelectRegionAsync(scrollMode: true);
             if (result == null) return;
 
             // The selection the user drew, and the scrolling area found inside it.
@@ -336,7 +336,7 @@ public partial class MainWindow : System.Windows.Window
             return;
         }
         if (!EnsureEditable()) return;
-        new View.BeautifyWindow(Editor, open: true) { Owner = owner }.ShowDialog();
+        new View.BeautifyWindow(Editor, styleOnly: true) { Owner = owner }.ShowDialog();
     }
 
     private void StartDailyCleanup()

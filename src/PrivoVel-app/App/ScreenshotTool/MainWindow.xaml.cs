@@ -36,7 +36,7 @@ namespace ScreenshotTool
 
                 case Key.Enter:
                     // A held Enter acts once, not on every beat of the key repeat.
-                    if ((Editor.KeyCursorActive || (place == KeyPlace.Window && !ctrl))
+                    if ((Editor.KeyCursorActive || (place == KeyPlace.Canvas && !ctrl))
                         && e.IsRepeat)
                     {
                         e.Handled = true;
@@ -56,7 +56,7 @@ namespace ScreenshotTool
 
                     // Enter in the canvas opens the selected text or callout for editing,
                     // unless it was just placed.
-                    if (place == KeyPlace.Window && !ctrl)
+                    if (place == KeyPlace.Canvas && !ctrl)
                     {
                         if (!Editor.SelectionJustPlaced && Editor.SelectedAnnotations.Count == 1)
                         {
@@ -94,7 +94,7 @@ namespace ScreenshotTool
                         e.Handled = true;
                         return true;
                     }
-                    if (_keyboardNavigating && (place == KeyPlace.Pane || place == KeyPlace.Options))
+                    if (_keyboardNavigating && place == KeyPlace.Pane)
                     {
                         if (Editor.FocusForKeyboard()) e.Handled = true;
                         return e.Handled;
@@ -105,8 +105,8 @@ namespace ScreenshotTool
                     // A popup keeps its own focus cycle.
                     if (place == KeyPlace.Popup) return true;
                     Editor.EndKeyCursor();
-                    if (place != KeyPlace.Window) return true;
-                    if (Editor.SelectNextObject(next: !shift))
+                    if (place != KeyPlace.Canvas) return true;
+                    if (Editor.SelectNextObject(forward: !shift))
                     {
                         e.Handled = true;
                         A11y.Announce(StatusSelection);
