@@ -89,4 +89,14 @@ public class LicenseServiceTests : IDisposable
         Assert.Equal(LicenseService.RecheckOutcome.Restored,
             LicenseService.Decide(rec, LicenseService.CheckAnswer.Valid, blocked: false, Start.AddHours(3)));
     }
+
+    [Fact]
+    public async Task TheStandInLicenceServerRefusesEveryKey()
+    {
+        using var http = new HttpClient();
+        using var resp = await http.PostAsync(new Uri(new Uri(LicenseService.ServerUrl), "v1/licenses/activate"),
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["license_key"] = "sk_live_4f9A2b7Q", ["instance_name"] = "test" }));
+        using var doc = System.Text.Json.JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
+        Assert.Equal(LicenseService.CheckAnswer.NotFound, LicenseService.Classify((int)resp.StatusCode, doc.RootElement, "activated"));
+    }
 }

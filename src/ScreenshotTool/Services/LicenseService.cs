@@ -308,6 +308,27 @@ public static partial class LicenseService
         return RecheckOutcome.Note;
     }
 
+    /// <summary>
+    /// What a reply says about the key. okField is the answer's yes ("activated", "valid",
+    /// "deactivated"). No reply is Unreachable; a disabled or expired key is Revoked; a refusal
+    /// naming the activation limit is Limit; every other refusal means the server does not know
+    /// the key (or this PC's activation of it).
+    /// </summary>
+    public static CheckAnswer Classify(int status, JsonElement? json, string okField)
+    {
+        if (status == 0 || json is not { ValueKind: JsonValueKind.Object } j) return CheckAnswer.Unreachable;
+        if (status is >= 200 and < 300 && j.TryGetProperty(okField, out var ok) && ok.ValueKind == JsonValueKind.True)
+            return CheckAnswer.Valid;
+        if (Text(j, "license_key", "status") is "disabled" or "expired") return CheckAnswer.Revoked;
+        var error = j.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.String ? e.GetString() ?? "" : "";
+        if (error.Contains("limit", StringComparison.OrdinalIgnoreCase)) return CheckAnswer.Limit;
+        return CheckAnswer.NotFound;
+    }
+
+    private static string? Text(JsonElement j, string obj, string field)
+        => j.TryGetProperty(obj, out var o) && o.ValueKind == JsonValueKind.Object
+           && o.TryGetProperty(field, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
     /// <summary>A confirmed key waits a day; a key with a problem is checked on every tick.</summary>
     private static bool RecheckDue(LicenseRecord rec, DateTime nowUtc)
         => rec.LastOkUtc is not { } ok || rec.Downgraded || rec.Reason != LicenseGuard.Reason.None
