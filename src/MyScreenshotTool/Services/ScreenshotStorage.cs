@@ -755,6 +755,26 @@ namespace ScreenshotTool.Services
             };
         }
 
+        /// <summary>Stores a new picture (a capture, a paste, a new canvas) as a project in the
+        /// history folder, editable as a new capture, with its thumbnail cached.</summary>
+        public static Screenshot Save(BitmapSource image)
+        {
+            string folder = StorageFolder;
+            Directory.CreateDirectory(folder);
+            DateTime now = DateTime.Now;
+            string baseName = now.ToString("yyyy-MM-dd_HH-mm-ss");
+            string path = Path.Combine(folder, baseName + ".scs");
+            int suffix = 1;
+            while (File.Exists(path)) path = Path.Combine(folder, $"{baseName}_{suffix++}.scs");
+            path = ScreenshotProject.Save(path, image, Array.Empty<ScreenshotTool.Drawing.Annotation>(), capturedAt: now);
+            try { if (ScreenshotProject.ReadInfo(path) is { } info) EditableShots.NoteNewCapture(info.Id); }
+            catch (Exception ex) { ErrorLog.LogException(ex, "Save.NoteNewCapture"); }
+            var shot = new Screenshot { FilePath = path, Image = image, CapturedAt = now, Thumbnail = BuildThumbnail(image) };
+            string? key = ThumbnailCache.KeyFor(path);
+            if (key != null) { var thumb = shot.Thumbnail; Task.Run(() => ThumbnailCache.Store(key, thumb)); }
+            return shot;
+        }
+
         public static string NewVideoPath()
         {
             string folder = StorageFolder;

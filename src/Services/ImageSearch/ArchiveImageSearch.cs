@@ -96,7 +96,7 @@ public sealed class ArchiveImageSearch : IDisposable
                         var loaded = SearchIndex.Get(shot.FilePath);
                         if (loaded != null)
                         {
-                            var m = ImageMatcher.Match(_query, loaded.Value.Native, loaded.Value.Scale, token, loaded.Value.Gray);
+                            var m = ImageMatcher.Match(_query, loaded.Value.small, loaded.Value.scale, token, loaded.Value.full);
                             if (IsMatch(m))
                             {
                                 match = m;

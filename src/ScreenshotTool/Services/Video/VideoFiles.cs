@@ -36,7 +36,7 @@ public static class VideoFiles
     /// <summary>
     /// A still of the video, taken 0.6 seconds in (or at the start for very short clips).
     /// </summary>
-    public static BitmapSource? GetPosterFrame(string path, uint size = 640)
+    public static BitmapSource? GetPosterFrame(string path, uint maxWidth = 640)
     {
         try
         {
@@ -49,7 +49,7 @@ public static class VideoFiles
                 var composition = new MediaComposition();
                 composition.Clips.Add(clip);
                 TimeSpan at = props.Duration > TimeSpan.FromSeconds(1.2) ? TimeSpan.FromSeconds(0.6) : TimeSpan.Zero;
-                double scale = Math.Min(1.0, size / (double)props.Width);
+                double scale = Math.Min(1.0, maxWidth / (double)props.Width);
                 using ImageStream stream = composition.GetThumbnailAsync(
                         at, (int)(props.Width * scale), (int)(props.Height * scale),
                         VideoFramePrecision.NearestFrame).AsTask().GetAwaiter().GetResult();
@@ -67,7 +67,7 @@ public static class VideoFiles
             }
 
             // Without a known frame size, fall back to the file's shell thumbnail.
-            using var thumb = file.GetThumbnailAsync(ThumbnailMode.VideosView, size,
+            using var thumb = file.GetThumbnailAsync(ThumbnailMode.VideosView, maxWidth,
                 ThumbnailOptions.UseCurrentScale).AsTask().GetAwaiter().GetResult();
             if (thumb == null || thumb.Size == 0) return null;
             using var mem2 = new MemoryStream();
