@@ -416,7 +416,7 @@ public partial class MainWindow
         Item(L.T("zoom.FitWidth"), null, Editor.ZoomToFitWidth);
         Item(L.T("zoom.Actual"), "Ctrl+0", Editor.ZoomReset);
         menu.Items.Add(new Separator());
-        foreach (var pct in new[] { 25, 50, 75, ScrollMaxFrames, 200, KeyCursorSpeechMs })
+        foreach (var pct in new[] { 25, 50, 75, 100, 200, 400 })
             Item($"{pct}%", null, () => { if (Editor.CurrentScreenshot is not null) Editor.SetZoom(pct / 100.0); });
         menu.Items.Add(new Separator());
         menu.Items.Add(new MenuItem { Header = L.T("zoom.WheelHint"), IsEnabled = false });

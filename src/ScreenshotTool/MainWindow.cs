@@ -503,7 +503,7 @@ public partial class MainWindow : Window
                 var copy = new ImageAnnotation
                 {
                     Source = bitmap,
-                    Position = new Point(x + MaxImagesPerOpen, y + MaxImagesPerOpen),   // a visible nudge so the copy isn't hidden exactly over the original
+                    Position = new Point(x + 20, y + 20),   // a visible nudge so the copy isn't hidden exactly over the original
                     ImageWidth = w, ImageHeight = h
                 };
                 AnnotationHelper.ApplyShadowDefaults(copy, Editor.Properties);

@@ -196,7 +196,7 @@ public partial class CalloutPropertiesPanel : UserControl
             SyncTailHead();
         };
 
-        HeadBox.Fill(TailHeadBox, withNone: false, withTail: true);
+        HeadBox.Fill(TailHeadBox, withNone: false, withWedge: true);
         SyncTailHead();
         TailHeadBox.SelectionChanged += (_, _) =>
         {
@@ -226,7 +226,7 @@ public partial class CalloutPropertiesPanel : UserControl
         {
             props.CalloutFillColor = c;
             _each.Set(a => a.FillColor = c);
-        }, annotation?.FillColor ?? props.CalloutFillColor, allowTransparent: true);
+        }, annotation?.FillColor ?? props.CalloutFillColor, includeTransparent: true);
 
         ColorPickerBuilder.Build(BorderColorHost, ColorPickerBuilder.StandardColors, c =>
         {

@@ -98,7 +98,7 @@ public partial class ShadowControls : UserControl
             each.Set(a => { a.ShadowColor = c; a.ShadowEnabled = true; });
             EnabledCheck.IsChecked = true;
             onAfterChange?.Invoke();
-        }, annotation?.ShadowColor ?? props.ShadowColor, editableHex: false);
+        }, annotation?.ShadowColor ?? props.ShadowColor);
         BlurSlider.ValueChanged += (_, e) =>
         {
             BlurLabel.Text = ((int)e.NewValue).ToString();

@@ -53,7 +53,7 @@ public partial class ShapePropertiesPanel : UserControl
                 if (!a.Filled) { a.Filled = true; FilledCheck.IsChecked = true; }
             });
             if (!_props.ShapeFilled) { _props.ShapeFilled = true; FilledCheck.IsChecked = true; }
-        }, shape?.Fill ?? _props.ShapeFill, nullable: true);
+        }, shape?.Fill ?? _props.ShapeFill, includeTransparent: true);
 
         ThicknessSlider.Value = stroke;
         ThicknessLabel.Text = ((int)stroke).ToString();

@@ -124,7 +124,7 @@ public partial class TextPropertiesPanel : UserControl
 
         ColorPickerBuilder.Build(ColorHost, ColorPickerBuilder.StandardColors,
             c => { props.TextColor = c; _each.Set(a => a.TextColor = c); },
-            current: annotation?.TextColor ?? props.TextColor);
+            initial: annotation?.TextColor ?? props.TextColor);
 
         BoldToggle.IsChecked   = weight == FontWeights.Bold;
         BoldToggle.Checked    += (_, _) => { props.TextWeight = FontWeights.Bold;   _each.Set(a => a.Weight = FontWeights.Bold); };
@@ -222,7 +222,7 @@ public partial class TextPropertiesPanel : UserControl
                     if (a.BackgroundOpacity <= 0) a.BackgroundOpacity = 1;
                 });
             },
-            current: annotation?.BackgroundColor ?? props.TextBgColor, allowClear: true);
+            initial: annotation?.BackgroundColor ?? props.TextBgColor, includeTransparent: true);
 
         BgOpacitySlider.Value = bgOpacity;
         BgOpacityLabel.Text = $"{(int)(bgOpacity * 100)}%";
@@ -250,7 +250,7 @@ public partial class TextPropertiesPanel : UserControl
                     if (a.BorderThicknessValue <= 0) a.BorderThicknessValue = 1;
                 });
             },
-            current: annotation?.BorderColor ?? props.TextBorderColor);
+            initial: annotation?.BorderColor ?? props.TextBorderColor);
 
         BorderThicknessSlider.Value = borderThickness;
         BorderThicknessLabel.Text = ((int)borderThickness).ToString();

@@ -82,7 +82,7 @@ public class UiElementPropertiesPanel : UserControl
                 _editor?.NotifyAnnotationModified();
             }
             RefreshTiles();
-        }, element?.Accent ?? props.UiElementAccent, swatchNames: false);
+        }, element?.Accent ?? props.UiElementAccent);
 
         // State (checkbox / switch)
         _checked.Content = L.T("ui.label.Checked");

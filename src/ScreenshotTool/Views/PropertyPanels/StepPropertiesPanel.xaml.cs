@@ -75,14 +75,14 @@ public partial class StepPropertiesPanel : UserControl
                 props.StepFillColor = c;
                 _each.Set(a => a.FillColor = c);
             },
-            current: annotation?.FillColor ?? props.StepFillColor, noneInitially: true);
+            initial: annotation?.FillColor ?? props.StepFillColor);
         ColorPickerBuilder.Build(TextColorHost, ColorPickerBuilder.StandardColors,
             c =>
             {
                 props.StepTextColor = c;
                 _each.Set(a => a.TextColor = c);
             },
-            current: annotation?.TextColor ?? props.StepTextColor);
+            initial: annotation?.TextColor ?? props.StepTextColor);
         ColorPickerBuilder.Build(BorderColorHost, ColorPickerBuilder.StandardColors,
             c =>
             {
@@ -99,7 +99,7 @@ public partial class StepPropertiesPanel : UserControl
                     if (!_each.Several) BorderSlider.Value = 1;
                 }
             },
-            current: annotation?.BorderColor ?? props.StepBorderColor);
+            initial: annotation?.BorderColor ?? props.StepBorderColor);
 
         // ---- 値 ----
         SizeSlider.Value = size;
