@@ -23,6 +23,21 @@ public class FreeTierTests : IDisposable
     }
 
     [Fact]
+    public void FreeLimitsStepsPinsAndVideo()
+    {
+        Assert.Equal(1, FreeTier.AllowedNewSteps(existing: 2, adding: 3, isPro: false));
+        Assert.Equal(0, FreeTier.AllowedNewSteps(existing: 4, adding: 1, isPro: false));
+        Assert.Equal(3, FreeTier.AllowedNewSteps(existing: 4, adding: 3, isPro: true));
+        Assert.Equal(FreeTier.PinAction.ReplaceAll, FreeTier.DecidePin(false, pinCount: 1, isPro: false));
+        Assert.Equal(FreeTier.PinAction.Add, FreeTier.DecidePin(false, pinCount: 1, isPro: true));
+        Assert.Equal(TimeSpan.FromMinutes(5), FreeTier.VideoLimit(60, isPro: false));
+        Assert.Equal(TimeSpan.FromMinutes(3), FreeTier.VideoLimit(3, isPro: false));
+        Assert.Equal(TimeSpan.Zero, FreeTier.VideoLimit(0, isPro: true));
+        Assert.True(FreeTier.VideoStoppedByFreeLimit(0, isPro: false));
+        Assert.False(FreeTier.VideoStoppedByFreeLimit(3, isPro: false));
+    }
+
+    [Fact]
     public void ScrollQuotaAllowsFivePerRolling30Days()
     {
         var start = new DateTime(2026, 3, 1, 9, 0, 0, DateTimeKind.Utc);
@@ -33,6 +48,7 @@ public class FreeTierTests : IDisposable
             ScrollQuota.RecordUse();
         }
         Assert.Equal(0, ScrollQuota.Remaining);
+        Assert.True(FreeTier.ScrollQuotaUsedUp);
         Assert.Equal(start.AddDays(30).ToLocalTime(), ScrollQuota.NextReturn);
         ScrollQuota.TestNowUtc = start.AddDays(30);
         Assert.Equal(1, ScrollQuota.Remaining);

@@ -93,10 +93,9 @@ public class LicenseServiceTests : IDisposable
     [Fact]
     public async Task TheStandInLicenceServerRefusesEveryKey()
     {
-        using var http = new HttpClient();
-        using var resp = await http.PostAsync(new Uri(new Uri(LicenseService.ServerUrl), "v1/licenses/activate"),
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["license_key"] = "sk_live_4f9A2b7Q", ["instance_name"] = "test" }));
-        using var doc = System.Text.Json.JsonDocument.Parse(await resp.Content.ReadAsStringAsync());
-        Assert.Equal(LicenseService.CheckAnswer.NotFound, LicenseService.Classify((int)resp.StatusCode, doc.RootElement, "activated"));
+        Assert.Equal("license.ErrKeyFormat", await LicenseService.ActivateAsync("not a key"));
+        Assert.Equal("license.ErrInvalidKey", await LicenseService.ActivateAsync("Key: sk_live_4f9A2b7Q"));
+        Assert.False(LicenseService.HasKey);
+        Assert.Equal(LicenseState.Trial, LicenseService.State);
     }
 }

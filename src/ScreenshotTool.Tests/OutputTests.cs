@@ -54,5 +54,31 @@ namespace ScreenshotTool.Tests
             Assert.Equal(EmailService.Desktop, EmailService.ResolveAuto(null, "Thunderbird"));
             Assert.Equal(EmailService.Gmail, EmailService.ResolveAuto("Outlook.URL.mailto.15", null));
         }
+
+        [Fact]
+        public void Quick_save_takes_the_next_free_name_of_the_pattern_in_the_last_folder()
+        {
+            var dir = Directory.CreateTempSubdirectory("slinger-save-").FullName;
+            try
+            {
+                var day = new DateTime(2026, 7, 1, 9, 5, 7);
+                var s = new ScreenshotTool.Settings.AppSettings { LastSaveFolder = dir, LastSaveExtension = "pdf", QuickSaveName = "shot {date}" };
+
+                // A pattern without {n} gets one; a PDF or project extension falls back to PNG.
+                var first = ExportService.QuickSavePath(s, day);
+                Assert.Equal(Path.Combine(dir, "shot 2026-07-01_1.png"), first);
+                File.WriteAllText(first!, "");
+                Assert.Equal(Path.Combine(dir, "shot 2026-07-01_2.png"), ExportService.QuickSavePath(s, day));
+
+                // Characters a file name cannot hold become dashes.
+                s.QuickSaveName = "{time}/{n}";
+                s.LastSaveExtension = "jpg";
+                Assert.Equal(Path.Combine(dir, "09-05-07-1.jpg"), ExportService.QuickSavePath(s, day));
+
+                s.LastSaveFolder = Path.Combine(dir, "gone");
+                Assert.Null(ExportService.QuickSavePath(s, day));
+            }
+            finally { Directory.Delete(dir, true); }
+        }
     }
 }

@@ -1,6 +1,6 @@
 using System.IO;
 using ScreenshotTool.Services.Video;
-using GifBuilder = ScreenshotTool.Services.Encoding.GifWriter.Builder;
+using GifBuilder = ScreenshotTool.Services.Video.GifWriter.Builder;
 
 namespace ScreenshotTool.Tests;
 

@@ -33,16 +33,14 @@ public sealed class CreateTextWindow : Window
             AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 240, FontSize = 14, Padding = new Thickness(6),
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
         };
-        try { if (AppClipboard.Current.ContainsText()) _box.Text = AppClipboard.Current.GetText(); }
-        catch (Exception ex) { ErrorLog.LogException(ex, "CreateText.Clipboard"); }
 
         var body = new StackPanel();
         body.Children.Add(kinds);
         body.Children.Add(DialogParts.Label(L.T("createText.Hint")));
         body.Children.Add(_box);
-        var ok = DialogParts.Button(L.T("common.Create"), (_, _) => Accept(), isDefault: false);
+        var ok = DialogParts.Button(L.T("common.Create"), (_, _) => Accept());
         Content = DialogParts.WithButtons(body, ok, DialogParts.Button(L.T("common.Cancel"), isCancel: true));
-        Loaded += (_, _) => { _box.Focus(); _box.SelectAll(); };
+        Loaded += (_, _) => _box.Focus();
     }
 
     /// <summary>The paragraphs of a text: blocks between empty lines, each trimmed, empty ones left out.</summary>

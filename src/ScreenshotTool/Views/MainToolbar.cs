@@ -68,13 +68,17 @@ public class MainToolbar : UserControl
 
     public MainToolbar()
     {
-        _captureButton = Command("CaptureButton", "btn.Capture", (_, e) => CaptureRequested?.Invoke(this, e));
+        _captureButton = Command("CaptureButton", "btn.Capture", (_, e) =>
+        {
+            if (CaptureRecordsVideo) VideoRecordRequested?.Invoke();
+            else CaptureRequested?.Invoke(this, e);
+        });
         _captureButton.MouseDoubleClick += (_, e) => { ShortcutSettingsRequested?.Invoke(); e.Handled = true; };
         Dropdown("CaptureMenuButton", "btn.CaptureMore", menu =>
         {
             Item(menu, "btn.CaptureStill", () => StillCaptureRequested?.Invoke(this, EventArgs.Empty));
             Item(menu, "menu.ScrollingCapture", () => ScrollingCaptureRequested?.Invoke());
-            Item(menu, "btn.Record", () => VideoRecordRequested?.Invoke());
+            if (SettingsService.Current.VideoBeta) Item(menu, "btn.Record", () => VideoRecordRequested?.Invoke());
             menu.Items.Add(new Separator());
             foreach (int secs in new[] { 3, 5, 10 })
                 Item(menu, string.Format(L.T("menu.DelayedCapture"), secs), () => DelayedCaptureRequested?.Invoke(secs), literal: true);
@@ -202,10 +206,12 @@ public class MainToolbar : UserControl
     public void ApplyCaptureButtonLook()
     {
         var s = SettingsService.Current;
-        Label(_captureButton).Text = L.T(s.CaptureButtonRecordsVideo ? "btn.Record" : "btn.Capture");
+        Label(_captureButton).Text = L.T(CaptureRecordsVideo ? "btn.Record" : "btn.Capture");
         string key = string.IsNullOrWhiteSpace(s.GlobalHotkey) ? "" : $"  ({L.KeyName(s.GlobalHotkey)})";
         _captureButton.ToolTip = L.T("btn.Capture") + key;
     }
+
+    private static bool CaptureRecordsVideo => SettingsService.Current.CaptureButtonRecordsVideo && SettingsService.Current.VideoBeta;
 
     public static string ScrollHotkeyText() =>
         string.IsNullOrWhiteSpace(SettingsService.Current.ScrollHotkey) ? "" : L.KeyName(SettingsService.Current.ScrollHotkey);

@@ -466,7 +466,7 @@ public static class VideoFiles
         Exception caught = null;
         try
         {
-            var gif = new Services.Encoding.GifWriter.Builder(
+            var gif = new GifWriter.Builder(
                 file, w, h, 1000 / fps);
 
             for (int i = 0; i < positions.Count; i++)
