@@ -21,7 +21,7 @@ public class HistoryGallery : UserControl
     private readonly HashSet<Screenshot> _selected = new();
     private readonly HashSet<string> _liveAdds = new(StringComparer.OrdinalIgnoreCase);
     private bool _trackLiveAdds;
-    private Screenshot? _current;
+    private string? _currentPath;   // the editor's shot, kept by path: it may be marked before its tile is added
     private Screenshot? _anchor;
 
     public event Action<Screenshot>? ThumbnailSelected;
@@ -74,12 +74,14 @@ public class HistoryGallery : UserControl
     {
         if (_trackLiveAdds) _liveAdds.Add(shot.FilePath);
         Insert(0, shot);
-        SetCurrentEditorScreenshot(shot);
         _scroll.ScrollToLeftEnd();
     }
 
     /// <summary>An older shot, while the history loads: at the end of the strip.</summary>
-    public void AppendScreenshot(Screenshot shot) => Insert(_shots.Count, shot);
+    public void AppendScreenshot(Screenshot shot)
+    {
+        if (FindByPath(shot.FilePath) is null) Insert(_shots.Count, shot);
+    }
 
     /// <summary>While the history loads in the background, shots added meanwhile are noted so the loader skips them.</summary>
     public void TrackLiveAdds(bool on)
@@ -95,14 +97,13 @@ public class HistoryGallery : UserControl
         bool wasEmpty = IsEmpty;
         _shots.Clear();
         _tiles.Children.Clear();
-        _current = null;
         SetSelection(Array.Empty<Screenshot>());
         if (!wasEmpty) EmptyStateChanged?.Invoke();
     }
 
     public void SetCurrentEditorScreenshot(Screenshot? shot)
     {
-        _current = shot is null ? null : FindByPath(shot.FilePath);
+        _currentPath = shot?.FilePath;
         RefreshLooks();
     }
 
@@ -125,18 +126,26 @@ public class HistoryGallery : UserControl
     public void NotifyDeletedElsewhere(Screenshot shot)
     {
         if (FindByPath(shot.FilePath) is { } entry) Remove(entry);
+        ScreenshotDeleted?.Invoke(shot);
     }
 
     public void NotifyRenamedElsewhere(Screenshot oldShot, Screenshot newShot)
     {
         var entry = FindByPath(oldShot.FilePath);
-        if (entry is null) { AddScreenshot(newShot); return; }
-        int i = _shots.IndexOf(entry);
-        bool wasCurrent = ReferenceEquals(entry, _current);
-        Remove(entry);
-        Insert(i, newShot);
+        bool wasCurrent = IsCurrent(oldShot);
+        if (entry is null) AddScreenshot(newShot);
+        else
+        {
+            int i = _shots.IndexOf(entry);
+            Remove(entry);
+            Insert(i, newShot);
+        }
         if (wasCurrent) SetCurrentEditorScreenshot(newShot);
+        ScreenshotRenamed?.Invoke(oldShot, newShot);
     }
+
+    private bool IsCurrent(Screenshot shot) =>
+        string.Equals(shot.FilePath, _currentPath, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Scrolls a shot into view and marks it as the open one.</summary>
     public void RevealScreenshot(Screenshot shot)
@@ -238,7 +247,7 @@ public class HistoryGallery : UserControl
 
     public bool FocusForKeyboard()
     {
-        var shot = _current ?? _shots.FirstOrDefault();
+        var shot = _shots.FirstOrDefault(IsCurrent) ?? _shots.FirstOrDefault();
         return shot is not null && TileOf(shot) is { } tile && tile.Focus();
     }
 
@@ -325,7 +334,6 @@ public class HistoryGallery : UserControl
         if (i < 0) return;
         _shots.RemoveAt(i);
         _tiles.Children.RemoveAt(i);
-        if (ReferenceEquals(_current, shot)) _current = null;
         if (_selected.Remove(shot) && _selected.Count == 0) SelectionAvailabilityChanged?.Invoke();
         if (IsEmpty) EmptyStateChanged?.Invoke();
     }
@@ -433,7 +441,6 @@ public class HistoryGallery : UserControl
             FlushPendingSavesRequested?.Invoke();
             if (RenameWithDialog(owner, shot) is not { } renamed) return;
             NotifyRenamedElsewhere(shot, renamed);
-            ScreenshotRenamed?.Invoke(shot, renamed);
         }, one);
         Add("history.OpenFolder", () => ExportService.ShowInFolder(shot.FilePath), one);
         Add("history.Delete", DeleteSelection);
@@ -449,6 +456,11 @@ public class HistoryGallery : UserControl
             case Key.Left when i > 0: _tiles.Children[i - 1].Focus(); e.Handled = true; break;
             case Key.Right when i < _shots.Count - 1: _tiles.Children[i + 1].Focus(); e.Handled = true; break;
             case Key.Enter: OnTileClick(_shots[i]); e.Handled = true; break;
+            case Key.Space:
+                var next = _selected.ToList();
+                if (!next.Remove(_shots[i])) next.Add(_shots[i]);
+                _anchor = _shots[i];
+                SetSelection(next); e.Handled = true; break;
             case Key.Delete:
                 if (!HasSelection) SetSelection(new[] { _shots[i] });
                 DeleteSelection(); e.Handled = true; break;
@@ -473,7 +485,7 @@ public class HistoryGallery : UserControl
     private void ApplyLook(Border tile, Screenshot shot)
     {
         tile.BorderBrush = _selected.Contains(shot) ? SystemColors.HighlightBrush
-            : ReferenceEquals(shot, _current) ? (TryFindResource("ChromeBorder") as Brush ?? Brushes.Gray)
+            : IsCurrent(shot) ? (TryFindResource("ChromeBorder") as Brush ?? Brushes.Gray)
             : Brushes.Transparent;
         tile.Background = _selected.Contains(shot) ? new SolidColorBrush(Color.FromArgb(40, 0, 120, 215)) : Brushes.Transparent;
     }

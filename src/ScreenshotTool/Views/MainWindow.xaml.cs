@@ -151,6 +151,7 @@ public partial class MainWindow : System.Windows.Window
             }
 
             Task WhenStitched() => currentPump;
+            capturedDlg.FrameCaptured += frame => StitchAndPump(frame);
 
             bool countsAgainstQuota = !FreeTier.IsPro;
 
@@ -177,6 +178,7 @@ public partial class MainWindow : System.Windows.Window
             }
             StitchAndPump(first);
             lastSeen = first;
+            scroller?.KeepGoing();
 
             string? stopReason = null;
             void StopAndStitch(string reason)
@@ -232,7 +234,10 @@ public partial class MainWindow : System.Windows.Window
             }));
             try
             {
-                StitchAndPump(CaptureArea());
+                var lastFrame = CaptureArea();
+                // An automatic capture whose page never moved was already at its end.
+                alreadyAtEnd = scroller != null && stopReason == null && SameFrame(first, lastFrame);
+                StitchAndPump(lastFrame);
                 ErrorLog.LogMessage("[scroll] final safety frame captured");
             }
             catch (Exception ex) { ErrorLog.LogException(ex, "ScrollingCapture.FinalFrame"); }
@@ -269,7 +274,7 @@ public partial class MainWindow : System.Windows.Window
                 View.ToastWindow.ShowToast(L.T("scrolling.StoppedAtCap"));
             else if (stopReason == "mouse")
                 View.ToastWindow.ShowToast(L.T("scrolling.StoppedByMouse"),
-                    L.T("scrolling.CaptureAgain"), () => scroller?.Resume());
+                    L.T("scrolling.CaptureAgain"), () => PerformScrollingCaptureAsync());
             if (countsAgainstQuota && !alreadyAtEnd)
             {
                 ScrollQuota.RecordUse();

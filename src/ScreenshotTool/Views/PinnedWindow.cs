@@ -9,8 +9,8 @@ namespace ScreenshotTool.Views;
 
 /// <summary>
 /// A shot pinned on top of the screen: a borderless always-on-top window showing the image at its own pixel
-/// size, centred on a screen point. Drag to move, wheel to zoom, Ctrl+wheel for see-through, double-click or
-/// Esc to close; the right-click menu copies it.
+/// size, centred on a screen point. Drag to move, wheel to zoom, double-click or Esc to close; the right-click
+/// menu copies it.
 /// </summary>
 public sealed class PinnedWindow : Window
 {
@@ -53,13 +53,7 @@ public sealed class PinnedWindow : Window
             if (e.ClickCount == 2) { Close(); return; }
             try { DragMove(); } catch (InvalidOperationException) { }
         };
-        MouseWheel += (_, e) =>
-        {
-            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
-                Opacity = Math.Clamp(Opacity + (e.Delta > 0 ? 0.1 : -0.1), 0.2, 1);
-            else
-                ZoomBy(e.Delta > 0 ? 1.1 : 1 / 1.1);
-        };
+        MouseWheel += (_, e) => ZoomBy(e.Delta > 0 ? 1.1 : 1 / 1.1);
         KeyDown += (_, e) =>
         {
             if (e.Key == Key.Escape) Close();
@@ -69,11 +63,9 @@ public sealed class PinnedWindow : Window
         var menu = new ContextMenu();
         var copy = new MenuItem { Header = L.T("btn.Copy"), InputGestureText = "Ctrl+C" };
         copy.Click += (_, _) => Copy();
-        var actual = new MenuItem { Header = L.T("pin.ActualSize") };
-        actual.Click += (_, _) => { Opacity = 1; ZoomBy(1 / _zoom); };
         var close = new MenuItem { Header = L.T("common.Close"), InputGestureText = "Esc" };
         close.Click += (_, _) => Close();
-        menu.Items.Add(copy); menu.Items.Add(actual); menu.Items.Add(new Separator()); menu.Items.Add(close);
+        menu.Items.Add(copy); menu.Items.Add(new Separator()); menu.Items.Add(close);
         ContextMenu = menu;
     }
 
