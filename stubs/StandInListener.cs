@@ -1,8 +1,10 @@
 // STAND-IN plumbing (not part of the product): a tiny HTTP listener on this machine that the
 // stand-ins for the servers the app cannot reach here (LicenseServerStandIn, UpdateServerStandIn)
-// answer from. It listens only when the app's setting names a loopback address.
+// answer from. It listens only when the app's setting names a loopback address, and the stand-ins
+// start by themselves only in the app's own process (never in a test host, where a test starts them).
 using System;
 using System.Net;
+using System.Reflection;
 using System.Threading.Tasks;
 using ScreenshotTool.Services;
 
@@ -10,6 +12,9 @@ namespace ScreenshotTool.Stubs;
 
 internal static class StandInListener
 {
+    /// <summary>True when this process is the app itself (not a test host that loaded it).</summary>
+    public static bool InTheApp => Assembly.GetEntryAssembly() == typeof(StandInListener).Assembly;
+
     /// <summary>Listens at the root of <paramref name="url"/> when it is on this machine; every
     /// request gets answer(method, path) = (status, content type, body).</summary>
     public static void Start(string url, Func<string, string, (int Status, string Type, byte[] Body)> answer)

@@ -75,6 +75,10 @@ public class LicenseServiceTests : IDisposable
         Assert.Equal(LicenseService.RecheckOutcome.Back,
             LicenseService.Decide(rec, LicenseService.CheckAnswer.Valid, blocked: false, Start.AddDays(17)));
         Assert.False(rec.Downgraded);
+        // the clock set back: a confirmation "from the future" gives no grace
+        var back = new LicenseService.LicenseRecord { Key = "sk_live_4f9A2b7Q", ActivatedUtc = Start, LastOkUtc = Start };
+        Assert.Equal(LicenseService.RecheckOutcome.Downgraded,
+            LicenseService.Decide(back, LicenseService.CheckAnswer.Unreachable, blocked: false, Start.AddDays(-5)));
     }
 
     [Fact]
@@ -93,6 +97,7 @@ public class LicenseServiceTests : IDisposable
     [Fact]
     public async Task TheStandInLicenceServerRefusesEveryKey()
     {
+        ScreenshotTool.Stubs.LicenseServerStandIn.Start();     // a test host never starts it by itself
         Assert.Equal("license.ErrKeyFormat", await LicenseService.ActivateAsync("not a key"));
         Assert.Equal("license.ErrInvalidKey", await LicenseService.ActivateAsync("Key: sk_live_4f9A2b7Q"));
         Assert.False(LicenseService.HasKey);

@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         Toolbar.StillCaptureRequested += async (_, _) =>
             await PerformCaptureAsync(
                 (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift)
-                == System.Windows.Input.ModifierKeys.Shift);
+                == System.Windows.Input.ModifierKeys.Shift, afterMenu: true);
         Toolbar.NewCanvasRequested += (_, _) => { if (EnsureEditable()) CreateNewCanvas(); };
         Toolbar.ToolSelected += OnToolSelected;
         Toolbar.UndoRequested += (_, _) => { if (EnsureShotEditable()) Editor.UndoStack.Undo(); };
@@ -320,7 +320,7 @@ public partial class MainWindow : Window
         History.ScreenshotDeleted += OnScreenshotDeleted;
         WireUndoDelete();
         History.ScreenshotRenamed += OnScreenshotRenamed;
-        History.ScreenshotDuplicated += copy => Editor.LoadScreenshot(copy);
+        History.ScreenshotDuplicated += copy => { if (copy.IsVideo) ShowVideo(copy); else Editor.LoadScreenshot(copy); };
         History.FlushPendingSavesRequested += FlushAllPendingSaves;
         History.MergeAsObjectsRequested += MergeAsObjects;
 

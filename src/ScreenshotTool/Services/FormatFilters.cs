@@ -5,8 +5,7 @@ public static class FormatFilters
 {
     /// <summary>
     /// Whether a scrolling capture looks for the screen's fixed plates (header, footer and side bars that stay
-    /// put while the page scrolls) and keeps them out of the stitched picture. On unless
-    /// SCREENSLINGER_SCROLL_PLATES=0, the way SCREENSLINGER_SCROLL_DEBUG switches the frame dump.
+    /// put while the page scrolls) and keeps them out of the stitched picture. Always on: no setting turns it off.
     /// </summary>
-    public static bool IsScreenPlatesEnabled() => Environment.GetEnvironmentVariable("SCREENSLINGER_SCROLL_PLATES") != "0";
+    public static bool IsScreenPlatesEnabled() => true;
 }

@@ -74,11 +74,9 @@ public static partial class LicenseService
     }
 
     /// <summary>
-    /// Where the licence server is: SCREENSLINGER_LICENSE_SERVER when set, else the stand-in on this
-    /// machine (stubs/LicenseServerStandIn.cs).
+    /// Where the licence server is: the stand-in on this machine (stubs/LicenseServerStandIn.cs).
     /// </summary>
-    public static string ServerUrl { get; set; } =
-        Environment.GetEnvironmentVariable("SCREENSLINGER_LICENSE_SERVER") is { Length: > 0 } url ? url : "http://localhost:47811/";
+    public static string ServerUrl { get; set; } = "http://localhost:47811/";
 
     private static readonly ProtectedState TrialStore = new("trial");
     private static readonly ProtectedState LicenseStore = new("license");
@@ -88,6 +86,9 @@ public static partial class LicenseService
     /// <summary>True when a stored trial copy could not be read, or none was found at all.</summary>
     private static bool _trialUnsure;
     private static LicenseRecord? _license;
+    /// <summary>The app's own running time: a clock held back while it runs still uses up the trial.</summary>
+    private static readonly System.Diagnostics.Stopwatch Uptime = System.Diagnostics.Stopwatch.StartNew();
+    private static TimeSpan _touchedAt;
 
     /// <summary>Raised when a licence that could not be read at start is found later.</summary>
     public static event Action? LicenseChanged;
@@ -109,6 +110,7 @@ public static partial class LicenseService
             PreviewFirstRunMode = true;
             var now = DateTime.UtcNow;
             _trial = new TrialRecord { FirstRunUtc = now, LastSeenUtc = now };
+            _touchedAt = Uptime.Elapsed;
             _trialUnsure = false;
             _license = null;
             ReadFailed = false;
@@ -188,7 +190,7 @@ public static partial class LicenseService
 
     public static int TrialDaysLeft
     {
-        get { lock (Gate) { EnsureLoaded(); return DaysLeft(_trial.FirstRunUtc, _trial.LastSeenUtc, DateTime.UtcNow); } }
+        get { lock (Gate) { EnsureLoaded(); return DaysLeft(_trial.FirstRunUtc, _trial.LastSeenUtc + (Uptime.Elapsed - _touchedAt), DateTime.UtcNow); } }
     }
 
     /// <summary>
@@ -222,13 +224,16 @@ public static partial class LicenseService
         return Math.Clamp(TrialDays - used, 0, TrialDays);
     }
 
-    /// <summary>Records this start: the trial begins on the first one, and the latest time seen moves on.</summary>
+    /// <summary>Records this start (and, hourly, the time the app ran): the trial begins on the first
+    /// start, and the latest time seen moves on by the clock or by the app's running time, whichever is later.</summary>
     public static void Touch()
     {
         lock (Gate)
         {
             EnsureLoaded();
-            var now = DateTime.UtcNow;
+            var ran = _trial.LastSeenUtc + (Uptime.Elapsed - _touchedAt);
+            _touchedAt = Uptime.Elapsed;
+            var now = DateTime.UtcNow > ran ? DateTime.UtcNow : ran;
             if (now > _trial.LastSeenUtc) _trial.LastSeenUtc = now;
             if (IsPreview) return;
             try { TrialStore.WriteAll(JsonSerializer.SerializeToUtf8Bytes(_trial)); }
@@ -267,7 +272,7 @@ public static partial class LicenseService
     /// clears every problem (Back after a downgrade, Restored after a revoke); a revoked key
     /// loses Pro; a key the server no longer knows for this PC is downgraded at once; an
     /// unreachable server or an overused key is a note while the last confirmation is within
-    /// <see cref="LicenseGuard.Grace"/>, and a downgrade after it.
+    /// <see cref="LicenseGuard.Grace"/> (and not dated ahead of the clock), and a downgrade after it.
     /// </summary>
     public static RecheckOutcome Decide(LicenseRecord rec, CheckAnswer answer, bool blocked, DateTime nowUtc)
     {
@@ -300,7 +305,8 @@ public static partial class LicenseService
         rec.FailBlocked = answer == CheckAnswer.Unreachable && blocked;
         if (rec.Downgraded) return RecheckOutcome.None;
         var confirmed = rec.LastOkUtc ?? rec.ActivatedUtc;
-        if (answer == CheckAnswer.NotFound || nowUtc - confirmed >= LicenseGuard.Grace)
+        // A confirmation more than a day ahead of the clock (the clock set back) gives no grace.
+        if (answer == CheckAnswer.NotFound || nowUtc - confirmed >= LicenseGuard.Grace || confirmed - nowUtc > TimeSpan.FromDays(1))
         {
             rec.Downgraded = true;
             return RecheckOutcome.Downgraded;

@@ -69,7 +69,7 @@ public class HistoryGallery : UserControl
     public Screenshot? FindByPath(string path) =>
         _shots.FirstOrDefault(s => string.Equals(s.FilePath, path, StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>A new shot: first in the strip, and the one the editor shows.</summary>
+    /// <summary>A new shot: first in the strip. Which one the editor shows is marked by SetCurrentEditorScreenshot.</summary>
     public void AddScreenshot(Screenshot shot)
     {
         if (_trackLiveAdds) _liveAdds.Add(shot.FilePath);
@@ -147,12 +147,11 @@ public class HistoryGallery : UserControl
     private bool IsCurrent(Screenshot shot) =>
         string.Equals(shot.FilePath, _currentPath, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Scrolls a shot into view and marks it as the open one.</summary>
+    /// <summary>Scrolls a shot into view, adding it first when the strip does not have it yet.</summary>
     public void RevealScreenshot(Screenshot shot)
     {
         var entry = FindByPath(shot.FilePath);
-        if (entry is null) return;
-        SetCurrentEditorScreenshot(entry);
+        if (entry is null) AddScreenshot(entry = shot);
         TileOf(entry)?.BringIntoView();
     }
 
@@ -370,7 +369,7 @@ public class HistoryGallery : UserControl
                 Content = "\u25B6", Padding = new Thickness(4, 0, 4, 0),
                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             };
-            play.Click += (_, e) => { PlayRequested?.Invoke(shot); e.Handled = true; };
+            play.Click += (_, e) => { OnTileClick(shot); PlayRequested?.Invoke(shot); e.Handled = true; };
             grid.Children.Add(play);
         }
         var tile = new Border

@@ -355,6 +355,7 @@ public partial class MainWindow : System.Windows.Window
         {
             try
             {
+                LicenseService.Touch();     // the trial counts the hours the app ran, whatever the clock says
                 Toolbar.UpdateTrialChip();
                 if (_proAtLastCheck != FreeTier.IsPro) OnLicenseChangedElsewhere();
             }

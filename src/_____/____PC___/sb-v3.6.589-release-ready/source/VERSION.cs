@@ -59,7 +59,6 @@ public partial class App : Application
             Shutdown();
             return;
         }
-        SingleInstanceGuard.StartListening();
         LicenseService.PreviewFreeMode = previewFree;
         LicenseService.PreviewTrialEndMode = previewTrialEnd;
         if (previewFirstRun)
@@ -101,6 +100,8 @@ public partial class App : Application
         };
         var main = new MainWindow();
         MainWindow = main;
+        // Listened for only now: the window's handlers take the launches that came in meanwhile.
+        SingleInstanceGuard.StartListening();
         main.Show();
         if (SettingsService.LoadedFromDamagedFile)
             Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, () => ToastWindow.ShowToast(L.T(SettingsService.RestoredFromBackup ? "settings.DamagedRestored" : "settings.DamagedReset")));
