@@ -245,6 +245,8 @@ public partial class MainWindow : Window
         Toolbar.ThemeHoverEnded += () => Editor.EndThemePreview();
         Toolbar.ThemeChosen += t =>
         {
+            SettingsService.Current.StyleThemeId = t.Id;   // the preferred theme for new captures
+            try { SettingsService.Save(); } catch { }
             if (Editor.CurrentScreenshot == null) StyleThemes.ApplyTo(Editor.Properties, t);
             else Editor.ApplyTheme(t);
         };

@@ -512,7 +512,7 @@ public partial class MainWindow : Window
         // Some tools act on the region under the pointer instead of becoming the current tool.
         if (Editor.TryInsertOnRegion(type)) return;
         Editor.CurrentTool = type;
-        Properties.ShowFor(type, Editor.Properties);
+        Properties.ShowFor(type, Editor.Properties, null, Editor);
     }
 
     private static ToolType? AnnotationToToolType(Drawing.Annotation a) => a switch

@@ -363,7 +363,8 @@ public class MainToolbar : UserControl
     {
         var b = new ToggleButton();
         Add(b, name, labelKey);
-        b.Click += (_, _) => click();
+        // The check follows the editor's tool (SetActiveTool), not the click: a refused or region-applied tool stays unchecked.
+        b.Click += (_, _) => { b.IsChecked = !b.IsChecked; click(); };
         return b;
     }
 
