@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 
@@ -99,6 +100,30 @@ public abstract class Annotation : Canvas
     public virtual bool IsBeingEdited => false;
 
     protected void RequestFinishAndCopy() => FinishAndCopyRequested?.Invoke();
+
+    /// <summary>
+    /// The eight handles of a box drawn from <paramref name="start"/> to <paramref name="end"/> (local
+    /// coordinates); a drag hands the new corners, back in local coordinates, to <paramref name="setCorners"/>.
+    /// </summary>
+    protected IReadOnlyList<ResizeHandle> BoxResizeHandles(Point start, Point end, Action<Point, Point> setCorners)
+    {
+        var off = Offset;
+        double x1 = Math.Min(start.X, end.X) + off.X, y1 = Math.Min(start.Y, end.Y) + off.Y;
+        double x2 = Math.Max(start.X, end.X) + off.X, y2 = Math.Max(start.Y, end.Y) + off.Y;
+        void apply(Point tl, Point br) =>
+            setCorners(new Point(tl.X - off.X, tl.Y - off.Y), new Point(br.X - off.X, br.Y - off.Y));
+        return new[]
+        {
+            new ResizeHandle { Position = new Point(x1, y1), Cursor = Cursors.SizeNWSE, Apply = p => apply(p, new Point(x2, y2)) },
+            new ResizeHandle { Position = new Point((x1 + x2) / 2, y1), Cursor = Cursors.SizeNS, Apply = p => apply(new Point(x1, p.Y), new Point(x2, y2)) },
+            new ResizeHandle { Position = new Point(x2, y1), Cursor = Cursors.SizeNESW, Apply = p => apply(new Point(x1, p.Y), new Point(p.X, y2)) },
+            new ResizeHandle { Position = new Point(x2, (y1 + y2) / 2), Cursor = Cursors.SizeWE, Apply = p => apply(new Point(x1, y1), new Point(p.X, y2)) },
+            new ResizeHandle { Position = new Point(x2, y2), Cursor = Cursors.SizeNWSE, Apply = p => apply(new Point(x1, y1), p) },
+            new ResizeHandle { Position = new Point((x1 + x2) / 2, y2), Cursor = Cursors.SizeNS, Apply = p => apply(new Point(x1, y1), new Point(x2, p.Y)) },
+            new ResizeHandle { Position = new Point(x1, y2), Cursor = Cursors.SizeNESW, Apply = p => apply(new Point(p.X, y1), new Point(x2, p.Y)) },
+            new ResizeHandle { Position = new Point(x1, (y1 + y2) / 2), Cursor = Cursors.SizeWE, Apply = p => apply(new Point(p.X, y1), new Point(x2, y2)) },
+        };
+    }
 
     /// <summary>True when p lies within tolerance of the outline of r.</summary>
     protected static bool OnRectEdge(Rect r, Point p, double tolerance)
