@@ -125,6 +125,28 @@ public abstract class Annotation : Canvas
         };
     }
 
+    /// <summary>
+    /// An in-place editor: Enter ends the edit, Escape puts <paramref name="original"/> back first, and once
+    /// shown it takes the focus with its text selected; losing the focus ends the edit too.
+    /// <paramref name="current"/> tells whether it is still the open editor when the focus comes.
+    /// </summary>
+    protected void WireInlineEditor(TextBox editor, string original, Func<TextBox?> current, Action endEdit)
+    {
+        editor.KeyDown += (_, e) =>
+        {
+            if (e.Key == Key.Enter) { endEdit(); e.Handled = true; }
+            else if (e.Key == Key.Escape) { editor.Text = original; endEdit(); e.Handled = true; }
+        };
+        Dispatcher.BeginInvoke(() =>
+        {
+            if (!ReferenceEquals(editor, current())) return;
+            editor.Focus();
+            Keyboard.Focus(editor);
+            editor.SelectAll();
+            editor.LostKeyboardFocus += (_, _) => endEdit();
+        }, System.Windows.Threading.DispatcherPriority.Input);
+    }
+
     /// <summary>True when p lies within tolerance of the outline of r.</summary>
     protected static bool OnRectEdge(Rect r, Point p, double tolerance)
     {

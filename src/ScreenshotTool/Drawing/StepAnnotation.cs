@@ -241,21 +241,9 @@ public class StepAnnotation : Annotation, INumbered
         };
         _editor = editor;
         _label.Visibility = Visibility.Hidden;
-        editor.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Enter) { EndEdit(); e.Handled = true; }
-            else if (e.Key == Key.Escape) { editor.Text = _number.ToString(); EndEdit(); e.Handled = true; }
-        };
+        WireInlineEditor(editor, _number.ToString(), () => _editor, EndEdit);
         Children.Add(editor);
         Rebuild();
-        Dispatcher.BeginInvoke(() =>
-        {
-            if (!ReferenceEquals(editor, _editor)) return;
-            editor.Focus();
-            Keyboard.Focus(editor);
-            editor.SelectAll();
-            editor.LostKeyboardFocus += (_, _) => EndEdit();
-        }, System.Windows.Threading.DispatcherPriority.Input);
     }
 
     public void EndEdit()

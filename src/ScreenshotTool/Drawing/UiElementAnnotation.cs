@@ -346,22 +346,10 @@ public class UiElementAnnotation : Annotation
             FlowDirection = IsRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight,
         };
         _editor = editor;
-        editor.KeyDown += (_, e) =>
-        {
-            if (e.Key == Key.Enter) { EndEdit(); e.Handled = true; }
-            else if (e.Key == Key.Escape) { editor.Text = _text; EndEdit(); e.Handled = true; }
-        };
+        WireInlineEditor(editor, _text, () => _editor, EndEdit);
         editor.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         PlaceEditor(editor);
         Children.Add(editor);
-        Dispatcher.BeginInvoke(() =>
-        {
-            if (!ReferenceEquals(editor, _editor)) return;
-            editor.Focus();
-            Keyboard.Focus(editor);
-            editor.SelectAll();
-            editor.LostKeyboardFocus += (_, _) => EndEdit();
-        }, System.Windows.Threading.DispatcherPriority.Input);
     }
 
     public void EndEdit()
