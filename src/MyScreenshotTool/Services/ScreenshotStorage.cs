@@ -766,8 +766,8 @@ namespace ScreenshotTool.Services
             string path = Path.Combine(folder, baseName + ".scs");
             int suffix = 1;
             while (File.Exists(path)) path = Path.Combine(folder, $"{baseName}_{suffix++}.scs");
-            path = ScreenshotProject.Save(path, image, Array.Empty<ScreenshotTool.Drawing.Annotation>(), capturedAt: now);
-            try { if (ScreenshotProject.ReadInfo(path) is { } info) EditableShots.NoteNewCapture(info.Id); }
+            string id = ScreenshotProject.Save(path, image, Array.Empty<ScreenshotTool.Drawing.Annotation>(), capturedAt: now);
+            try { EditableShots.NoteNewCapture(id); }
             catch (Exception ex) { ErrorLog.LogException(ex, "Save.NoteNewCapture"); }
             var shot = new Screenshot { FilePath = path, Image = image, CapturedAt = now, Thumbnail = BuildThumbnail(image) };
             string? key = ThumbnailCache.KeyFor(path);
