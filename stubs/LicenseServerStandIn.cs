@@ -29,5 +29,5 @@ public static class LicenseServerStandIn
     }
 
     public static void Start()
-        => StandInListener.Start(LicenseService.ServerUrl, (_, _) => (404, "application/json", Refusal));
+        => StandInListener.Start(LicenseService.ServerUrl, (_, _, _) => (404, "application/json", Refusal));
 }

@@ -1,6 +1,6 @@
 // STAND-IN plumbing (not part of the product): a tiny HTTP listener on this machine that the
-// stand-ins for the servers the app cannot reach here (LicenseServerStandIn, UpdateServerStandIn)
-// answer from. It listens only when the app's setting names a loopback address, and the stand-ins
+// stand-ins for the servers the app cannot reach here (LicenseServerStandIn, UpdateServerStandIn,
+// ReportServerStandIn) answer from. It listens only when the app's setting names a loopback address, and the stand-ins
 // start by themselves only in the app's own process (never in a test host, where a test starts them).
 using System;
 using System.Net;
@@ -16,8 +16,8 @@ internal static class StandInListener
     public static bool InTheApp => Assembly.GetEntryAssembly() == typeof(StandInListener).Assembly;
 
     /// <summary>Listens at the root of <paramref name="url"/> when it is on this machine; every
-    /// request gets answer(method, path) = (status, content type, body).</summary>
-    public static void Start(string url, Func<string, string, (int Status, string Type, byte[] Body)> answer)
+    /// request gets answer(method, path, request body) = (status, content type, body).</summary>
+    public static void Start(string url, Func<string, string, string, (int Status, string Type, byte[] Body)> answer)
     {
         try
         {
@@ -35,7 +35,9 @@ internal static class StandInListener
                     catch { return; }
                     try
                     {
-                        var (status, type, body) = answer(ctx.Request.HttpMethod, ctx.Request.Url?.AbsolutePath ?? "/");
+                        string request;
+                        using (var reader = new System.IO.StreamReader(ctx.Request.InputStream)) request = await reader.ReadToEndAsync();
+                        var (status, type, body) = answer(ctx.Request.HttpMethod, ctx.Request.Url?.AbsolutePath ?? "/", request);
                         ctx.Response.StatusCode = status;
                         ctx.Response.ContentType = type;
                         ctx.Response.ContentLength64 = body.Length;

@@ -25,7 +25,7 @@ public static class UpdateServerStandIn
     {
         if (!Uri.TryCreate(UpdateService.FeedUrl, UriKind.Absolute, out var feed)) return;
         var feedPath = feed.AbsolutePath;
-        StandInListener.Start(UpdateService.FeedUrl, (method, path) =>
+        StandInListener.Start(UpdateService.FeedUrl, (method, path, _) =>
             method == "GET" && path == feedPath && File.Exists(FeedFile)
                 ? (200, "application/json", File.ReadAllBytes(FeedFile))
                 : (404, "text/plain", StandInListener.Utf8("not found")));

@@ -103,4 +103,14 @@ public class LicenseServiceTests : IDisposable
         Assert.False(LicenseService.HasKey);
         Assert.Equal(LicenseState.Trial, LicenseService.State);
     }
+
+    [Fact]
+    public async Task AProblemReportIsKeptUnderTheIdTheReportServerGives()
+    {
+        ScreenshotTool.Stubs.ReportServerStandIn.Start();      // a test host never starts it by itself
+        const string report = "{\"kind\": \"activation\"}";
+        var id = await ActivationReport.SendAsync(report);
+        Assert.Matches("^[A-Z0-9]{6,12}$", id);
+        Assert.Equal(report, File.ReadAllText(Path.Combine(ScreenshotTool.Stubs.ReportServerStandIn.Folder, id + ".json")));
+    }
 }

@@ -78,8 +78,29 @@ public class RectangleAnnotation : Annotation, IShapeAnnotation
         }
     }
 
-    public override IReadOnlyList<ResizeHandle> CreateResizeHandles() =>
-        BoxResizeHandles(_start, _end, (start, end) => { _start = start; _end = end; UpdateRect(); });
+    public override IReadOnlyList<ResizeHandle> CreateResizeHandles()
+    {
+        var off = Offset;
+        double x1 = Math.Min(_start.X, _end.X) + off.X, y1 = Math.Min(_start.Y, _end.Y) + off.Y;
+        double x2 = Math.Max(_start.X, _end.X) + off.X, y2 = Math.Max(_start.Y, _end.Y) + off.Y;
+        Action<Point, Point> apply = (tl, br) =>
+        {
+            _start = new Point(tl.X - off.X, tl.Y - off.Y);
+            _end = new Point(br.X - off.X, br.Y - off.Y);
+            UpdateRect();
+        };
+        return new[]
+        {
+            new ResizeHandle { Position = new Point(x1, y1), Cursor = Cursors.SizeNWSE, Apply = p => apply(p, new Point(x2, y2)) },
+            new ResizeHandle { Position = new Point((x1 + x2) / 2, y1), Cursor = Cursors.SizeNS, Apply = p => apply(new Point(x1, p.Y), new Point(x2, y2)) },
+            new ResizeHandle { Position = new Point(x2, y1), Cursor = Cursors.SizeNESW, Apply = p => apply(new Point(x1, p.Y), new Point(p.X, y2)) },
+            new ResizeHandle { Position = new Point(x2, (y1 + y2) / 2), Cursor = Cursors.SizeWE, Apply = p => apply(new Point(x1, y1), new Point(p.X, y2)) },
+            new ResizeHandle { Position = new Point(x2, y2), Cursor = Cursors.SizeNWSE, Apply = p => apply(new Point(x1, y1), p) },
+            new ResizeHandle { Position = new Point((x1 + x2) / 2, y2), Cursor = Cursors.SizeNS, Apply = p => apply(new Point(x1, y1), new Point(x2, p.Y)) },
+            new ResizeHandle { Position = new Point(x1, y2), Cursor = Cursors.SizeNESW, Apply = p => apply(new Point(p.X, y1), new Point(x2, p.Y)) },
+            new ResizeHandle { Position = new Point(x1, (y1 + y2) / 2), Cursor = Cursors.SizeWE, Apply = p => apply(new Point(p.X, y1), new Point(x2, y2)) },
+        };
+    }
 
     private void UpdateRect()
     {

@@ -75,7 +75,7 @@ public static class ActivationReport
     public const string NoConnection = "no-connection";
     public const string Busy = "busy";
     public const string Altered = "altered";
-    public const string Url = "https://reports.example/api/report";
+    public const string Url = "http://localhost:47813/api/report";
     private const int Kept = 10;
     private static readonly List<ActivationAttempt> Attempts = new();
 
