@@ -181,6 +181,8 @@ public class HistoryGallery : UserControl
         var result = await ExportService.CopyManyWhenFree(shots,
             s => ScreenshotStorage.GetOutputImage(s) is { } img ? ExportService.BuildImageDataObject(img) : null);
         if (result.Copied > 0) followUp?.Invoke();
+        if (result.Stopped && !result.Overtaken)
+            ToastWindow.ShowToast(result.Failure is { } ex ? ExportService.CopyFailedMessage(ex) : L.T("msg.ClipboardBusy"));
     }
 
     public void CopyScreenshot(Screenshot shot) => CopyScreenshot(shot, null);
@@ -192,20 +194,21 @@ public class HistoryGallery : UserControl
             ExportService.CopyBitmapWhenFree(image, followUp ?? (() => { }));
     }
 
-    public async void SendScreenshot(Screenshot shot)
+    public async void SendScreenshot(params Screenshot[] shots)
     {
         FlushPendingSavesRequested?.Invoke();
         if (Window.GetWindow(this) is not { } owner) return;
-        await SendToWindow.RunAsync(owner, new Func<BitmapSource>[] { () => ScreenshotStorage.GetOutputImage(shot) ?? shot.Image });
+        await SendToWindow.RunAsync(owner, shots.Select(shot => (Func<BitmapSource>)(() => ScreenshotStorage.GetOutputImage(shot) ?? shot.Image)).ToList());
     }
 
-    public async void ExportScreenshotPdf(Screenshot shot)
+    /// <summary>Writes one PDF with a page for each shot.</summary>
+    public async void ExportScreenshotPdf(params Screenshot[] shots)
     {
         FlushPendingSavesRequested?.Invoke();
         if (Window.GetWindow(this) is not { } owner) return;
         await ExportService.SavePdfAsync(owner,
-            () => ScreenshotStorage.GetOutputImage(shot) is { } img ? new[] { img } : Array.Empty<BitmapSource>(),
-            Path.GetFileNameWithoutExtension(shot.FilePath), 1);
+            () => shots.Select(ScreenshotStorage.GetOutputImage).OfType<BitmapSource>().ToList(),
+            Path.GetFileNameWithoutExtension(shots[0].FilePath), shots.Length);
     }
 
     /// <summary>Prints the shot on one page through Windows' print dialog, scaled to fit.</summary>
@@ -424,9 +427,10 @@ public class HistoryGallery : UserControl
             menu.Items.Add(item);
         }
         bool one = _selected.Count == 1;
+        Screenshot[] Stills() => _shots.Where(s => _selected.Contains(s) && !s.IsVideo).ToArray();
         Add("history.CopyContextMenu", () => CopySelectionToClipboard(null), !shot.IsVideo);
-        Add("history.SendTo", () => SendScreenshot(shot), one && !shot.IsVideo);
-        Add("history.ExportPdf", () => ExportScreenshotPdf(shot), one && !shot.IsVideo);
+        Add("history.SendTo", () => SendScreenshot(Stills()), !shot.IsVideo);
+        Add("history.ExportPdf", () => ExportScreenshotPdf(Stills()), !shot.IsVideo);
         Add("history.Print", () => PrintScreenshot(shot), one && !shot.IsVideo);
         Add("history.Duplicate", () => Duplicate(shot), one);
         Add("history.MergeAsObjects", () =>
