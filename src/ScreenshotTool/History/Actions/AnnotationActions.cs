@@ -152,14 +152,14 @@ public class FlattenAction(
     {
         if (_editor.CurrentScreenshot == null) return;
         _editor.InsertAnnotations(_annotations);
+        var inv = new Vector(-_shift.X, -_shift.Y);
+        foreach (var o in _shiftedOthers) o.Translate(inv);
         _editor.UpdateImageOnly(new Screenshot
         {
             FilePath = _editor.CurrentScreenshot.FilePath,
             Image = _oldImage,
             CapturedAt = _editor.CurrentScreenshot.CapturedAt
         });
-        var inv = new Vector(-_shift.X, -_shift.Y);
-        foreach (var o in _shiftedOthers) o.Translate(inv);
     }
 }
 
