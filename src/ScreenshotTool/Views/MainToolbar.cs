@@ -60,6 +60,7 @@ public class MainToolbar : UserControl
     private readonly Dictionary<string, string> _colors = new();
     private readonly HashSet<string> _hidden = new();
     private readonly Button _captureButton, _undoButton, _redoButton, _copyButton, _settingsButton;
+    private readonly TextBlock _captureKey = new() { FontSize = 10, VerticalAlignment = VerticalAlignment.Center };
     private readonly ToggleButton _pinButton;
     private readonly Button _trialChip;
     private bool _proBannerShowing;
@@ -73,7 +74,12 @@ public class MainToolbar : UserControl
             if (CaptureRecordsVideo) VideoRecordRequested?.Invoke();
             else CaptureRequested?.Invoke(this, e);
         });
-        _captureButton.MouseDoubleClick += (_, e) => { ShortcutSettingsRequested?.Invoke(); e.Handled = true; };
+        // The capture key beside the label: its clicks do not capture, a double-click opens the key's setting.
+        _captureKey.SetResourceReference(TextBlock.ForegroundProperty, "ChromeForeground");
+        var keyField = new Border { Child = _captureKey, Background = Brushes.Transparent, BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(3), Padding = new Thickness(4, 0, 4, 0), Margin = new Thickness(6, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
+        keyField.SetResourceReference(Border.BorderBrushProperty, "ChromeForeground");
+        keyField.MouseLeftButtonDown += (_, e) => { e.Handled = true; if (e.ClickCount == 2) ShortcutSettingsRequested?.Invoke(); };
+        ((StackPanel)_captureButton.Content).Children.Add(keyField);
         Dropdown("CaptureMenuButton", "btn.CaptureMore", menu =>
         {
             Item(menu, "btn.CaptureStill", () => StillCaptureRequested?.Invoke(this, EventArgs.Empty));
@@ -209,6 +215,8 @@ public class MainToolbar : UserControl
         Label(_captureButton).Text = L.T(CaptureRecordsVideo ? "btn.Record" : "btn.Capture");
         string key = string.IsNullOrWhiteSpace(s.GlobalHotkey) ? "" : $"  ({L.KeyName(s.GlobalHotkey)})";
         _captureButton.ToolTip = L.T("btn.Capture") + key;
+        _captureKey.Text = string.IsNullOrWhiteSpace(s.GlobalHotkey) ? "" : L.KeyName(s.GlobalHotkey);
+        ((Border)_captureKey.Parent).Visibility = _captureKey.Text.Length == 0 || CaptureRecordsVideo ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private static bool CaptureRecordsVideo => SettingsService.Current.CaptureButtonRecordsVideo && SettingsService.Current.VideoBeta;
