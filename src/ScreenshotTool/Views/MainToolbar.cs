@@ -213,9 +213,8 @@ public class MainToolbar : UserControl
     {
         var s = SettingsService.Current;
         Label(_captureButton).Text = L.T(CaptureRecordsVideo ? "btn.Record" : "btn.Capture");
-        string key = string.IsNullOrWhiteSpace(s.GlobalHotkey) ? "" : $"  ({L.KeyName(s.GlobalHotkey)})";
-        _captureButton.ToolTip = L.T("btn.Capture") + key;
         _captureKey.Text = string.IsNullOrWhiteSpace(s.GlobalHotkey) ? "" : L.KeyName(s.GlobalHotkey);
+        _captureButton.ToolTip = L.T("btn.Capture") + (_captureKey.Text.Length == 0 ? "" : $"  ({_captureKey.Text})");
         ((Border)_captureKey.Parent).Visibility = _captureKey.Text.Length == 0 || CaptureRecordsVideo ? Visibility.Collapsed : Visibility.Visible;
     }
 
