@@ -244,6 +244,7 @@ public static class ExportService
         clock ??= () => Environment.TickCount64;
         delay ??= Task.Delay;
         ClipboardRetry.Capture.Cancel();   // a pending single copy must not overwrite this run
+        OvertakeCopyMany();                // nor may an earlier run of many keep writing alongside it
         using var cancel = new CancellationTokenSource();
         _copyMany = cancel;
         _copyManyOvertaken = false;
@@ -260,7 +261,7 @@ public static class ExportService
                 while (true)
                 {
                     if (cancel.IsCancellationRequested)
-                        return _copyManyOvertaken
+                        return _copyManyOvertaken || !ReferenceEquals(_copyMany, cancel)
                             ? new CopyManyResult(copied, true, false, true)   // it was overtaken, it did not fail
                             : new CopyManyResult(copied, false, true);
                     // Another program put something newer there. Proceeding would overwrite it.
@@ -300,7 +301,7 @@ public static class ExportService
                 await delay(gapMs); // give clipboard readers a moment before the next one
                 watch = null;
             }
-            return new CopyManyResult(copied, false, cancel.IsCancellationRequested && !_copyManyOvertaken);
+            return new CopyManyResult(copied, false, cancel.IsCancellationRequested && !_copyManyOvertaken && ReferenceEquals(_copyMany, cancel));
         }
         finally
         {
