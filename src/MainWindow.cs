@@ -280,8 +280,8 @@ public partial class MainWindow
         image = (BitmapSource)image.GetAsFrozen();
       }
 
-      var patterns = FreeTier.IsPro && s.ApplyAnnotationPatterns ? s.AnnotationPatterns.ToList() : new List<AnnotationPattern>();
-      var wanted = FreeTier.IsPro ? s.EffectiveBrowserParts() : BrowserParts.None;
+      var patterns = FreeTier.IsPro && s.ApplyAnnotationPatterns && !s.TemplatesOnRequest ? s.AnnotationPatterns.ToList() : new List<AnnotationPattern>();
+      var wanted = FreeTier.IsPro && !s.BrowserOnRequest ? s.EffectiveBrowserParts() : BrowserParts.None;
       // Read here, before the work moves off this thread.
       var style = Editor.Properties.BlurStyle;
       var intensity = Editor.Properties.BlurIntensity;
