@@ -663,6 +663,8 @@ namespace ScreenshotTool.Services
             try
             {
                 string ext = Path.GetExtension(path).ToLowerInvariant();
+                if (ext == ".mp4")
+                    return new Screenshot { FilePath = path, Image = VideoFiles.GetPosterFrame(path, maxWidth: 640) ?? EmptyImage, CapturedAt = File.GetLastWriteTime(path) };
                 if (ext == ".scs")
                 {
                     var content = ScreenshotProject.Load(path);
