@@ -68,8 +68,8 @@ public class BlurAnnotation : Annotation
         var off = Offset;
         int x = (int)Math.Max(0, Math.Round(rect.X + off.X));
         int y = (int)Math.Max(0, Math.Round(rect.Y + off.Y));
-        int w = (int)Math.Min(_source.PixelWidth - x, Math.Round(rect.Width));
-        int h = (int)Math.Min(_source.PixelHeight - y, Math.Round(rect.Height));
+        int w = (int)Math.Min(_source.PixelWidth, Math.Round(rect.X + off.X) + Math.Round(rect.Width)) - x;
+        int h = (int)Math.Min(_source.PixelHeight, Math.Round(rect.Y + off.Y) + Math.Round(rect.Height)) - y;
         if (w < 1 || h < 1) { _image.Source = null; Clip = null; return; }
         var srcRect = new Int32Rect(x, y, w, h);
 
