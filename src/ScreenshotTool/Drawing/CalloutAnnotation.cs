@@ -1039,7 +1039,7 @@ public class CalloutAnnotation : Annotation, INumbered
             facing = dy > 0 ? BubbleSide.Bottom : BubbleSide.Top;
 
         double tailWidth = Math.Min(28, Math.Max(12, width * 0.18));
-        double tailHalf = Math.Min(28, Math.Max(12, height * 0.40));
+        double tailHalf = Math.Min(Math.Min(28, Math.Max(12, height * 0.40)), height * 0.45);
 
         var sg = new StreamGeometry();
         using (var ctx = sg.Open())
