@@ -106,9 +106,10 @@ public class HighlighterAnnotation : Annotation
         _tint.Visibility = Visibility.Collapsed;
         if (rect.Width < 1 || rect.Height < 1) return;
 
-        int x = (int)Math.Max(0, Math.Round(rect.X + off.X));
-        int y = (int)Math.Max(0, Math.Round(rect.Y + off.Y));
-        int w = (int)Math.Round(rect.Width), h = (int)Math.Round(rect.Height);
+        int x0 = (int)Math.Round(rect.X + off.X), y0 = (int)Math.Round(rect.Y + off.Y);
+        int x = Math.Max(0, x0);
+        int y = Math.Max(0, y0);
+        int w = (int)Math.Round(rect.Width) - (x - x0), h = (int)Math.Round(rect.Height) - (y - y0);
         if (_source != null)
         {
             w = Math.Min(_source.PixelWidth - x, w);
