@@ -69,6 +69,25 @@ public class LibraryTests : IDisposable
     }
 
     [Fact]
+    public void Undo_delete_keeps_a_shot_it_could_not_put_back_for_the_next_undo()
+    {
+        var folder = Path.Combine(_dir, "shots");
+        Directory.CreateDirectory(folder);
+        string png = Path.Combine(folder, "a.png");
+        File.WriteAllText(png, "png");
+        DeletedShots.KeepBeforeDelete(png, null);
+        Directory.Delete(folder, true);
+        File.WriteAllText(folder, "");   // a file now stands where the folder was
+
+        Assert.Empty(DeletedShots.RestoreLast());
+        Assert.True(DeletedShots.CanRestore);
+
+        File.Delete(folder);
+        Assert.Equal(new[] { png }, DeletedShots.RestoreLast());
+        Assert.Equal("png", File.ReadAllText(png));
+    }
+
+    [Fact]
     public void Image_search_finds_a_cut_out_where_it_was_taken_and_refuses_a_flat_query()
     {
         var rnd = new Random(7);

@@ -128,8 +128,10 @@ public static class DeletedShots
         var restored = new List<string>();
         if (Groups.Count == 0) return restored;
         var group = Groups[^1];
+        var time = GroupTimes[^1];
         Groups.RemoveAt(Groups.Count - 1);
         GroupTimes.RemoveAt(GroupTimes.Count - 1);
+        var failed = new List<Entry>();
 
         foreach (var entry in group)
         {
@@ -143,9 +145,14 @@ public static class DeletedShots
                     System.IO.File.Copy(entry.SidecarCopy, entry.SidecarOriginal);
                 restored.Add(target);
             }
-            catch (Exception ex) { ErrorLog.LogException(ex, "DeletedShots.Restore"); }
+            catch (Exception ex) { ErrorLog.LogException(ex, "DeletedShots.Restore"); failed.Add(entry); }
         }
-        Discard(group);
+        Discard(group.FindAll(e => !failed.Contains(e)));
+        if (failed.Count > 0)
+        {
+            Groups.Add(failed);
+            GroupTimes.Add(time);
+        }
         ErrorLog.LogMessage($"[delete] restored {restored.Count} of {group.Count} deleted capture(s)");
         return restored;
     }
