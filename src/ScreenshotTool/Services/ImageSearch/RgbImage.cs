@@ -12,7 +12,7 @@ public sealed class RgbImage
 
     public static RgbImage FromBitmap(BitmapSource source)
     {
-        BitmapSource bgra = source.Format == PixelFormats.Bgra32 || source.Format == PixelFormats.Pbgra32
+        BitmapSource bgra = source.Format == PixelFormats.Bgra32
             ? source : new FormatConvertedBitmap(source, PixelFormats.Bgra32, null, 0);
         int w = bgra.PixelWidth, h = bgra.PixelHeight;
         int stride = w * 4;
