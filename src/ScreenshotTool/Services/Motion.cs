@@ -258,7 +258,8 @@ public static class Motion
             if (!On || resting is not Color to || previous is not Color from || from == to) continue;
 
             if (target.Element.HasAnimatedProperties
-                && ColorOf(target.Element.GetValue(target.Property)) is Color current)
+                && ColorOf(target.Element.GetValue(target.Property)) is Color current
+                && current != to)
                 from = current;
 
             target.Element.BeginAnimation(target.Property, new ColorFade(from, to, FastMs));
