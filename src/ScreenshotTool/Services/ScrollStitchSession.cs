@@ -238,6 +238,8 @@ public sealed class ScrollStitchSession
                 if (b is { } bb)
                 {
                     _buffer[i] = EraseEdgeBar(old, bb);
+                    int k = _all.FindIndex(q => ReferenceEquals(q, old));
+                    if (k >= 0) _all[k] = _buffer[i];
                     if (ReferenceEquals(old, _firstFrame))
                         _firstFrame = _buffer[i];
                     top = bb.Top;
