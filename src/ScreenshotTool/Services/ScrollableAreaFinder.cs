@@ -38,7 +38,7 @@ public sealed class ScrollableAreaFinder
     /// that are the tightest area at their own centre take part.</summary>
     public Int32Rect? SnapSelection(Int32Rect sel) => SnapSelection(sel,
         _windows.SelectMany(w => w.Areas).Where(a => a.Vertical || a.Horizontal).Select(a => a.Rect)
-                .Where(r => At(r.X + r.Width / 2, r.Y + r.Height / 2).Any(a => a.Rect.Equals(r))));
+                .Where(r => At(r.X + r.Width / 2, r.Y + r.Height / 2).FirstOrDefault().Rect.Equals(r)));
 
     /// <summary>Which of these to take for a selection: the largest area that lies
     /// within it (give or take 8 px), covers at least a fifth of it and leaves at
