@@ -319,7 +319,8 @@ public static class VideoFiles
         StorageFile source = await StorageFile.GetFileFromPathAsync(path);
         VideoProperties props = await source.Properties.GetVideoPropertiesAsync();
         Windows.Media.MediaProperties.MediaEncodingProfile recorded = await Windows.Media.MediaProperties.MediaEncodingProfile.CreateFromFileAsync(source);
-        TimeSpan length = props.Duration > TimeSpan.Zero ? props.Duration : GetDuration(path) ?? TimeSpan.FromMinutes(1);
+        TimeSpan length = props.Duration > TimeSpan.Zero ? props.Duration
+            : Mp4Duration(path) is { } headerLength && headerLength > TimeSpan.Zero ? headerLength : TimeSpan.FromMinutes(1);
         bool hasAudio = recorded.Audio != null;
 
         (int height, uint videoBitrate, uint audioBitrate) = SmallerPlan(length, (int)props.Height, targetBytes, hasAudio);
