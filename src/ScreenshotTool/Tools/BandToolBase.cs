@@ -100,7 +100,11 @@ public abstract class BandToolBase : ToolBase
         Editor.SetSelection(null);
     }
 
-    public override void OnDeactivate() => Cancel();
+    public override void OnDeactivate()
+    {
+        if (_phase == Phase.Adjusting) Commit();
+        else Cancel();
+    }
 
     public override void CancelGesture() => Cancel();
 
