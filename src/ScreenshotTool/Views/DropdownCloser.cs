@@ -15,7 +15,7 @@ public static class DropdownCloser
     {
         scroller.ScrollChanged += (_, e) =>
         {
-            if (e.VerticalChange == 0 && e.HorizontalChange == 0) return;
+            if (e.OriginalSource != scroller || (e.VerticalChange == 0 && e.HorizontalChange == 0)) return;
             CloseOpenDropdowns(scroller);
         };
         // The wheel over an open list scrolls the list, not the page; over the page it closes the list first.
@@ -39,7 +39,7 @@ public static class DropdownCloser
 
     private static bool InsidePopup(DependencyObject d)
     {
-        for (var p = d; p != null; p = VisualTreeHelper.GetParent(p) ?? LogicalTreeHelper.GetParent(p))
+        for (var p = d; p != null; p = (p is Visual ? VisualTreeHelper.GetParent(p) : null) ?? LogicalTreeHelper.GetParent(p))
             if (p is Popup || p.GetType().Name == "PopupRoot") return true;
         return false;
     }
