@@ -53,7 +53,16 @@ public sealed class LiveThumbHost
 
         foreach (var t in _tiles)
         {
-            if (PresentationSource.FromVisual(t.Box) is null) continue;   // 언로드된 미리보기
+            if (PresentationSource.FromVisual(t.Box) is null)   // 언로드된 미리보기
+            {
+                if (t.LastVisible)
+                {
+                    WindowJumpService.LiveThumb.Hide(t.Thumb);
+                    t.LastVisible = false;
+                    t.LastDest = Rect.Empty;
+                }
+                continue;
+            }
 
             var box = ScreenRectOf(t.Box);          // 소스가 놓인 화면상의 영역
             var clip = ScreenRectOf(t.Viewport);    // 여기에 보이는 영역까지만 그림
