@@ -80,7 +80,7 @@ public class FontPicker : UserControl
         ScrollViewer.SetHorizontalScrollBarVisibility(_list, ScrollBarVisibility.Disabled);
         VirtualizingPanel.SetIsVirtualizing(_list, true);
         VirtualizingPanel.SetVirtualizationMode(_list, VirtualizationMode.Recycling);
-        _list.SelectionChanged += (_, _) => { if (_list.SelectedItem is string f && _popup.IsOpen) Pick(f); };
+        _list.SelectionChanged += (_, _) => { if (_list.SelectedItem is string f && _popup.IsOpen && Mouse.LeftButton == MouseButtonState.Pressed) Pick(f); };
         _list.PreviewKeyDown += (_, e) =>
         { if (e.Key == Key.Enter && _list.SelectedItem is string f) { Pick(f); e.Handled = true; } // Escape just closes the popup
           else if (e.Key == Key.Escape) { _popup.IsOpen = false; e.Handled = true; } };
