@@ -298,7 +298,8 @@ public partial class ToastWindow : Window
     }
 
     // Stop the countdown while hovering: mouse hover is participation, not abandonment — the toast
-    // must not vanish the instant the cursor leaves. Resuming restarts a short 3 s window.
+    // must not vanish the instant the cursor leaves. Resuming restarts a short 3 s window, or the full
+    // lifetime for toasts shown with an explicit duration.
     private void PauseClosing(bool pause)
     {
         if (_sticky || _closing || !IsLoaded) return;
@@ -310,7 +311,7 @@ public partial class ToastWindow : Window
         }
         else
         {
-            _closeTimer.Interval = TimeSpan.FromSeconds(3);
+            _closeTimer.Interval = TimeSpan.FromSeconds(_explicitSeconds.HasValue ? _lifetimeSeconds : 3);
             _closeTimer.Start();
         }
     }
