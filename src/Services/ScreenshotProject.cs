@@ -161,7 +161,9 @@ public static class ScreenshotProject
         if (name.Length >= 19 && DateTime.TryParseExact(name[..19], "yyyy-MM-dd_HH-mm-ss",
                 CultureInfo.InvariantCulture, DateTimeStyles.None, out var fromName))
             return fromName;
-        return meta?.CreatedAt;
+        if (meta == null)
+            return null;
+        return meta.CreatedAt != default ? meta.CreatedAt : File.GetLastWriteTime(path);
     }
 
     private static string? DeriveLegacyId(string path)
