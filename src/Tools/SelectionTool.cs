@@ -348,7 +348,10 @@ namespace ScreenshotTool.Tools
                 }
             }
 
-            var snapped = new Vector(delta.X + (bestDx ?? 0), delta.Y + (bestDy ?? 0));
+            // The axis that the axis lock holds at zero takes no snap correction.
+            bool locked = DrawConstraints.ShiftDown;
+            var snapped = new Vector(delta.X + (locked && delta.X == 0 ? 0 : bestDx ?? 0),
+                                     delta.Y + (locked && delta.Y == 0 ? 0 : bestDy ?? 0));
 
             // Build guide lines: one per aligned edge pair after snapping.
             // A vertical guide appears when any dragged edge lines up with a static vertical edge.
