@@ -526,7 +526,7 @@ public partial class EditorCanvas : UserControl
             SelectionLayer.Children.Add(outline);
         }
 
-        if (_activeHandle == null && _selectedItems.Count == 1 && !_selectedItems[0].Locked)
+        if (_activeHandle == null)
         {
             var annotation = _selectedItems[0];
             for (int i = SelectionLayer.Children.Count - 1; i >= 0; i--)
@@ -536,11 +536,14 @@ public partial class EditorCanvas : UserControl
             }
             _handleVisuals.Clear();
 
-            foreach (var h in annotation.CreateResizeHandles())
+            if (_selectedItems.Count == 1 && !annotation.Locked)
             {
-                var visual = CreateHandleVisual(h);
-                _handleVisuals.Add(visual);
-                SelectionLayer.Children.Add(visual);
+                foreach (var h in annotation.CreateResizeHandles())
+                {
+                    var visual = CreateHandleVisual(h);
+                    _handleVisuals.Add(visual);
+                    SelectionLayer.Children.Add(visual);
+                }
             }
         }
         else if (_activeHandle != null && _selectedItems.Count == 1)
