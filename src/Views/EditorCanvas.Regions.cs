@@ -350,8 +350,8 @@ public partial class EditorCanvas
 
     private void UpdateResizeSizeBadge(Point cursorInUserControl)
     {
-        if (_selectedItems.Count == 0) return;
-        var bb = _selectedItems[0].LogicalBounds;
+        if (_selectedItems.Count == 0 && _regionSelection is null) return;
+        Rect bb = _selectedItems.Count > 0 ? _selectedItems[0].LogicalBounds : _regionSelection!.Value;
         ResizeSizeText.Text = $"{(int)Math.Round(bb.Width)} × {(int)Math.Round(bb.Height)} px";
         ResizeSizeBadge.HorizontalAlignment = HorizontalAlignment.Left;
         ResizeSizeBadge.VerticalAlignment = VerticalAlignment.Top;
