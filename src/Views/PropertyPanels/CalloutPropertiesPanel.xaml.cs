@@ -122,7 +122,9 @@ public partial class CalloutPropertiesPanel : UserControl
             VAlignBottomToggle.IsChecked = v == VerticalAlignment.Bottom;
         }
 
-        SetVAlign(vAlign);
+        VAlignTopToggle.IsChecked = vAlign == VerticalAlignment.Top;
+        VAlignMiddleToggle.IsChecked = vAlign == VerticalAlignment.Center;
+        VAlignBottomToggle.IsChecked = vAlign == VerticalAlignment.Bottom;
         VAlignTopToggle.Click += (_, _) => SetVAlign(VerticalAlignment.Top);
         VAlignMiddleToggle.Click += (_, _) => SetVAlign(VerticalAlignment.Center);
         VAlignBottomToggle.Click += (_, _) => SetVAlign(VerticalAlignment.Bottom);
