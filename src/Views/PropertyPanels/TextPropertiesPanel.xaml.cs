@@ -164,7 +164,9 @@ public partial class TextPropertiesPanel : UserControl
             VAlignMiddleToggle.IsChecked = v == VerticalAlignment.Center;
             VAlignBottomToggle.IsChecked = v == VerticalAlignment.Bottom;
         }
-        ApplyVAlign(vAlign);
+        VAlignTopToggle.IsChecked    = vAlign == VerticalAlignment.Top;
+        VAlignMiddleToggle.IsChecked = vAlign == VerticalAlignment.Center;
+        VAlignBottomToggle.IsChecked = vAlign == VerticalAlignment.Bottom;
         VAlignTopToggle.Click    += (_, _) => ApplyVAlign(VerticalAlignment.Top);
         VAlignMiddleToggle.Click += (_, _) => ApplyVAlign(VerticalAlignment.Center);
         VAlignBottomToggle.Click += (_, _) => ApplyVAlign(VerticalAlignment.Bottom);
