@@ -185,6 +185,7 @@ public static class SettingsService
             if (fromDisk != null && _sessionFromDefaults)
             {
                 fromDisk.ApplyUpgrades();
+                KeepSessionChanges(fromDisk);
                 CopyInto(Current, fromDisk);
             }
             ErrorLog.LogMessage("[settings] the settings file can be read again, saving resumes");
@@ -196,6 +197,23 @@ public static class SettingsService
             ErrorLog.LogException(ex, "SettingsService.Recover");
             FileUnreadable = false;
             _loaded = true;
+        }
+    }
+
+    /// <summary>Writes every property this session moved away from its default
+    /// onto the settings read from disk. The language is left out: the start
+    /// fills it in from Windows, which is no choice of the user's.</summary>
+    private static void KeepSessionChanges(AppSettings disk)
+    {
+        var defaults = new AppSettings();
+        foreach (var prop in typeof(AppSettings).GetProperties(
+                     System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
+        {
+            if (!prop.CanRead || !prop.CanWrite || prop.GetIndexParameters().Length > 0
+                || prop.Name == nameof(AppSettings.Language)) continue;
+            var mine = prop.GetValue(Current);
+            if (JsonSerializer.Serialize(mine) != JsonSerializer.Serialize(prop.GetValue(defaults)))
+                prop.SetValue(disk, mine);
         }
     }
 
