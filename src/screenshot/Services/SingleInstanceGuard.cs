@@ -204,8 +204,9 @@ public static class SingleInstanceGuard
     /// </summary>
     public static bool TryAcquireOrSurfaceExisting(string[]? filesToOpen = null)
     {
-        _heldMutex = new System.Threading.Mutex(initiallyOwned: true, name: MutexName, createdNew: out var acquired);
-        if (acquired) return true;
+        var mutex = new System.Threading.Mutex(initiallyOwned: true, name: MutexName, createdNew: out var acquired);
+        if (acquired) { _heldMutex = mutex; return true; }
+        mutex.Dispose();
 
         ForwardToExisting(filesToOpen ?? Array.Empty<string>());
         return false;
