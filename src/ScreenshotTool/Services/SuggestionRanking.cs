@@ -5,7 +5,7 @@ using System.Windows;
 namespace ScreenshotTool.Services;
 
 /// <summary>
-/// Pure helpers for the cross-window picker (#210): which chain entry the pointer is "most in",
+/// Pure helpers for the cross-window picker: which chain entry the pointer is "most in",
 /// how to step up/down that chain, and the default entry.
 /// </summary>
 public static class SuggestionRanking
@@ -51,7 +51,7 @@ public static class SuggestionRanking
     public static bool IsBigEnough(Int32Rect r, double dpiScale)
         => r.Width >= MinWidthDip * dpiScale && r.Height >= MinHeightDip * dpiScale;
 
-    /// <summary>Which chain entry the picker should start on (#210): the entry holding the cursor
+    /// <summary>Which chain entry the picker should start on: the entry holding the cursor
     /// most centrally (aim). The first entry is the starting pick; a later one takes over only when
     /// it is clearly (by more than 0.12) more centred, and the last entry is never chosen.</summary>
     public static int PickDefault(IReadOnlyList<Int32Rect> chain, int x, int y)

@@ -13,7 +13,7 @@ public static class ThemeService
     public static string DefaultWorkspaceBackground(bool darkMode)
         => darkMode ? "#1E1E1E" : "#E6E8EB";
 
-    /// <summary>And for the frame around the shot — darker than the workspace (#172).</summary>
+    /// <summary>And for the frame around the shot — darker than the workspace.</summary>
     public static string DefaultScrollBackground(bool darkMode)
         => darkMode ? "#121212" : "#CDD1D6";
 
@@ -28,7 +28,7 @@ public static class ThemeService
             SetBrush("ChromeHeaderBackground", "#3A3A3A");
             SetBrush("ComboBackground",        "#262626"); // input fields, one notch lighter than the flyouts
             SetBrush("ComboBorder",            "#5A5A5A");
-            SetBrush("PreviewPaneBackground",  "#22000000"); // darker sheet behind the preview bar (#206)
+            SetBrush("PreviewPaneBackground",  "#22000000"); // darker sheet behind the preview bar
             SetBrush("ChromeBorder",           "#5A5A5A");
             SetBrush("ChromeForeground",       "#F2F2F2");
             SetBrush("ChromeSubtleForeground", "#C4C4C4");
@@ -48,11 +48,11 @@ public static class ThemeService
             SetBrush("StateFill", "#0078D4");
             SetBrush("StateTint",              "#334A9EEB");
             SetBrush("StatusInfoBackground",   "#24405C");
-            // #597: status islands — darker surfaces with legible foregrounds.
+            // Status islands — darker surfaces with legible foregrounds.
             SetBrush("StatusWarningBackground","#4D3A1C");
             SetBrush("StatusSuccessBackground","#24432A");
             SetBrush("StatusNeutralBackground","#424242");
-            // #597: inline banner chrome (editor/replay notes).
+            // Inline banner chrome (editor/replay notes).
             SetBrush("BannerWarningBackground","#3D3220");
             SetBrush("BannerWarningBorder",    "#7A5C2A");
             SetBrush("BannerWarningForeground","#F5E3C0");
@@ -60,7 +60,7 @@ public static class ThemeService
             SetBrush("BannerDangerBackground", "#4A2623");
             SetBrush("BannerDangerBorder",     "#9A4A42");
             SetBrush("BannerDangerForeground", "#FFD9D4");
-            SetBrush("DangerForeground",       "#FF8A80"); // the light theme's red #C62828 is hard to read on a dark surface (#206)
+            SetBrush("DangerForeground",       "#FF8A80"); // the light theme's red #C62828 is hard to read on a dark surface
             SetBrush("ChipBackground",         "#3D2E18");
             SetBrush("ChipBorder",             "#B07A30");
             SetBrush("ChipForeground",         "#FFD59A");
@@ -106,12 +106,12 @@ public static class ThemeService
             SetBrush("StateFill", "#0078D4");
             SetBrush("StateTint",              "#330078D4");
             SetBrush("StatusInfoBackground",   "#D9E9F8");
-            // #597: deep enough that SUCCESS and WARNING island states read at a glance,
+            // Deep enough that SUCCESS and WARNING island states read at a glance,
             // not as a faint wash.
             SetBrush("StatusWarningBackground","#FCE8CC");
             SetBrush("StatusSuccessBackground","#DDF0DD");
             SetBrush("StatusNeutralBackground","#E8E8E8");
-            // #597: inline banner chrome.
+            // Inline banner chrome.
             SetBrush("BannerWarningBackground","#FFF6E8");
             SetBrush("BannerWarningBorder",    "#F0C88A");
             SetBrush("BannerWarningForeground","#5A4413");
@@ -148,19 +148,19 @@ public static class ThemeService
         SetBrush("PrimaryButtonHover",      "#FFA040");
         SetBrush("PrimaryButtonPressed",    "#E27300");
 
-        // SSOT (#150): one red for every destructive action, shared with the record palette.
+        // SSOT: one red for every destructive action, shared with the record palette.
         SetBrush("DangerAccent", "#E53935");
 
         TitleBarTheme.Apply(darkMode);
 
         // Keep the user's custom workspace colour across a theme switch — each theme remembers its
-        // own (#210): restore the one saved for the theme being applied (default when there's none).
+        // own: restore the one saved for the theme being applied (default when there's none).
         var ws = darkMode ? SettingsService.Current.WorkspaceBackgroundDark : SettingsService.Current.WorkspaceBackgroundLight;
         if (!string.IsNullOrWhiteSpace(ws)) ApplyWorkspaceBrushes(ws);
         else RestoreWorkspaceDefaults(darkMode);
     }
 
-    // The page's own background (the desktop/page behind the shot, #157): a default install
+    // The page's own background (the desktop/page behind the shot): a default install
     // keeps the theme's background.
     private static void RestoreWorkspaceDefaults(bool darkMode)
     {
@@ -192,12 +192,12 @@ public static class ThemeService
     }
 
     /// <summary>Live-preview a colour while the picker is still open: repaints both workspace
-    /// brushes and their text colours, without persisting anything (#210).</summary>
+    /// brushes and their text colours, without persisting anything.</summary>
     public static void PreviewWorkspaceColor(Color color)
         => ApplyWorkspaceBrushes($"#{color.R:X2}{color.G:X2}{color.B:X2}");
 
     /// <summary>Repaint from a value captured when a picker/editor opened — `savedHex` null or blank
-    /// restores the theme default (#210).</summary>
+    /// restores the theme default.</summary>
     public static void RestoreWorkspace(string savedHex, bool darkMode)
     {
         if (string.IsNullOrWhiteSpace(savedHex)) RestoreWorkspaceDefaults(darkMode);
@@ -205,7 +205,7 @@ public static class ThemeService
     }
 
     // Readable text for whatever the shared surface brushes (editor frames/menus, preview
-    // window) sit on: follow the surface luminance (#158).
+    // window) sit on: follow the surface luminance.
     private static void ApplySurfaceForegrounds(Color surface)
     {
         bool onLight = (0.299 * surface.R + 0.587 * surface.G + 0.114 * surface.B) / 255.0 > 0.55;

@@ -19,7 +19,7 @@ public static class ThumbnailCache
     private static readonly object _indexLock = new();
 
     // The cache dir's entries, scanned once and reused: a listing asks for many keys, and a
-    // directory probe per key is slow (#212). `Exact` holds every file name; `ByIdentity` maps a
+    // directory probe per key is slow. `Exact` holds every file name; `ByIdentity` maps a
     // t-prefixed entry's source identity to its highest-sorting name.
     private static (HashSet<string> Exact, Dictionary<string, string> ByIdentity)? _index;
 

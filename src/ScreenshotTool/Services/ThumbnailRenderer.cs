@@ -18,7 +18,7 @@ public static class ThumbnailRenderer
     /// flattened shows the plain image for that session — unless there are hiding annotations, in which case
     /// the image is returned fully pixelated (a sensitive screenshot must never be mistaken for a plain
     /// "no edits" one). (`canvasExtends` — the recorded canvas-expansion margins — restores the
-    /// recorded composition; see #162 design.)</summary>
+    /// recorded composition.)</summary>
     public static BitmapSource Flatten(BitmapSource image, IReadOnlyList<AnnotationDto> annotations, (double Left, double Top, double Right, double Bottom) canvasExtends = default, int cropSides = 0, string? canvasBackground = null)
     {
         try { return Render(image, annotations, canvasExtends, cropSides, canvasBackground); }
@@ -91,7 +91,7 @@ public static class ThumbnailRenderer
         compose.UpdateLayout();
 
         // Highlighter/blur/magnifier recompose over `image` PLUS the other annotations, so a
-        // popover/arrow/text under one (#25) shows through its effect.
+        // popover/arrow/text under one shows through its effect.
         bool anyComposite = false;
         foreach (var ann in rebuilt)
         {
@@ -111,7 +111,7 @@ public static class ThumbnailRenderer
         }
 
         // Expand the compose canvas by the same rule as `EditorCanvas.ComputeCanvasRule` — the single
-        // source of truth (#162). The image stays at (0,0); annotations past its edge ride the
+        // source of truth. The image stays at (0,0); annotations past its edge ride the
         // margin; the bitmap renders the expanded canvas and is trimmed back to the image
         // area. `cropSides` limits on which sides the canvas may grow past the image.
         var rule = EditorCanvas.ComputeCanvasRule(width, height, rebuilt, canvasExtends, cropSides);
@@ -119,7 +119,7 @@ public static class ThumbnailRenderer
         var exty = rule.ExtTop;
         var outW = (int)Math.Max(1, Math.Round(width + ext + rule.ExtRight));
         var outH = (int)Math.Max(1, Math.Round(height + exty + rule.ExtBottom));
-        // `ClipToBounds`, like the editor's compose; the background brush paints the visible area (#123).
+        // `ClipToBounds`, like the editor's compose; the background brush paints the visible area.
         var display = new Canvas { Width = outW, Height = outH, ClipToBounds = true, Background = background };
         Canvas.SetLeft(compose, ext);
         Canvas.SetTop(compose, exty);
