@@ -538,13 +538,13 @@ public class VideoViewer : UserControl
         {
             f.Width = w;
             Canvas.SetLeft(f, 0);
-            Canvas.SetTop(f, 18);
+            Canvas.SetTop(f, TrackTop);
         }
-        Canvas.SetLeft(_dimLeft, 0); Canvas.SetTop(_dimLeft, 18); _dimLeft.Width = Math.Max(0, x1);
-        Canvas.SetLeft(_dimRight, x2); Canvas.SetTop(_dimRight, 18); _dimRight.Width = Math.Max(0, w - x2);
-        Canvas.SetLeft(_handleStart, Math.Min(x1, w - 28)); Canvas.SetTop(_handleStart, 18);
-        Canvas.SetLeft(_handleEnd, Math.Max(x2 - 14, 14)); Canvas.SetTop(_handleEnd, 18);
-        Canvas.SetLeft(_frameTop, x1); Canvas.SetTop(_frameTop, 18); _frameTop.Width = Math.Max(0, x2 - x1);
+        Canvas.SetLeft(_dimLeft, 0); Canvas.SetTop(_dimLeft, TrackTop); _dimLeft.Width = Math.Max(0, x1);
+        Canvas.SetLeft(_dimRight, x2); Canvas.SetTop(_dimRight, TrackTop); _dimRight.Width = Math.Max(0, w - x2);
+        Canvas.SetLeft(_handleStart, Math.Min(x1, w - 2 * GripWidth)); Canvas.SetTop(_handleStart, TrackTop);
+        Canvas.SetLeft(_handleEnd, Math.Max(x2 - GripWidth, GripWidth)); Canvas.SetTop(_handleEnd, TrackTop);
+        Canvas.SetLeft(_frameTop, x1); Canvas.SetTop(_frameTop, TrackTop); _frameTop.Width = Math.Max(0, x2 - x1);
         Canvas.SetLeft(_frameBottom, x1); Canvas.SetTop(_frameBottom, 59); _frameBottom.Width = Math.Max(0, x2 - x1);
         if (Duration is { } total && total > TimeSpan.Zero)
         {

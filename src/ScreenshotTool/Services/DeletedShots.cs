@@ -71,7 +71,7 @@ public static class DeletedShots
             Sizes[entry] = size;
             var now = DateTime.UtcNow;
             bool fold = _oneGroup ? _oneGroupStarted
-                : Groups.Count > 0 && (now - GroupTimes[^1]).TotalSeconds < 2.0;
+                : Groups.Count > 0 && (now - GroupTimes[^1]).TotalSeconds < GroupSeconds;
             if (fold && Groups.Count > 0)
             {
                 Groups[^1].Add(entry);

@@ -46,7 +46,7 @@ public static class EngagementMoments
     public static EditorTip NextTip(EditorTip shown, double daysSinceFirstUse, bool askedToday,
         bool oneClickWorks, bool oneClickUsed, bool ctrlCopyUsed, bool doubleClickWorks)
     {
-        if (askedToday || daysSinceFirstUse < 1 || daysSinceFirstUse > 7) return EditorTip.None;
+        if (askedToday || daysSinceFirstUse < 1 || daysSinceFirstUse > TipDays) return EditorTip.None;
         if (!shown.HasFlag(EditorTip.OneClick) && oneClickWorks && !oneClickUsed) return EditorTip.OneClick;
         if (!shown.HasFlag(EditorTip.CtrlCopy) && !ctrlCopyUsed) return EditorTip.CtrlCopy;
         if (!shown.HasFlag(EditorTip.DoubleClickText) && doubleClickWorks) return EditorTip.DoubleClickText;

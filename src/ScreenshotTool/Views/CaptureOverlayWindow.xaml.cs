@@ -209,7 +209,7 @@ public partial class CaptureOverlayWindow : Window
 
         for (int h = 0; h < _handles.Length; h++)
         {
-            _handles[h] = new Ellipse { Width = 18, Height = 18, Fill = Brushes.White, Stroke = new SolidColorBrush(Color.FromRgb(0xFF, 0x8B, 0x1F)), StrokeThickness = 2.5, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
+            _handles[h] = new Ellipse { Width = HandleSize, Height = HandleSize, Fill = Brushes.White, Stroke = new SolidColorBrush(Color.FromRgb(0xFF, 0x8B, 0x1F)), StrokeThickness = 2.5, IsHitTestVisible = false, Visibility = Visibility.Collapsed };
             OverlayCanvas.Children.Add(_handles[h]);
         }
 

@@ -253,8 +253,8 @@ public static class TemplateMatcher
         public double BadFraction => Compared == 0 ? 1.0 : (double)Bad / Compared;
         public double InkMissFraction => Ink == 0 ? 0.0 : (double)InkBad / Ink;
 
-        public bool Passes(double maxMismatchFraction = 0.1, double maxInkMissFraction = 0.30,
-            double minCoverage = 0.9) =>
+        public bool Passes(double maxMismatchFraction = 0.1, double maxInkMissFraction = DefaultMaxInkMiss,
+            double minCoverage = DefaultMinCoverage) =>
             Compared >= 64 && Coverage >= minCoverage
             && Bad <= maxMismatchFraction * Compared
             && (Ink < 64 || InkBad <= maxInkMissFraction * Ink);
@@ -268,8 +268,8 @@ public static class TemplateMatcher
     public static bool VerifyExact(BitmapSource image, BitmapSource template, Point origin,
         IEnumerable<Rect>? exclude = null, IEnumerable<Rect>? include = null,
         double maxMismatchFraction = 0.10, int pixelTolerance = 48,
-        double maxInkMissFraction = 0.30,
-        double minCoverage = 0.90)
+        double maxInkMissFraction = DefaultMaxInkMiss,
+        double minCoverage = DefaultMinCoverage)
     {
         var measured = Measure(image, template, origin, exclude, include, pixelTolerance);
         if (!measured.Passes(maxMismatchFraction, maxInkMissFraction, minCoverage))
