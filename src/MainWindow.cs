@@ -257,7 +257,7 @@ public partial class MainWindow
     Editor.UndoStack.Push(new AddAnnotationsAction(Editor, added));
 
     // What is about to be served is what has been checked.
-    ((UIElement)Editor).UpdateLayout();
+    Editor.UpdateLayout();
     FreeTier.CountAutoHidden();
     ToastHiddenCount(added.Count);
     return true;
@@ -375,7 +375,7 @@ public partial class MainWindow
           Editor.UndoStack.Push(new AddAnnotationsAction(Editor, fresh));
         }
         // The flattened image is taken once the editor has laid out the additions.
-        ((UIElement)Editor).UpdateLayout();
+        Editor.UpdateLayout();
         FreeTier.CountAutoHidden();
         ToastHiddenCount(areas?.Count ?? 0);
         return (Services.ExportService.RenderFlattened(Editor), complete);

@@ -86,7 +86,7 @@ namespace ScreenshotTool.Views
         {
             var t = SearchText(el);
             if (el == HideSettingsButton)
-                t = (t ?? (((System.Windows.Controls.ContentControl)HideSettingsButton).Content as System.Windows.Controls.TextBlock)?.Text ?? "")
+                t = (t ?? (HideSettingsButton.Content as System.Windows.Controls.TextBlock)?.Text ?? "")
                     + " \n " + string.Join(" \n ", HideKindKeys.Select(L.T));
             return t;
         }

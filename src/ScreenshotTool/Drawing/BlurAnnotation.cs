@@ -99,15 +99,11 @@ public class BlurAnnotation : Annotation
         {
             var pix = new TransformedBitmap(crop, new ScaleTransform((double)smallW / w, (double)smallH / h));
             pix.Freeze();
-            var nearest = UpscaleNearest(pix, w, h);
-            return nearest;
+            return UpscaleNearest(pix, w, h);
         }
 
         if (_style == BlurStyleKind.Solid)
-        {
-            var avg = SolidAverage(crop, w, h);
-            return avg;
-        }
+            return SolidAverage(crop, w, h);
 
         if (smallW >= w && smallH >= h) return crop;
 

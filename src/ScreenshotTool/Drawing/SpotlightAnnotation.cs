@@ -27,7 +27,7 @@ public class SpotlightAnnotation : Annotation
         set
         {
             _darkness = Math.Clamp(value, 0.1, 0.95);
-            foreach (var a in Siblings()) if (a != (Annotation)this) a._darkness = _darkness;
+            foreach (var a in Siblings()) if (a != this) a._darkness = _darkness;
             Rebuild();
         }
     }

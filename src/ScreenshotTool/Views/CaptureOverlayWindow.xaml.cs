@@ -584,10 +584,7 @@ public partial class CaptureOverlayWindow : Window
             double sx = (double)mon.Width / Math.Max(1, snap.PixelWidth);
             double sy = (double)mon.Height / Math.Max(1, snap.PixelHeight);
             var mapped = rects.Select(c =>
-            {
-                var m = c with { Rect = new Int32Rect(mon.X + (int)Math.Round(c.Rect.X * sx), mon.Y + (int)Math.Round(c.Rect.Y * sy), (int)Math.Round(c.Rect.Width * sx), (int)Math.Round(c.Rect.Height * sy)) };
-                return m;
-            }).ToList();
+                c with { Rect = new Int32Rect(mon.X + (int)Math.Round(c.Rect.X * sx), mon.Y + (int)Math.Round(c.Rect.Y * sy), (int)Math.Round(c.Rect.Width * sx), (int)Math.Round(c.Rect.Height * sy)) }).ToList();
             Dispatcher.BeginInvoke(() => { _imageRects = mapped; });
         }
         catch (Exception ex)

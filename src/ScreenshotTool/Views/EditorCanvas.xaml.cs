@@ -197,8 +197,8 @@ public partial class EditorCanvas
                 trailing.Add(AddRegionAction(stripC, "btn.Crop", "IconCrop", r => CropToRegion(r), null, null));
                 if (!_toolbarHidden.Contains("SpecialsButton"))
                 {
-                    trailing.Add((UIElement)ApplyToolbarLook(AddRegionAction(stripC, "btn.CutOut", "IconCutOut", r => CutOutRegion(r), null, null), "SpecialsButton"));
-                    trailing.Add((UIElement)ApplyToolbarLook(AddRegionAction(stripC, "btn.Expand", "IconExpand", r => ExpandRegion(r), null, null), "SpecialsButton"));
+                    trailing.Add(ApplyToolbarLook(AddRegionAction(stripC, "btn.CutOut", "IconCutOut", r => CutOutRegion(r), null, null), "SpecialsButton"));
+                    trailing.Add(ApplyToolbarLook(AddRegionAction(stripC, "btn.Expand", "IconExpand", r => ExpandRegion(r), null, null), "SpecialsButton"));
                 }
 
                 if (layout == 3)

@@ -110,7 +110,7 @@ public static class CompositeSampler
                 dc.DrawImage(result, new WpfRect(0, 0, rect.Width, rect.Height));
                 foreach (var a in drawn)
                 {
-                    var vb = new WpfVisualBrush((WpfVisual)a)
+                    var vb = new WpfVisualBrush(a)
                     {
                         Stretch = WpfStretch.None,
                         AlignmentX = WpfAlignmentX.Left,

@@ -373,7 +373,7 @@ public static class VideoFiles
             {
                 ErrorLog.LogMessage("[video] smaller copy: mono sound refused (" + prepared.FailureReason + "); stereo");
                 profile.Audio.ChannelCount = 2;
-                profile.Audio.Bitrate = (uint)64000;
+                profile.Audio.Bitrate = 64000;
                 prepared = await transcoder.PrepareFileTranscodeAsync(source, partial, profile);
             }
             if (!prepared.CanTranscode)
