@@ -130,7 +130,7 @@ namespace ScreenshotTool.Views
 
             // RenderThumbnail draws the blur and anchor rects onto the template and
             // returns one frozen bitmap, shown as a single picture per row.
-            ScrollViewer? hebrewThumbnailScroller = null;
+            ScrollViewer? stripScroller = null;
             if (template is not null)
             {
                 BitmapSource thumbnail = RenderThumbnail(
@@ -140,7 +140,7 @@ namespace ScreenshotTool.Views
 
                 if (IsStrip(template))
                 {
-                    hebrewThumbnailScroller = new ScrollViewer
+                    stripScroller = new ScrollViewer
                     {
                         HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
                         VerticalScrollBarVisibility = ScrollBarVisibility.Disabled,
@@ -157,7 +157,7 @@ namespace ScreenshotTool.Views
 
                     if (L.IsRtl)
                     {
-                        hebrewThumbnailScroller.Loaded += (s, _) => ((ScrollViewer)s).ScrollToRightEnd();
+                        stripScroller.Loaded += (s, _) => ((ScrollViewer)s).ScrollToRightEnd();
                     }
                 }
                 else
@@ -226,8 +226,8 @@ namespace ScreenshotTool.Views
             Grid.SetColumn(buttons, 2);
             grid.Children.Add(buttons);
 
-            border.Child = hebrewThumbnailScroller is null ? grid
-                : (UIElement)new StackPanel { Children = { hebrewThumbnailScroller, grid } };
+            border.Child = stripScroller is null ? grid
+                : (UIElement)new StackPanel { Children = { stripScroller, grid } };
 
             return border;
         }
