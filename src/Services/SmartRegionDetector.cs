@@ -58,7 +58,7 @@ public static class SmartRegionDetector
         {
             if (u is not { } ru)
                 u = f.rect;
-            else if (Contains(ru, f.rect) && !Contains(f.rect, ru) && f.straight < 45
+            else if (Contains(ru, f.rect) && !Contains(f.rect, ru) && f.contrast < 45
                      && (long)f.rect.Width * f.rect.Height <= (long)ru.Width * ru.Height * 0.8)
                 u = f.rect;
             else if (!Contains(ru, f.rect) && HasTextSide(ru, f.rect, x, y))
@@ -123,8 +123,8 @@ public static class SmartRegionDetector
             int o = yy * _stride + xx * 4;
             return Math.Abs(p[o] - bb) + Math.Abs(p[o + 1] - bg) + Math.Abs(p[o + 2] - br) <= 15;
         }
-        int wwList = wx1 - wx0 + 1, whList = wy1 - wy0 + 1;
-        var outside = new bool[wwList * whList];
+        int wh = wy1 - wy0 + 1;
+        var outside = new bool[ww * wh];
         var stack = new Stack<int>();
         void Seed(int xx, int yy)
         {
@@ -145,9 +145,9 @@ public static class SmartRegionDetector
         }
         if (outside[(y - wy0) * ww + (x - wx0)]) return null;
 
-        var inside = new bool[wwList * whList];
+        var inside = new bool[ww * wh];
         stack.Push((y - wy0) * ww + (x - wx0)); inside[(y - wy0) * ww + (x - wx0)] = true;
-        int left = x, top = y, right = x, bottom = y, xSpan = 0;
+        int left = x, top = y, right = x, bottom = y, rimDiff = 0;
         while (stack.Count > 0)
         {
             int cur = stack.Pop();
@@ -161,7 +161,7 @@ public static class SmartRegionDetector
                 || cy > wy0 && outside[cur - ww] || cy < wy1 && outside[cur + ww])
             {
                 int o = cy * _stride + cx * 4;
-                xSpan = Math.Max(xSpan, Math.Abs(p[o] - bb) + Math.Abs(p[o + 1] - bg) + Math.Abs(p[o + 2] - br));
+                rimDiff = Math.Max(rimDiff, Math.Abs(p[o] - bb) + Math.Abs(p[o + 1] - bg) + Math.Abs(p[o + 2] - br));
             }
             if (cx == wx0 && wx0 > 0 || cx == wx1 && wx1 < _w - 1 || cy == wy0 && wy0 > 0 || cy == wy1 && wy1 < _h - 1)
                 return null;
@@ -176,7 +176,7 @@ public static class SmartRegionDetector
         }
         int inW = right - left + 1, inH = bottom - top + 1;
         if (inW < 18 || inH < 18) return null;
-        if (xSpan > 55) return null; // the rim differs too much from the background around it
+        if (rimDiff > 55) return null; // the rim differs too much from the background around it
         int l2 = Math.Max(0, left - 1), t2 = Math.Max(0, top - 1), r2 = Math.Min(_w - 1, right + 1), b2 = Math.Min(_h - 1, bottom + 1);
         return new Int32Rect(l2, t2, r2 - l2 + 1, b2 - t2 + 1);
     }
@@ -395,8 +395,8 @@ public static class SmartRegionDetector
                 int sx = -1, sy = -1;
                 for (int r = 2; r <= around && sx < 0; r++)
                 {
-                    int l = cur.minX - r, t = cur.minY - r, b2 = cur.maxX + r, bo = cur.maxY + r;
-                    for (int xx = Math.Max(0, l); xx <= Math.Min(_w - 1, b2) && sx < 0; xx++)
+                    int l = cur.minX - r, t = cur.minY - r, r2 = cur.maxX + r, bo = cur.maxY + r;
+                    for (int xx = Math.Max(0, l); xx <= Math.Min(_w - 1, r2) && sx < 0; xx++)
                     {
                         if (t >= 0 && !cur.inside[t * _w + xx] && Key(xx, t) == key) { sx = xx; sy = t; }
                         else if (bo < _h && !cur.inside[bo * _w + xx] && Key(xx, bo) == key) { sx = xx; sy = bo; }
@@ -404,7 +404,7 @@ public static class SmartRegionDetector
                     for (int yy = Math.Max(0, t); yy <= Math.Min(_h - 1, bo) && sx < 0; yy++)
                     {
                         if (l >= 0 && !cur.inside[yy * _w + l] && Key(l, yy) == key) { sx = l; sy = yy; }
-                        else if (b2 < _w && !cur.inside[yy * _w + b2] && Key(b2, yy) == key) { sx = b2; sy = yy; }
+                        else if (r2 < _w && !cur.inside[yy * _w + r2] && Key(r2, yy) == key) { sx = r2; sy = yy; }
                     }
                 }
                 Trace?.Invoke($"  key {key:X3} seed {sx},{sy}");
@@ -491,7 +491,7 @@ public static class SmartRegionDetector
     /// clear step in color just outside every wall. Returns the region and the median of
     /// those steps.
     /// </summary>
-    private static (Int32Rect rect, int straight)? DetectUniformFill(int x, int y)
+    private static (Int32Rect rect, int contrast)? DetectUniformFill(int x, int y)
     {
         var p = _pixels!;
         long maxArea = (long)((long)_w * _h * 0.35);
@@ -624,10 +624,10 @@ public static class SmartRegionDetector
         Side(false, right + 3, top, bottom);
         if (sides == 0 | weak) return null;
         steps.Sort();
-        int straight = steps[steps.Count / 2];
-        Trace?.Invoke($"uniform {left},{top}-{right},{bottom} n={area} contrast={straight}");
+        int contrast = steps[steps.Count / 2];
+        Trace?.Invoke($"uniform {left},{top}-{right},{bottom} n={area} contrast={contrast}");
         int l = Math.Max(0, left - 1), t = Math.Max(0, top - 1), r = Math.Min(_w - 1, right + 1), b2 = Math.Min(_h - 1, bottom + 1);
-        return (new Int32Rect(l, t, r - l + 1, b2 - t + 1), straight);
+        return (new Int32Rect(l, t, r - l + 1, b2 - t + 1), contrast);
     }
 
     /// <summary>
@@ -696,10 +696,10 @@ public static class SmartRegionDetector
         }
         if (!HasContent(x)) return null;
         int left = x, right = x, reached = 0;
-        for (int xx = x - 1; xx >= 0 && reached <= 2; xx--)
+        for (int xx = x - 1; xx >= 0 && reached <= MaxSideGap; xx--)
             if (HasContent(xx)) { left = xx; reached = 0; } else reached++;
         reached = 0;
-        for (int xx = x + 1; xx < _w && reached <= 2; xx++)
+        for (int xx = x + 1; xx < _w && reached <= MaxSideGap; xx++)
             if (HasContent(xx)) { right = xx; reached = 0; } else reached++;
         return new Span(left, right, border);
     }

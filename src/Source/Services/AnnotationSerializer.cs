@@ -54,7 +54,7 @@ public static class AnnotationSerializer
         List<string>? historySizes = null,
         BrowserMemory? browser = null)
     {
-        var first = new AnnotationsDocument
+        var doc = new AnnotationsDocument
         {
             BrowserParts = browser?.Parts is { Count: > 0 } bp ? bp : null,
             BrowserPartsSize = browser?.Parts is { Count: > 0 } ? browser.Size : null,
@@ -71,9 +71,9 @@ public static class AnnotationSerializer
             CanvasExtendBottom = canvasExtendBottom,
             CanvasCropSides = canvasCropSides
         };
-        PoolImages(first);
-        try { return JsonSerializer.Serialize(first, Options); }
-        finally { UnpoolImages(first); }
+        PoolImages(doc);
+        try { return JsonSerializer.Serialize(doc, Options); }
+        finally { UnpoolImages(doc); }
     }
 
     /// <summary>
@@ -170,8 +170,8 @@ public static class AnnotationSerializer
     /// </summary>
     public static SidecarRead ReadSidecar(string imagePath)
     {
-        string? overridePath = imagePath + OwnSidecarSuffix;
-        var path = File.Exists(overridePath) ? overridePath : Path.ChangeExtension(imagePath, ".json");
+        string? ownSidecarPath = imagePath + OwnSidecarSuffix;
+        var path = File.Exists(ownSidecarPath) ? ownSidecarPath : Path.ChangeExtension(imagePath, ".json");
         if (!File.Exists(path)) return new SidecarRead(SidecarStatus.None, path, null);
         string json;
         try { json = RetryWhileBusy(() => File.ReadAllText(path)); }
@@ -183,9 +183,9 @@ public static class AnnotationSerializer
         }
         catch (IOException) { return new SidecarRead(SidecarStatus.None, path, null); }
         // a foreign ".json" is no sidecar at all — neither valid nor damaged to report
-        if (path != overridePath && IsForeignJson(json))
-            return new SidecarRead(SidecarStatus.None, overridePath, null);
-        if (path == overridePath && IsForeignJson(json))
+        if (path != ownSidecarPath && IsForeignJson(json))
+            return new SidecarRead(SidecarStatus.None, ownSidecarPath, null);
+        if (path == ownSidecarPath && IsForeignJson(json))
             return new SidecarRead(SidecarStatus.Root, path, null);
         var doc = DeserializeFromJson(json);
         return new SidecarRead(doc != null ? SidecarStatus.Loaded : SidecarStatus.Damaged, path, doc);
