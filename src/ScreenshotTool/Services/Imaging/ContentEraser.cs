@@ -25,7 +25,6 @@ converted.CopyPixels(pixels, stride, 0);
 
 var rw = x2 - x1;
 var rh = y2 - y1;
-var looseFrame = shrinkToInterior;
 var result = new List<(Rect, Color)>();
 
 // Traced frames report the painted rectangle including its border.
@@ -33,18 +32,18 @@ var result = new List<(Rect, Color)>();
 // inward until most of a row or column has that colour, so the
 // interior can be judged without the border.
 bool shrank = false;
-if (looseFrame && rw > 12 && rh > 12)
+if (shrinkToInterior && rw > 12 && rh > 12)
 {
-var edge = new Dictionary<int, int>();
+var centreCounts = new Dictionary<int, int>();
 for (int yy = y1 + rh / 4; yy < y2 - rh / 4; yy += 2)
 for (int xx = x1 + rw / 4; xx < x2 - rw / 4; xx += 2)
 {
 var key = QKey(pixels, yy * stride + xx * 4);
-edge[key] = edge.GetValueOrDefault(key) + 1;
+centreCounts[key] = centreCounts.GetValueOrDefault(key) + 1;
 }
-if (edge.Count > 0)
+if (centreCounts.Count > 0)
 {
-var mode = edge.OrderByDescending(kv => kv.Value).First().Key;
+var mode = centreCounts.OrderByDescending(kv => kv.Value).First().Key;
 long fb = 0, fg = 0, fr = 0, fn = 0;
 for (int yy = y1 + rh / 4; yy < y2 - rh / 4; yy += 2)
 for (int xx = x1 + rw / 4; xx < x2 - rw / 4; xx += 2)
@@ -87,12 +86,12 @@ if (Near(x, yy))
 hit++;
 return (double)hit / System.Math.Max(1, yb - ya);
 }
-var ann = System.Math.Max(2, System.Math.Min(rw, rh) / 3);
+var maxInset = System.Math.Max(2, System.Math.Min(rw, rh) / 3);
 var (nx1, ny1, nx2, ny2) = (x1 + 1, y1 + 1, x2 - 1, y2 - 1);
-while (ny1 < y1 + ann && RowFrac(ny1, nx1, nx2) < 0.6) ny1++;
-while (ny2 > y2 - ann && RowFrac(ny2 - 1, nx1, nx2) < 0.6) ny2--;
-while (nx1 < x1 + ann && ColFrac(nx1, ny1, ny2) < 0.6) nx1++;
-while (nx2 > x2 - ann && ColFrac(nx2 - 1, ny1, ny2) < 0.6) nx2--;
+while (ny1 < y1 + maxInset && RowFrac(ny1, nx1, nx2) < 0.6) ny1++;
+while (ny2 > y2 - maxInset && RowFrac(ny2 - 1, nx1, nx2) < 0.6) ny2--;
+while (nx1 < x1 + maxInset && ColFrac(nx1, ny1, ny2) < 0.6) nx1++;
+while (nx2 > x2 - maxInset && ColFrac(nx2 - 1, ny1, ny2) < 0.6) nx2--;
 if (nx2 - nx1 > 4 && ny2 - ny1 > 4)
 {
 x1 = nx1; y1 = ny1; x2 = nx2; y2 = ny2;

@@ -104,11 +104,11 @@ public static class RectDetector
                 int above = rowY - 3, below = rowY + 4;
                 if (above < 0 || below >= h) return false;
                 int x0 = a.X / 2 + 4, x1 = (a.X + a.Width) / 2 - 4;
-                int need = 0;
+                int hits = 0;
                 if (x1 <= x0) return false;
                 for (int x = x0; x < x1; x++)
-                    if (Math.Abs(g[below * w + x] - g[above * w + x]) >= MinWidthDs) need++;
-                return need >= 0.7 * (x1 - x0);
+                    if (Math.Abs(g[below * w + x] - g[above * w + x]) >= MinWidthDs) hits++;
+                return hits >= 0.7 * (x1 - x0);
             }
             bool canTop = a.Y - b.Y > 8, canBot = b.Y + b.Height - (a.Y + a.Height) > 8;
             if (!canTop && !canBot) return false;

@@ -115,13 +115,13 @@ public static class TemplateMatcher
 
             // Verify every patch at the implied template origin, count agreements.
             int agree = 0;
-            double sumDiff = 0;
+            double sumSimilarity = 0;
             foreach (var p in patches)
             {
                 var d = VerifyAt(img, tpl, p, origin.Value, maxMeanDiff);
                 if (d is null) continue;
                 agree++;
-                sumDiff += (1.0 - d.Value / 255.0);
+                sumSimilarity += (1.0 - d.Value / 255.0);
             }
             if (agree < agreeThreshold) continue;
 
@@ -131,7 +131,7 @@ public static class TemplateMatcher
                                  Math.Abs(r.Location.Y - location.Y) <= AgreeTolerance))
                 continue;
 
-            results.Add(new MatchResult(location, (sumDiff / agree) * ((double)agree / patches.Count)));
+            results.Add(new MatchResult(location, (sumSimilarity / agree) * ((double)agree / patches.Count)));
         }
 
         return results;

@@ -61,16 +61,16 @@ public static class TextBlocks
     public static List<Int32Rect> Detect(byte[] px, int fullW, int fullH)
     {
         var w = fullW / 2;
-        var c = fullH / 2;
+        var h = fullH / 2;
         var results = new List<Int32Rect>();
 
-        if (w < MinW || c < MinH) return results;
+        if (w < MinW || h < MinH) return results;
 
         // Luma at half resolution: each block is the mean of its 2x2 full
         // pixels (2x2, not a single pixel, so one noisy pixel can't flip it).
-        var luma = new byte[w * c];
+        var luma = new byte[w * h];
 
-        for (var y = 0; y < c; y++)
+        for (var y = 0; y < h; y++)
         {
             var r0 = y * 2 * fullW * 4;
             var r1 = (y * 2 + 1) * fullW * 4;
@@ -88,35 +88,35 @@ public static class TextBlocks
         // Ink = a luma jump to the next sample, horizontally and vertically:
         // edge transitions between a glyph and the field behind it. Flat
         // regions, however tinted, produce no ink.
-        var ink = new bool[w * c];
-        var across = new bool[w * c];
+        var horizontalEdges = new bool[w * h];
+        var verticalEdges = new bool[w * h];
 
-        for (var y = 0; y < c; y++)
+        for (var y = 0; y < h; y++)
         {
             for (var x = 0; x < w; x++)
             {
                 var me = luma[y * w + x];
 
                 if (x < w - 1 && Math.Abs(luma[y * w + x + 1] - me) >= InkEdge)
-                    ink[y * w + x] = true;
-                if (y < c - 1 && Math.Abs(luma[(y + 1) * w + x] - me) >= InkEdge)
-                    across[y * w + x] = true;
+                    horizontalEdges[y * w + x] = true;
+                if (y < h - 1 && Math.Abs(luma[(y + 1) * w + x] - me) >= InkEdge)
+                    verticalEdges[y * w + x] = true;
             }
         }
 
         // Long strokes are not text: clear vertical runs in the horizontal
         // edge map and horizontal runs in the vertical edge map.
         for (var x = 0; x < w; x++)
-            ClearLongRuns(ink, c, i => i * w + x);
-        for (var y = 0; y < c; y++)
-            ClearLongRuns(across, w, i => y * w + i);
+            ClearLongRuns(horizontalEdges, h, i => i * w + x);
+        for (var y = 0; y < h; y++)
+            ClearLongRuns(verticalEdges, w, i => y * w + i);
 
-        var mask = new bool[w * c];
+        var mask = new bool[w * h];
 
         for (var i = 0; i < mask.Length; i++)
-            mask[i] = ink[i] || across[i];
+            mask[i] = horizontalEdges[i] || verticalEdges[i];
 
-        var area = (long)w * c;
+        var area = (long)w * h;
 
         // Closing with increasing gaps, one pass per level.
         foreach (var (gx, gy) in Levels)
@@ -125,14 +125,14 @@ public static class TextBlocks
             var m = (bool[])mask.Clone();
 
             // Horizontal pass first, along each row.
-            for (var y = 0; y < c; y++)
+            for (var y = 0; y < h; y++)
                 Smear(m, w, gx, i => y * w + i);
 
             // Vertical next, along each column.
             for (var x = 0; x < w; x++)
-                Smear(m, c, gy, i => i * w + x);
+                Smear(m, h, gy, i => i * w + x);
 
-            foreach (var r in Components(m, w, c))
+            foreach (var r in Components(m, w, h))
             {
                 if (r.Width < MinW || r.Height < MinH) continue;
 
@@ -145,7 +145,7 @@ public static class TextBlocks
                 var l = Math.Max(0, r.X - Pad);
                 var t = Math.Max(0, r.Y - Pad);
                 var rt = Math.Min(w, r.X + r.Width + Pad);
-                var b = Math.Min(c, r.Y + r.Height + Pad);
+                var b = Math.Min(h, r.Y + r.Height + Pad);
 
                 results.Add(new Int32Rect(l * 2, t * 2, (rt - l) * 2, (b - t) * 2));
 
