@@ -30,7 +30,7 @@ public static class RegionPlacement
             if (!order.Contains(s)) order.Add(s);
         var blockers = obstacles.ToList();
         var best = preferred;
-        double bestArea = double.MaxValue;
+        double bestScore = double.MaxValue;
         for (int i = 0; i < order.Count; i++)
         {
             var r = candidate(order[i]);
@@ -45,7 +45,7 @@ public static class RegionPlacement
                 if (!ix.IsEmpty) covered += ix.Width * ix.Height;
             }
             double score = (area - onCanvas) * 2 + covered + i * area * 0.01;
-            if (score < bestArea) { bestArea = score; best = order[i]; }
+            if (score < bestScore) { bestScore = score; best = order[i]; }
         }
         return best;
     }
@@ -65,7 +65,7 @@ public static class RegionPlacement
         var blockers = obstacles.ToList();
         var away = avoid?.ToList() ?? [];
         var best = candidates[0].Label;
-        double bestArea = double.MaxValue;
+        double bestScore = double.MaxValue;
         var score = new double[candidates.Count];
         var covers = new double[candidates.Count];
         double minCovered = 0;
@@ -97,9 +97,9 @@ public static class RegionPlacement
             score[i] = s;
             covers[i] = covered;
             follow[i] = (followMayGrow || onCanvas >= area - 1e-6) && onContent <= 1e-6 && inked <= followInk * area;
-            if (s < bestArea) { minCovered = covered; bestArea = s; best = label; }
+            if (s < bestScore) { minCovered = covered; bestScore = s; best = label; }
         }
-        if (follows != null && bestArea != double.MaxValue)
+        if (follows != null && bestScore != double.MaxValue)
         {
             T pick = best;
             int zone = int.MaxValue;
@@ -112,14 +112,14 @@ public static class RegionPlacement
                 }
             if (zone != int.MaxValue) return pick;
         }
-        if (asymmetry == null || bestArea == double.MaxValue) return best;
+        if (asymmetry == null || bestScore == double.MaxValue) return best;
         // Among candidates covering no more than the pick and scoring within tolerance of it (scaled by the candidate's
         // area), take the least asymmetric one, the lower score on a tie.
         double nearly = double.MaxValue; double minGap = double.MaxValue;
         for (int i = 0; i < candidates.Count; i++)
         {
             var r = candidates[i].Rect;
-            if (score[i] == double.MaxValue || covers[i] > minCovered + 1e-6 || score[i] > bestArea + tolerance * r.Width * r.Height) continue;
+            if (score[i] == double.MaxValue || covers[i] > minCovered + 1e-6 || score[i] > bestScore + tolerance * r.Width * r.Height) continue;
             double a = asymmetry(candidates[i].Label);
             if (a < nearly - 1e-9 || (Math.Abs(a - nearly) <= 1e-9 && score[i] < minGap)) { nearly = a; minGap = score[i]; best = candidates[i].Label; }
         }

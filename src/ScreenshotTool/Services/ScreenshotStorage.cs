@@ -208,7 +208,7 @@ namespace ScreenshotTool.Services
                 // a recording writes until the file itself says duration N /duration; the bytes
                 // at that moment are the ones that matter, whatever the clock has been doing since
                 if (VideoChecks.TryGetValue(path, out var memo) && memo.Len == info.Length && memo.Modified == info.LastWriteTimeUtc) return memo.Finished;
-                bool result = VideoFiles.Mp4Duration(path) is { } lengthInSeconds && lengthInSeconds > TimeSpan.Zero;
+                bool result = VideoFiles.Mp4Duration(path) is { } duration && duration > TimeSpan.Zero;
                 VideoChecks[path] = (info.Length, info.LastWriteTimeUtc, result);
                 return result;
             }

@@ -105,8 +105,8 @@ public sealed class ScrollableAreaFinder
 
         // 2. Native sweep first: it is near-instant. All native areas of every
         //    window — a window can have native areas AND web ones.
-        var frames = new List<List<Area>>();
-        foreach (var (h, frame) in tops) frames.Add(NativeAreas(h, frame));
+        var areasByWindow = new List<List<Area>>();
+        foreach (var (h, frame) in tops) areasByWindow.Add(NativeAreas(h, frame));
 
         // 3. UIA: the slow one, for the frontmost windows while the budget lasts.
         var found = new List<Area>[tops.Count];
@@ -130,14 +130,14 @@ public sealed class ScrollableAreaFinder
             for (int i = 0; i < tops.Count; i++)
                 if (found[i] != null)
                     foreach (var a in found[i])
-                        if (!frames[i].Any(b => Similar(a.Rect, b.Rect))) frames[i].Add(a);
+                        if (!areasByWindow[i].Any(b => Similar(a.Rect, b.Rect))) areasByWindow[i].Add(a);
 
         // 4. Trim scrollbars drawn inside the areas off the right and the bottom,
         //    read from the pixels.
         {
             for (int i = 0; i < tops.Count; i++)
             {
-                var trimmed = frames[i].Select(a => TrimDrawnScrollbars(a, screens)).Where(a => a.Rect.Width >= MinW && a.Rect.Height >= MinH).ToList();
+                var trimmed = areasByWindow[i].Select(a => TrimDrawnScrollbars(a, screens)).Where(a => a.Rect.Width >= MinW && a.Rect.Height >= MinH).ToList();
                 result._windows.Add((tops[i].Frame, trimmed));
             }
         }

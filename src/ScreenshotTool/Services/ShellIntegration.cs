@@ -54,24 +54,24 @@ public static class ShellIntegration
         {
             var quotedExe = "\"" + exePath + "\" \"%1\"";
             var exeName = Path.GetFileName(exePath);
-            using (var pidKey = Registry.CurrentUser.CreateSubKey(classesRoot + @"\ScreenSlinger.Image"))
+            using (var progIdKey = Registry.CurrentUser.CreateSubKey(classesRoot + @"\" + ProgId))
             {
-                pidKey.SetValue(null, "Screen Slinger");
-                pidKey.SetValue("FriendlyTypeName", "Screen Slinger");
+                progIdKey.SetValue(null, "Screen Slinger");
+                progIdKey.SetValue("FriendlyTypeName", "Screen Slinger");
             }
             using (var iconKey = Registry.CurrentUser.CreateSubKey(
-                classesRoot + @"\ScreenSlinger.Image\DefaultIcon"))
+                classesRoot + @"\" + ProgId + @"\DefaultIcon"))
                 iconKey.SetValue(null, "\"" + exePath + "\",0");
             // Two entry points: the ProgID's open command here, and the
             // executable's Applications entry below as a fallback route.
             using (var openKey = Registry.CurrentUser.CreateSubKey(
-                classesRoot + @"\ScreenSlinger.Image\shell\open"))
+                classesRoot + @"\" + ProgId + @"\shell\open"))
             {
                 openKey.SetValue("FriendlyAppName", "Screen Slinger");
                 openKey.SetValue("MultiSelectModel", "Player");
             }
             using (var cmdKey = Registry.CurrentUser.CreateSubKey(
-                classesRoot + @"\ScreenSlinger.Image\shell\open\command"))
+                classesRoot + @"\" + ProgId + @"\shell\open\command"))
                 cmdKey.SetValue(null, quotedExe);
             using (var appKey = Registry.CurrentUser.CreateSubKey(
                 classesRoot + @"\Applications\" + exeName))
@@ -92,14 +92,14 @@ public static class ShellIntegration
             }
             // SystemFileAssociations => applies to all image extensions
             using (var verbKey = Registry.CurrentUser.CreateSubKey(
-                classesRoot + @"\SystemFileAssociations\image\shell\ScreenSlinger"))
+                classesRoot + @"\" + VerbKey))
             {
                 verbKey.SetValue(null, verbText);
                 verbKey.SetValue("Icon", "\"" + exePath + "\",0");
                 verbKey.SetValue("MultiSelectModel", "Player");
             }
             using (var cmdKey = Registry.CurrentUser.CreateSubKey(
-                classesRoot + @"\SystemFileAssociations\image\shell\ScreenSlinger\command"))
+                classesRoot + @"\" + VerbKey + @"\command"))
                 cmdKey.SetValue(null, quotedExe);
         }
         catch (Exception ex)
