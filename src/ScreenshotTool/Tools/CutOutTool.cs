@@ -70,7 +70,7 @@ public class CutOutTool : BandToolBase
         List<IUndoableAction> actions;
         // Everything from the band's far edge to the image's far edge slides to close the gap.
         List<MagnifierAnnotation> movedMags;
-        IUndoableAction? wide;
+        IUndoableAction? browserStep;
         using (var dc = dv.RenderOpen())
         {
             if (horizontal)
@@ -107,9 +107,9 @@ public class CutOutTool : BandToolBase
                                    : m.SourceRect.X + m.SourceRect.Width / 2 >= c2).ToList();
         if (movedMags.Count > 0)
             actions.Add(new ShiftMagnifierSourcesAction(movedMags, shift));
-        wide = Editor.BrowserPartsStep(p => EditorCanvas.CutOutRect(p, horizontal, c1, c2), resW, resH);
-        if (wide != null)
-            actions.Add(wide);
+        browserStep = Editor.BrowserPartsStep(p => EditorCanvas.CutOutRect(p, horizontal, c1, c2), resW, resH);
+        if (browserStep != null)
+            actions.Add(browserStep);
         Editor.UndoStack.Do(new CompositeAction("Cut out", actions.ToArray()));
     }
 }

@@ -164,11 +164,11 @@ public class ExpandTool : BandToolBase
             if (mags.Count > 0) actions.Add(new ShiftMagnifierSourcesAction(mags, delta));
         }
 
-        Rect MapPoint(Rect p) => EditorCanvas.ExpandRect(p, horizontal, l1, growStart, l2, growEnd);
+        Rect MapRect(Rect r) => EditorCanvas.ExpandRect(r, horizontal, l1, growStart, l2, growEnd);
 
         Shift(l1, growStart);
         Shift(l2, growEnd);
-        var browserStep = Editor.BrowserPartsStep(MapPoint, newW, newH);
+        var browserStep = Editor.BrowserPartsStep(MapRect, newW, newH);
         if (browserStep != null) actions.Add(browserStep);
 
         Editor.UndoStack.Do(new CompositeAction("Expand", actions.ToArray()));

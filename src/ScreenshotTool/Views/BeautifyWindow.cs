@@ -222,18 +222,18 @@ public class BeautifyWindow : Window
         };
         Grid.SetColumn(pageHost, 0); grid.Children.Add(pageHost);
 
-        var left = new StackPanel { Margin = new Thickness(0, 0, 8, 0) };
-        var scroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = left };
+        var options = new StackPanel { Margin = new Thickness(0, 0, 8, 0) };
+        var scroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = options };
         var right = new DockPanel();
         Grid.SetColumn(right, 1);
         right.FlowDirection = L.IsRtl ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
         grid.Children.Add(right);
 
-        left.Children.Add(new TextBlock { Text = L.T("beautify.Look"), FontWeight = FontWeights.SemiBold, FontSize = 16, Margin = new Thickness(0, 0, 0, 8) });
+        options.Children.Add(new TextBlock { Text = L.T("beautify.Look"), FontWeight = FontWeights.SemiBold, FontSize = 16, Margin = new Thickness(0, 0, 0, 8) });
         if (_lightEdges)
         {
             bool dark = SettingsService.Current.DarkMode;
-            left.Children.Add(new Border
+            options.Children.Add(new Border
             {
                 CornerRadius = new CornerRadius(6), Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 0, 12),
                 Background = new SolidColorBrush(dark ? Color.FromRgb(0x3C, 0x34, 0x1E) : Color.FromRgb(0xFF, 0xF4, 0xD6)),
@@ -241,7 +241,7 @@ public class BeautifyWindow : Window
                     Foreground = new SolidColorBrush(dark ? Color.FromRgb(0xFF, 0xD6, 0x8C) : Color.FromRgb(0x7A, 0x52, 0x00)) },
             });
         }
-        left.Children.Add(_tiles);
+        options.Children.Add(_tiles);
         BuildTiles();
         _socialRow.Children.Add(Row("beautify.Colors", _colorDots));
         for (int n = 0; n < Colorful.Length; n++)
@@ -261,23 +261,23 @@ public class BeautifyWindow : Window
              (ShapeSquare, "beautify.shape.Square"), (ShapeTall, "beautify.shape.Tall")],
             v => _look.Shape = v, socialOnly: true)));
         _socialRow.Children.Add(Note(L.T("beautify.ShapeHint")));
-        left.Children.Add(_socialHostTop);
+        options.Children.Add(_socialHostTop);
 
         // Applies the saved look automatically after capture.
         _auto.Content = new TextBlock { Text = L.T("beautify.Auto"), TextWrapping = TextWrapping.Wrap };
         _auto.IsChecked = settings.AutoBeautify;
-        left.Children.Add(_auto);
-        left.Children.Add(Note(L.T("beautify.AutoHint"), indent: 22));
+        options.Children.Add(_auto);
+        options.Children.Add(Note(L.T("beautify.AutoHint"), indent: 22));
 
         var rule = new Border { Height = 1, Margin = new Thickness(0, 14, 0, 0), Opacity = 0.35 };
         rule.SetResourceReference(Border.BackgroundProperty, "ChromeForeground");
-        left.Children.Add(rule);
+        options.Children.Add(rule);
         // Collapsible section; the header flips ▾/▴.
         _customHeader.Foreground = Accent;
         _customHeader.MouseLeftButtonUp += (_, _) => SetCustomOpen(_custom.Visibility != Visibility.Visible, save: true);
         AutomationProperties.SetName(_customHeader, L.T("beautify.Customize"));
-        left.Children.Add(_customHeader);
-        left.Children.Add(_custom);
+        options.Children.Add(_customHeader);
+        options.Children.Add(_custom);
         SetCustomOpen(settings.BeautifyCustomizeOpen, save: false);
 
         _custom.Children.Add(GroupTitle("beautify.OnPicture"));

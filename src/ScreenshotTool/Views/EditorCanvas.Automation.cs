@@ -515,12 +515,12 @@ public partial class EditorCanvas
         }
 
         var taken = _annotations.OfType<BlurAnnotation>().Select(b => BoundsOf(b)).ToList();
-        foreach (var start in await Task.Run(() => BlurCenter.FindElsewhere(frozen, crop)))
+        foreach (var start in await Task.Run(() => SameContentFinder.FindElsewhere(frozen, crop)))
         {
             var place = new Rect(start.X, start.Y, crop.Width, crop.Height);
             var centre = new Point(place.X + place.Width / 2, place.Y + place.Height / 2);
-            if (!taken.Any(t => Math.Abs(t.X + t.Width / 2 - centre.X) <= BlurCenter.CentreTolerance
-                                && Math.Abs(t.Y + t.Height / 2 - centre.Y) <= BlurCenter.CentreTolerance))
+            if (!taken.Any(t => Math.Abs(t.X + t.Width / 2 - centre.X) <= SameContentFinder.CentreTolerance
+                                && Math.Abs(t.Y + t.Height / 2 - centre.Y) <= SameContentFinder.CentreTolerance))
             {
                 found.Add(place);
             }
@@ -621,8 +621,8 @@ public partial class EditorCanvas
             return false;
         }
 
-        var nowByEnd = Enumerable.ToList(Enumerable.Select(steps, s => new Point(s.Center.X + s.Offset.X, s.Center.Y + s.Offset.Y)));
-        var order = ReadingOrder(nowByEnd, L.IsRtl, Enumerable.Max(steps, s => s.Size) * 0.75);
+        var centers = Enumerable.ToList(Enumerable.Select(steps, s => new Point(s.Center.X + s.Offset.X, s.Center.Y + s.Offset.Y)));
+        var order = ReadingOrder(centers, L.IsRtl, Enumerable.Max(steps, s => s.Size) * 0.75);
         var changes = new List<(StepAnnotation Step, int OldNumber, int NewNumber)>();
         for (int i = 0; i < order.Count; i++)
         {

@@ -482,9 +482,9 @@ public partial class EditorCanvas : UserControl
             if (BrowserPartsStep(
                 p => RotateShotAction.MapRect(p, degrees, old.PixelWidth, old.PixelHeight),
                 rotated.PixelWidth,
-                rotated.PixelHeight) is { } marksStep)
+                rotated.PixelHeight) is { } browserStep)
             {
-                action = new CompositeAction(action.Description, action, marksStep);
+                action = new CompositeAction(action.Description, action, browserStep);
             }
 
             UndoStack.Do(action);

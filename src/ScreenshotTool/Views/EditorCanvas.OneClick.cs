@@ -120,7 +120,7 @@ namespace ScreenshotTool.Views
         //
         // Several callers ask about the same press; later calls answer from what
         // the first one found instead of walking the bitmap again.
-        private (Rect Item, bool HasText)? DetectAt(Point pos)
+        private (Rect Item, bool FromSmartRegion)? DetectAt(Point pos)
         {
             var image = CurrentScreenshot?.Image;
             if (image == null) return null;
@@ -134,7 +134,7 @@ namespace ScreenshotTool.Views
             return found;
         }
 
-        private static (Rect Item, bool HasText)? DetectIn(BitmapSource img, int px, int py)
+        private static (Rect Item, bool FromSmartRegion)? DetectIn(BitmapSource img, int px, int py)
         {
             var grid = SmartRegionDetector.Detect(img, px, py);
             if (WordDetector.Detect(img, px, py) is { } word

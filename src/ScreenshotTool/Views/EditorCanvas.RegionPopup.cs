@@ -240,7 +240,7 @@ public partial class EditorCanvas : UserControl
         // The previous callout's box-to-tip offset is repeated from the side of the selection it points away from.
         var prev = _annotations.OfType<CalloutAnnotation>()
             .LastOrDefault(a => a.Visibility == Visibility.Visible);
-        bool assumedClipped = false;                                 // the previous callout's box leaves the image
+        bool prevLeavesImage = false;                                 // the previous callout's box leaves the image
         if (prev != null)
         {
             var pw = prev.BoxWidth > 0 ? prev.BoxWidth : boxW;
@@ -255,7 +255,7 @@ public partial class EditorCanvas : UserControl
                 var pos = side + dir - new Vector(boxW / 2, boxH / 2);
                 cands.Add(((side, pos, 0, 1), new Rect(pos, new Size(boxW, boxH))));
                 var bmp = CurrentScreenshot?.Image;
-                assumedClipped = bmp != null && !new Rect(0, 0, bmp.PixelWidth, bmp.PixelHeight).Contains(new Rect(prev.Position, new Size(pw, ph)));
+                prevLeavesImage = bmp != null && !new Rect(0, 0, bmp.PixelWidth, bmp.PixelHeight).Contains(new Rect(prev.Position, new Size(pw, ph)));
             }
         }
         foreach (var side in RegionSideOrder())
@@ -272,7 +272,7 @@ public partial class EditorCanvas : UserControl
                     cands.Add(((tip, pos, Math.Abs(k), 0), new Rect(pos, new Size(boxW, boxH))));
                 }
         var (bestTip, bestPos, _, _) = ChooseRegionPlacement(cands,
-            asymmetry: k => k.Asym, follows: k => k.Core, followMayGrow: assumedClipped);
+            asymmetry: k => k.Asym, follows: k => k.Core, followMayGrow: prevLeavesImage);
         return new CalloutAnnotation
         {
             TipPoint = bestTip,

@@ -255,8 +255,8 @@ public partial class EditorCanvas
             crop.Freeze();
             var lifted = new Rect(x, y, w, h);
             var full = new RectangleGeometry(new Rect(0, 0, src.PixelWidth, src.PixelHeight));
-            var inWindow = new RectangleGeometry(lifted);
-            var ring = new CombinedGeometry(GeometryCombineMode.Exclude, full, inWindow);
+            var liftedArea = new RectangleGeometry(lifted);
+            var ring = new CombinedGeometry(GeometryCombineMode.Exclude, full, liftedArea);
             ring.Freeze();
             var dv = new DrawingVisual();
             using (var dc = dv.RenderOpen())

@@ -320,7 +320,7 @@ public partial class EditorCanvas
             border.FlowDirection = L.IsRtl ? System.Windows.FlowDirection.RightToLeft : System.Windows.FlowDirection.LeftToRight;
             popup.Child = border;
 
-            _regionPopup.Child.KeyDown += StickerKeyDown;
+            _regionPopup.Child.KeyDown += RegionPopupKeyDown;
 
             _popupMode = mode;
             _popupFull = SettingsService.Current.FullRegionMenu;

@@ -254,7 +254,7 @@ public static class VideoFiles
         var composition = new MediaComposition();
         composition.Clips.Add(clip);
 
-        int frameHeight = props.Height > 0 ? Math.Max(2, (int)(props.Width * ((double)height / props.Height))) : height * 16 / 9;
+        int frameWidth = props.Height > 0 ? Math.Max(2, (int)(props.Width * ((double)height / props.Height))) : height * 16 / 9;
         var frames = new List<System.Windows.Media.Imaging.BitmapSource>();
 
         // Each sample sits in the middle of its slot, so none lands exactly on the end.
@@ -265,7 +265,7 @@ public static class VideoFiles
             try
             {
                 using ImageStream stream = await composition.GetThumbnailAsync(
-                    at, frameHeight, height, VideoFramePrecision.NearestKeyFrame);
+                    at, frameWidth, height, VideoFramePrecision.NearestKeyFrame);
                 using var mem = new MemoryStream();
                 using (Stream src = stream.AsStreamForRead())
                     await src.CopyToAsync(mem);
