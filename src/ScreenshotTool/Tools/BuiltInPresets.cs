@@ -31,7 +31,7 @@ public static class BuiltInPresets
     public static TextPreset TextOf(StyleTheme t, bool numbered = false)
     {
         // A theme that owns a translucent background plate wears bold ink.
-        var preset = new TextPreset
+        return new TextPreset
         {
             AutoFontSize = true,
             FontSize = 18,
@@ -45,7 +45,6 @@ public static class BuiltInPresets
             BorderPadding = (t.TextBg.A > 0 || t.TextBorder.A > 0 || numbered) ? 6 : 2,
             Numbered = numbered,
         };
-        return preset;
     }
 
     // The step shape is a theme field.

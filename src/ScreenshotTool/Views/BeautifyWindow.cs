@@ -447,9 +447,8 @@ public class BeautifyWindow : Window
             var stack = new StackPanel { Margin = new Thickness(0, 0, 6, 4) };
             stack.Children.Add(card); stack.Children.Add(label);
             AutomationProperties.SetName(card, label.Text);
-            string pick = id;
             // The whole tile is the button.
-            stack.MouseLeftButtonUp += (_, _) => SelectPreset(pick);
+            stack.MouseLeftButtonUp += (_, _) => SelectPreset(id);
             _tileOf[id] = (card, label);
             _tiles.Children.Add(stack);
         }

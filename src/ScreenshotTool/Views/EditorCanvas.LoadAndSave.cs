@@ -672,7 +672,7 @@ public partial class EditorCanvas : UserControl
         {
             return 0.0;
         }
-        double t = (distance - 12.0) / 68.0;
+        double t = (distance - 12.0) / (PopupFadeFar - 12.0);
         double eased = t * t * (3.0 - 2.0 * t);
         return 1.0 - eased;
     }

@@ -99,7 +99,7 @@ public partial class EditorCanvas : UserControl
         var lineEnd = line?.Item2 ?? default(Point);
         foreach (var side in sides)
             foreach (var asym in new[] { 0.0, -0.3, 0.3, -0.6, 0.6, double.NaN })
-                foreach (var off in new[] { 0.0, -30, 30, -55, RegionCalloutGap })
+                foreach (var off in new[] { 0.0, -30, 30, -RegionCalloutGap, RegionCalloutGap })
                     foreach (var wf in new[] { 1.0, 0.75, 0.0 })
                     {
                         if (wf == 0 && (alen <= 1 || alen < minLen - 0.5))

@@ -187,7 +187,7 @@ public static class VideoFiles
         var again = System.Text.RegularExpressions.Regex.Match(baseName, @"^(.*)-trim(-\d+)?$");
         if (again.Success) baseName = again.Groups[1].Value;
 
-        string candidate = Path.Combine(directory, baseName + "-trim.mp4");
+        string candidate = Path.Combine(directory, baseName + "-trim" + Extension);
         for (int i = 2; File.Exists(candidate); i++)
             candidate = Path.Combine(directory, $"{baseName}-trim-{i}{VideoFiles.Extension}");
         return candidate;
@@ -354,7 +354,7 @@ public static class VideoFiles
 
         string directory = Path.GetDirectoryName(path)!;
         string baseName = Path.GetFileNameWithoutExtension(path);
-        string targetPath = Path.Combine(directory, $"{baseName}-small.mp4");
+        string targetPath = Path.Combine(directory, $"{baseName}-small{Extension}");
         for (int i = 2; File.Exists(targetPath); i++)
             targetPath = Path.Combine(directory, $"{baseName}-small-{i}{VideoFiles.Extension}");
 
