@@ -6,7 +6,7 @@ using System.Windows.Media.Imaging;
 namespace ScreenshotTool.Services;
 
 /// <summary>
-/// Durable thumbnail store (ADR-0014): encode the small thumbnail once, write it to the local thumbs
+/// Durable thumbnail store: encode the small thumbnail once, write it to the local thumbs
 /// cache dir, and reuse it on every later startup — no decode/scale of the source.
 /// Files are named by a key that's stable only while the source is unchanged (path + last-write time +
 /// size), so an edited/replaced source gets a fresh thumbnail instead of a stale one.
@@ -150,7 +150,7 @@ public static class ThumbnailCache
             if (!Directory.Exists(dir)) return;
             var files = Directory.EnumerateFiles(dir, "*.png").ToList();
             var dead = files.Where(f => !liveKeys.Contains(Path.GetFileNameWithoutExtension(f))).ToList();
-            // Sanity guard (ADR-0014 hardening): an empty or wildly incomplete key set (a failed
+            // Sanity guard: an empty or wildly incomplete key set (a failed
             // library read passes empty) must never turn into a mass delete — that would force a
             // full re-render storm next launch and destroy the speed win this cache exists for.
             if (files.Count >= 20 && dead.Count * 2 > files.Count)

@@ -77,7 +77,7 @@ public class HighlighterPreset
 public class BlurPreset
 {
     public double Intensity { get; set; } = 14;
-    /// <summary>Smooth / Pixelate / Mosaic.</summary>
+    /// <summary>Smooth / Pixelate / Solid.</summary>
     public string Style { get; set; } = "Smooth";
 
     public bool ValuesEqual(BlurPreset o)
