@@ -240,7 +240,7 @@ public partial class EditorCanvas : UserControl
         // The previous callout's box-to-tip offset is repeated from the side of the selection it points away from.
         var prev = _annotations.OfType<CalloutAnnotation>()
             .LastOrDefault(a => a.Visibility == Visibility.Visible);
-        bool prevLeavesImage = false;                                 // the previous callout's box leaves the image
+        bool prevLeavesImage = false;                                // the previous callout's box leaves the image
         if (prev != null)
         {
             var pw = prev.BoxWidth > 0 ? prev.BoxWidth : boxW;
