@@ -15,11 +15,11 @@ public static class DocumentAreas
     public static List<Int32Rect> Find(IReadOnlyList<(nint hwnd, Int32Rect rect)> windows, TimeSpan budget)
     {
         var found = new List<Int32Rect>();
-        var deadline = DateTime.UtcNow;
+        var started = DateTime.UtcNow;
         var condition = new PropertyCondition(AutomationElement.ControlTypeProperty, ControlType.Document);
         foreach (var (hwnd, rect) in windows)
         {
-            if (DateTime.UtcNow - deadline > budget) break;
+            if (DateTime.UtcNow - started > budget) break;
             try
             {
                 var element = AutomationElement.FromHandle(hwnd)

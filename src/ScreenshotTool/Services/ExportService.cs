@@ -610,12 +610,12 @@ public static class ExportService
         var current = editor.CurrentScreenshot!;
 
         // A canvas the user extended by hand, or one with a background colour, is kept as it is.
-        var baseImage = editor.HasManualCanvasExtension || CanvasBackgroundBrush(current.CanvasBackground) != null;
+        var keepCanvas = editor.HasManualCanvasExtension || CanvasBackgroundBrush(current.CanvasBackground) != null;
 
         // Where the picture sits within the canvas.
         var imageRect = new Int32Rect((int)editor.EffectiveExtendLeft, (int)editor.EffectiveExtendTop,
             current.Image.PixelWidth, current.Image.PixelHeight);
-        return TrimAddedMargins(rendered, imageRect, baseImage);
+        return TrimAddedMargins(rendered, imageRect, keepCanvas);
     }
 
     /// <summary>

@@ -62,10 +62,10 @@ public static class HistoryCleanup
     public static List<string> WillMove(IEnumerable<string> files, int days, int months,
         DateTime now, string? openPath = null)
     {
-        var restored = MovedBefore();
+        var movedBefore = MovedBefore();
         return Candidates(files, days, months, now).Where(f =>
             (openPath == null || !string.Equals(f, openPath, StringComparison.OrdinalIgnoreCase))
-            && !restored.Contains(f)
+            && !movedBefore.Contains(f)
             && RecycleBin.CanRecycle(f)
             && !RecycleBin.WouldBypassBin(f, LengthOf(f))).ToList();
     }

@@ -41,7 +41,7 @@ public static class InputPauses
     }
 
     /// <summary>A mouse button is held down over the area: the user is clicking or dragging there.</summary>
-    public static async Task<bool> IsMouseBussyOverWindowToStopCaptureAsync(Int32Rect area)
+    public static async Task<bool> IsMouseBusyOverWindowToStopCaptureAsync(Int32Rect area)
     {
         static bool ButtonDown() => ((GetAsyncKeyState(VK_LBUTTON) | GetAsyncKeyState(VK_RBUTTON) | GetAsyncKeyState(VK_MBUTTON)) & 0x8000) != 0;
         if (!ButtonDown() || !GetCursorPos(out var p) || !Inside(area, p)) return false;

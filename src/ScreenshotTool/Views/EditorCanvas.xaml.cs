@@ -159,9 +159,9 @@ public partial class EditorCanvas
         if (_regionPopup.Child is null || _popupMode != mode || _popupFull != SettingsService.Current.FullRegionMenu)
         {
             // Rebuild menu contents; the Popup itself is reused.
-            var stripA = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            var stripC = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-            var stripB = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var toolStrip = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var regionRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var annotationRow = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
 
             // Annotation row: duplicate, change side, state, delete.
             StackPanel BuildRow(StackPanel parent)
@@ -179,77 +179,77 @@ public partial class EditorCanvas
             {
                 // Full region menu: cut, copy, copy text, duplicate, delete, erase text, then the
                 // optional sticker button and the trailing crop/special tools.
-                AddRegionAction(stripC, "menu.Cut", "IconScissors", r => CutRegion(r), null, "Ctrl+X");
-                AddRegionCopy(stripC);
-                AddRegionAction(stripC, "region.CopyText", "IconCopyText", r => CopyRegionText(r), null, null);
-                AddRegionAction(stripC, "menu.Duplicate", "IconDuplicate", r => DuplicateRegion(r), null, "Ctrl+D");
-                AddRegionAction(stripC, "menu.Delete", "IconDelete", r => DeleteRegion(r), null, "Delete");
-                AddRegionAction(stripC, "region.EraseText", "IconEraseText", r => EraseRegionText(r), "region.EraseTip", null);
+                AddRegionAction(regionRow, "menu.Cut", "IconScissors", r => CutRegion(r), null, "Ctrl+X");
+                AddRegionCopy(regionRow);
+                AddRegionAction(regionRow, "region.CopyText", "IconCopyText", r => CopyRegionText(r), null, null);
+                AddRegionAction(regionRow, "menu.Duplicate", "IconDuplicate", r => DuplicateRegion(r), null, "Ctrl+D");
+                AddRegionAction(regionRow, "menu.Delete", "IconDelete", r => DeleteRegion(r), null, "Delete");
+                AddRegionAction(regionRow, "region.EraseText", "IconEraseText", r => EraseRegionText(r), "region.EraseTip", null);
                 if (!_toolbarHidden.Contains("StickerButton"))
                 {
-                    stripC.Children.Add(Gap());
-                    ApplyToolbarLook(AddRegionAction(stripC, "region.SaveSticker", "IconStickerAdd", r => AddRegionToStickers(r), null, null), "StickerButton");
+                    regionRow.Children.Add(Gap());
+                    ApplyToolbarLook(AddRegionAction(regionRow, "region.SaveSticker", "IconStickerAdd", r => AddRegionToStickers(r), null, null), "StickerButton");
                 }
 
                 // The combined layout leaves out the gap and the trailing tools.
-                stripC.Children.Add(Gap());
-                var trailing = new List<UIElement> { stripC.Children[^1] };
-                trailing.Add(AddRegionAction(stripC, "btn.Crop", "IconCrop", r => CropToRegion(r), null, null));
+                regionRow.Children.Add(Gap());
+                var trailing = new List<UIElement> { regionRow.Children[^1] };
+                trailing.Add(AddRegionAction(regionRow, "btn.Crop", "IconCrop", r => CropToRegion(r), null, null));
                 if (!_toolbarHidden.Contains("SpecialsButton"))
                 {
-                    trailing.Add(ApplyToolbarLook(AddRegionAction(stripC, "btn.CutOut", "IconCutOut", r => CutOutRegion(r), null, null), "SpecialsButton"));
-                    trailing.Add(ApplyToolbarLook(AddRegionAction(stripC, "btn.Expand", "IconExpand", r => ExpandRegion(r), null, null), "SpecialsButton"));
+                    trailing.Add(ApplyToolbarLook(AddRegionAction(regionRow, "btn.CutOut", "IconCutOut", r => CutOutRegion(r), null, null), "SpecialsButton"));
+                    trailing.Add(ApplyToolbarLook(AddRegionAction(regionRow, "btn.Expand", "IconExpand", r => ExpandRegion(r), null, null), "SpecialsButton"));
                 }
 
                 if (layout == 3)
                 {
                     foreach (var control in trailing)
                     {
-                        stripC.Children.Remove(control);
+                        regionRow.Children.Remove(control);
                     }
                 }
 
                 var fullMore = CreateToolbarButton("btn.MoreTools", "IconMore", null, null);
                 fullMore.Click += (_, e) => FullToolbarMoreClick(fullMore, e);
-                stripC.Children.Add(fullMore);
+                regionRow.Children.Add(fullMore);
             }
             else
             {
                 // Short region menu: copy, copy text, crop.
-                AddRegionCopy(stripC);
-                AddRegionAction(stripC, "region.CopyText", "IconCopyText", r => CopyRegionText(r), null, null);
-                var crop = AddRegionAction(stripC, "btn.Crop", "IconCrop", r => CropToRegion(r), null, null);
+                AddRegionCopy(regionRow);
+                AddRegionAction(regionRow, "region.CopyText", "IconCopyText", r => CopyRegionText(r), null, null);
+                var crop = AddRegionAction(regionRow, "btn.Crop", "IconCrop", r => CropToRegion(r), null, null);
                 if (layout == 3)
                 {
-                    stripC.Children.Remove(crop);
+                    regionRow.Children.Remove(crop);
                 }
 
-                var forcedMore = CreateToolbarButton("btn.MoreTools", "IconMore", null, null);
-                forcedMore.Click += (_, e) => RegionToolbarMoreClick(forcedMore, e);
+                var shortMore = CreateToolbarButton("btn.MoreTools", "IconMore", null, null);
+                shortMore.Click += (_, e) => RegionToolbarMoreClick(shortMore, e);
 
-                stripC.Children.Add(forcedMore);
+                regionRow.Children.Add(shortMore);
             }
-            BuildRow(stripB);
+            BuildRow(annotationRow);
 
             // Tool strip, filtered and sorted by the user's toolbar order.
-            AddToolButton(stripA, "btn.Highlighter", "IconHighlighter", ToolType.Highlighter);
-            AddToolButton(stripA, "btn.Blur", "IconBlur", ToolType.Blur);
-            AddToolButton(stripA, "btn.Rectangle", "IconRectangle", ToolType.Rectangle);
-            AddToolButton(stripA, "btn.Ellipse", "IconEllipse", ToolType.Ellipse);
-            AddToolButton(stripA, "btn.Arrow", "IconArrow", ToolType.Arrow);
-            AddToolButton(stripA, "btn.Callout", "IconCallout", ToolType.Callout);
-            AddToolButton(stripA, "btn.Text", "IconText", ToolType.Text);
-            AddToolButton(stripA, "region.StepArrow", "IconStep", ToolType.Step);
-            AddToolButton(stripA, "btn.Spotlight", "IconSpotlight", ToolType.Spotlight);
+            AddToolButton(toolStrip, "btn.Highlighter", "IconHighlighter", ToolType.Highlighter);
+            AddToolButton(toolStrip, "btn.Blur", "IconBlur", ToolType.Blur);
+            AddToolButton(toolStrip, "btn.Rectangle", "IconRectangle", ToolType.Rectangle);
+            AddToolButton(toolStrip, "btn.Ellipse", "IconEllipse", ToolType.Ellipse);
+            AddToolButton(toolStrip, "btn.Arrow", "IconArrow", ToolType.Arrow);
+            AddToolButton(toolStrip, "btn.Callout", "IconCallout", ToolType.Callout);
+            AddToolButton(toolStrip, "btn.Text", "IconText", ToolType.Text);
+            AddToolButton(toolStrip, "region.StepArrow", "IconStep", ToolType.Step);
+            AddToolButton(toolStrip, "btn.Spotlight", "IconSpotlight", ToolType.Spotlight);
             var toolbarOrder = _toolbarOrder.ToList();
-            var tools = stripA.Children.OfType<Button>()
+            var tools = toolStrip.Children.OfType<Button>()
                 .Where(b => IsToolbarButtonShown(b))
                 .OrderBy(b => ToolbarRank(toolbarOrder, b))
                 .ToList();
-            stripA.Children.Clear();
+            toolStrip.Children.Clear();
             foreach (var tool in tools)
             {
-                stripA.Children.Add(tool);
+                toolStrip.Children.Add(tool);
             }
 
             var menuRows = new StackPanel();
@@ -258,27 +258,27 @@ public partial class EditorCanvas
             {
                 case 1:
                     // Area annotation: tools, rule, annotation row.
-                    if (stripA.Children.Count > 0)
+                    if (toolStrip.Children.Count > 0)
                     {
-                        menuRows.Children.Add(stripA);
+                        menuRows.Children.Add(toolStrip);
                         menuRows.Children.Add(SectionRule());
                     }
 
-                    menuRows.Children.Add(stripB);
+                    menuRows.Children.Add(annotationRow);
                     break;
                 case 2:
                     // Other annotation: annotation row only.
-                    menuRows.Children.Add(stripB);
+                    menuRows.Children.Add(annotationRow);
                     break;
                 default:
                     // Region: tools, rule, region row.
-                    if (stripA.Children.Count > 0)
+                    if (toolStrip.Children.Count > 0)
                     {
-                        menuRows.Children.Add(stripA);
+                        menuRows.Children.Add(toolStrip);
                         menuRows.Children.Add(SectionRule());
                     }
 
-                    menuRows.Children.Add(stripC);
+                    menuRows.Children.Add(regionRow);
                     break;
             }
 
@@ -603,9 +603,9 @@ public partial class EditorCanvas
         SelectionLayer.Visibility = Visibility.Hidden;
         var prevRootBg = EditorRoot.Background;
         var prevContainerBg = ImageContainer.Background;
-        var crops = new List<(System.Windows.Shapes.Rectangle Crop, Visibility Visibility)>();
+        var canvasHandles = new List<(System.Windows.Shapes.Rectangle Handle, Visibility Visibility)>();
         foreach (var h in CanvasHandles())
-            if (h is not null) { crops.Add((h, h.Visibility)); h.Visibility = Visibility.Hidden; }
+            if (h is not null) { canvasHandles.Add((h, h.Visibility)); h.Visibility = Visibility.Hidden; }
         var (oldZoom, oldMinZoom, manual) = TryResetZoomForRender();
         try
         {
@@ -656,11 +656,11 @@ public partial class EditorCanvas
             SelectionLayer.Visibility = prevSel;
             EditorRoot.Background = prevRootBg;
             ImageContainer.Background = prevContainerBg;
-            foreach (var k in crops)
+            foreach (var k in canvasHandles)
             {
-                if (k.Crop is not null)
+                if (k.Handle is not null)
                 {
-                    k.Crop.Visibility = k.Visibility;
+                    k.Handle.Visibility = k.Visibility;
                 }
             }
 

@@ -49,7 +49,7 @@ public sealed class LiveThumbHost
         var origin = ScreenRectOf(root);
         if (origin.IsEmpty) return;
 
-        var toScreen = new Point(Math.Round(origin.X), Math.Round(origin.Y));
+        var windowOrigin = new Point(Math.Round(origin.X), Math.Round(origin.Y));
 
         foreach (var t in _tiles)
         {
@@ -101,10 +101,10 @@ public sealed class LiveThumbHost
 
                         WindowJumpService.LiveThumb.Show(
                             t.Thumb,
-                            (int)(Math.Round(dest.X) - toScreen.X),
-                            (int)(Math.Round(dest.Y) - toScreen.Y),
-                            (int)(Math.Round(dest.Right) - toScreen.X),
-                            (int)(Math.Round(dest.Bottom) - toScreen.Y),
+                            (int)(Math.Round(dest.X) - windowOrigin.X),
+                            (int)(Math.Round(dest.Y) - windowOrigin.Y),
+                            (int)(Math.Round(dest.Right) - windowOrigin.X),
+                            (int)(Math.Round(dest.Bottom) - windowOrigin.Y),
                             srcLeft, srcTop, srcRight, srcBottom);
                         t.LastDest = dest;
                         t.LastVisible = true;

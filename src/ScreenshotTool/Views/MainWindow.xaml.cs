@@ -159,7 +159,7 @@ public partial class MainWindow : System.Windows.Window
             probeTimer.Tick += async (_, _) =>
             {
                 if (await InputPauses.IsMouseOverWindowToStopCaptureAsync(bounds)
-                    || await InputPauses.IsMouseBussyOverWindowToStopCaptureAsync(bounds))
+                    || await InputPauses.IsMouseBusyOverWindowToStopCaptureAsync(bounds))
                     StopAndStitch("mouse");
                 else if (await InputPauses.IsBusyCursorOverWindowAsync(bounds))
                     StopAndStitch("busy");
@@ -194,7 +194,7 @@ public partial class MainWindow : System.Windows.Window
 
             void StartProbe(bool viaOpen)
             {
-                capturedDlg!.SetViaOpen(bounds, viaOpen, choice == View.ScrollArrowsWindow.Choice.Auto);
+                capturedDlg!.StartWatching(bounds, viaOpen, choice == View.ScrollArrowsWindow.Choice.Auto);
                 // The mouse watcher runs only for an automatic capture; a manual one is scrolled with the mouse.
                 if (viaOpen)
                     probeTimer.Start();

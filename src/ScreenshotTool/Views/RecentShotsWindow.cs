@@ -296,11 +296,11 @@ public sealed class RecentShotsWindow : Window
     /// released again unless it was already loaded. Null when no output image can be produced.</summary>
     public static BitmapSource? OutputOf(Screenshot shot)
     {
-        var borrowed = shot.IsFullImageLoaded;
+        var wasLoaded = shot.IsFullImageLoaded;
         var result = ScreenshotStorage.GetOutputImage(shot);
         if (result is null) return null;
         if (!result.IsFrozen) result.Freeze();
-        if (!borrowed) shot.ReleaseFullImage();
+        if (!wasLoaded) shot.ReleaseFullImage();
         return result;
     }
 

@@ -266,14 +266,14 @@ public partial class ToastWindow : Window
         catch (Exception x) { ErrorLog.LogException(x, "Toast.Announce"); }
 
         var screen = SystemParameters.WorkArea;
-        var captureWindow = System.Windows.Application.Current?.MainWindow;
-        if (captureWindow != null && captureWindow.WindowState == WindowState.Normal
-            && captureWindow.ActualWidth > 0 && captureWindow.ActualHeight > 0
-            && !double.IsNaN(captureWindow.Left) && !double.IsNaN(captureWindow.Top))
-            screen = new Rect(captureWindow.Left, captureWindow.Top, captureWindow.ActualWidth, captureWindow.ActualHeight);
-        else if (captureWindow != null && captureWindow.WindowState == WindowState.Maximized)
+        var mainWindow = System.Windows.Application.Current?.MainWindow;
+        if (mainWindow != null && mainWindow.WindowState == WindowState.Normal
+            && mainWindow.ActualWidth > 0 && mainWindow.ActualHeight > 0
+            && !double.IsNaN(mainWindow.Left) && !double.IsNaN(mainWindow.Top))
+            screen = new Rect(mainWindow.Left, mainWindow.Top, mainWindow.ActualWidth, mainWindow.ActualHeight);
+        else if (mainWindow != null && mainWindow.WindowState == WindowState.Maximized)
         {
-            var restored = captureWindow.RestoreBounds;   // last normal-state bounds
+            var restored = mainWindow.RestoreBounds;   // last normal-state bounds
             if (restored.Width > 0 && restored.Height > 0) screen = restored;
         }
         Left = FlowDirection == FlowDirection.RightToLeft ? screen.Left + 16 - 12 : screen.Right - ActualWidth - 16 + 12;

@@ -134,7 +134,7 @@ public static class TextRecognition
         if (w < 30) return src;
         byte[] px = new byte[w * h * 4];
         s.CopyPixels(px, w * 4, 0);
-        const int long_ = 30, near = 90;
+        const int minRunLength = 30, near = 90;
         int[] counts = new int[32768];
         int[] first = new int[counts.Length];
         for (int i = 0; i < w * h; i++)
@@ -154,7 +154,7 @@ public static class TextRecognition
             int Covered(int dy) { int yy = y + dy; if (yy < 0 || yy >= h) return 0; int cov = 0; for (int j = s0; j < x; j++) if (Ink(j, yy)) cov++; return cov; }
             while (x < w && Ink(x, y)) x++;
             int len = x - s0;
-            if (len < long_) continue;
+            if (len < minRunLength) continue;
             // A run with ink along most of its length two rows above or below is part of the glyphs, not a stroke.
             if (Covered(-2) >= len * 0.9 || Covered(2) >= len * 0.9) continue;
             for (int j = s0; j < x; j++) { int i = (y * w + j) * 4; px[i] = b0; px[i + 1] = g0; px[i + 2] = r0; }
@@ -196,10 +196,10 @@ public static class TextRecognition
         int w = Math.Max(1, (int)Math.Round(source.PixelWidth * scale)), h = Math.Max(1, (int)Math.Round(source.PixelHeight * scale));
         var visual = new System.Windows.Media.DrawingVisual();
         using (System.Windows.Media.DrawingContext ctx = visual.RenderOpen()) ctx.DrawImage(source, new Rect(0, 0, w, h));
-        var big = new System.Windows.Media.Imaging.RenderTargetBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-        big.Render(visual);
-        big.Freeze();
-        return big;
+        var scaled = new System.Windows.Media.Imaging.RenderTargetBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        scaled.Render(visual);
+        scaled.Freeze();
+        return scaled;
     }
 
     /// <summary>The text recognised in a picture, in reading order - for searching for what is on screen.</summary>

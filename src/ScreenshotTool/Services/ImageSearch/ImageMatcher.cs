@@ -90,20 +90,20 @@ public static class ImageMatcher
         {
             ct.ThrowIfCancellationRequested();
             var v = m.Structure >= 0.55 ? Verify(q, full, m) : null;
-            double wBl = m.Bounds.Width / q.Width;
+            double widthRatio = m.Bounds.Width / q.Width;
             if (m.Structure >= 0.55)
             {
-                double skew = Math.Abs(wBl - 1.0);
+                double skew = Math.Abs(widthRatio - 1.0);
                 // Przy niewielkim odchyleniu skali sprawdź też dokładny rozmiar zapytania.
                 if (skew > 0.001 && skew < 0.05)
                 {
-                    var m5 = m with
+                    var exactSize = m with
                     {
                         Bounds = new Rect(m.Bounds.X + (m.Bounds.Width  - q.Width)  / 2,
                                           m.Bounds.Y + (m.Bounds.Height - q.Height) / 2, q.Width, q.Height)
                     };
-                    var v5 = Verify(q, full, m5);
-                    if (v5 is not null && (v == null || v5.Score > v.Score)) v = v5;
+                    var exactVerified = Verify(q, full, exactSize);
+                    if (exactVerified is not null && (v == null || exactVerified.Score > v.Score)) v = exactVerified;
                 }
             }
             var pick = v is not null && v.Score > m.Score ? v : m;

@@ -76,19 +76,19 @@ public static class ColorPickerBuilder
             Add(Colors.Transparent, L.T("color.Transparent"), isTransparent: true);
 
         var cur  = initial ?? palette[0];
-        var hasT = includeTransparent && cur.A == 0;
+        var currentIsTransparent = includeTransparent && cur.A == 0;
 
         // A color the palette doesn't carry — an eyedropper pick, an earlier
         // custom value — gets its own entry ahead of the palette so the combo
         // can show it.
         var inPalette = palette.Any(p => ColorsEqual(p, cur));
-        if (!inPalette && !hasT)
+        if (!inPalette && !currentIsTransparent)
             Add(cur, NameForColor(cur), isTransparent: false);
 
         foreach (var c in palette) Add(c, NameForColor(c));
 
         ColorOption? sel = null;
-        if (hasT)
+        if (currentIsTransparent)
             sel = (ColorOption)combo.Items[0];
         else
             foreach (ColorOption o in combo.Items)

@@ -74,10 +74,10 @@ public static class OptionIcons
             return;
         }
 
-        var class_ = AutomationProperties.GetName(box);
-        var text = string.IsNullOrEmpty(class_)
+        var boxName = AutomationProperties.GetName(box);
+        var text = string.IsNullOrEmpty(boxName)
             ? option.Label
-            : class_ + "\n" + option.Label;
+            : boxName + "\n" + option.Label;
         box.ToolTip = box.Tag is string extra
             ? text + "\n" + extra
             : text;
