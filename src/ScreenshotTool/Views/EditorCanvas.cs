@@ -317,7 +317,7 @@ public partial class EditorCanvas : UserControl
         cut.Click += (_, _) =>
         {
             if (Application.Current.MainWindow is MainWindow mw)
-                CutSelected(new Func<bool>(() => mw.InvokeCopySelectedAnnotations(true)));
+                CutSelected(() => mw.InvokeCopySelectedAnnotations(true));
         };
 
         var duplicate = new MenuItem { Header = L.T("menu.Duplicate"), InputGestureText = "Ctrl+D",

@@ -307,7 +307,6 @@ public partial class EditorCanvas
             }
 
             // Rounded panel holding the grip and the menu.
-            var popup = _regionPopup;
             var border = new Border
             {
                 Background = (Brush)FindResource("ChromeBackground"),
@@ -318,7 +317,7 @@ public partial class EditorCanvas
                 Child = new DockPanel { Children = { BuildPopupGrip(), menuContent } },
             };
             border.FlowDirection = L.IsRtl ? System.Windows.FlowDirection.RightToLeft : System.Windows.FlowDirection.LeftToRight;
-            popup.Child = border;
+            _regionPopup.Child = border;
 
             _regionPopup.Child.KeyDown += RegionPopupKeyDown;
 

@@ -104,9 +104,8 @@ public class MainToolbar : UserControl
         });
         foreach (var tool in ToolButtons)
         {
-            var t = tool;
-            var b = Toggle(t + "Button", "btn." + t, () => ToolSelected?.Invoke(t));
-            b.ToolTip = L.T("btn." + t);
+            var b = Toggle(tool + "Button", "btn." + tool, () => ToolSelected?.Invoke(tool));
+            b.ToolTip = L.T("btn." + tool);
         }
         Dropdown("SpecialsButton", "btn.MoreTools", menu =>
         {

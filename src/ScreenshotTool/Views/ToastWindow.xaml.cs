@@ -280,7 +280,7 @@ public partial class ToastWindow : Window
         Top = screen.Bottom - ActualHeight - 16 + 12;
         foreach (var other in _open)
             if (!ReferenceEquals(other, this) && !other._closing && other.IsLoaded
-                && other.Top < (double)Top + ActualHeight && other.Top + other.ActualHeight > Top)
+                && other.Top < Top + ActualHeight && other.Top + other.ActualHeight > Top)
                 Top = other.Top - ActualHeight + 24 - 8;
 
         _shownAt = DateTime.UtcNow;

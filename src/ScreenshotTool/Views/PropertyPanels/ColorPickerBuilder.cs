@@ -183,18 +183,17 @@ public static class ColorPickerBuilder
             : new List<Color>();
         foreach (var c in palette.Concat(recents))
         {
-            var swatchColor = c;
             var swatch = new Border
             {
                 Width = 16, Height = 16, Margin = new Thickness(0, 0, 3, 3), CornerRadius = new CornerRadius(3),
-                Background = new SolidColorBrush(swatchColor), BorderBrush = Res("ChromeBorder"), BorderThickness = new Thickness(1),
+                Background = new SolidColorBrush(c), BorderBrush = Res("ChromeBorder"), BorderThickness = new Thickness(1),
                 Cursor = System.Windows.Input.Cursors.Hand,
-                ToolTip = NameForColor(swatchColor),
+                ToolTip = NameForColor(c),
             };
             // A bare swatch has no text for AT — its localized color name is the
             // accessible name.
-            AutomationProperties.SetName(swatch, NameForColor(swatchColor));
-            swatch.MouseLeftButtonUp += (_, e) => { SelectColor(combo, swatchColor, includeTransparent); e.Handled = true; };
+            AutomationProperties.SetName(swatch, NameForColor(c));
+            swatch.MouseLeftButtonUp += (_, e) => { SelectColor(combo, c, includeTransparent); e.Handled = true; };
             swatchPanel.Children.Add(swatch);
         }
         host.Children.Add(swatchPanel);
