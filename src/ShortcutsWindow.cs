@@ -22,17 +22,17 @@ namespace ScreenshotTool.Views
         /// <summary>The capture settings the four "Anywhere" actions mirror.</summary>
         public static string KeysOf(Row r) => r.Id switch
         {
-            "GCapture" => Set(Services.SettingsService.Current.GlobalHotkey),
-            "GScroll" => Set(Services.SettingsService.Current.ScrollHotkey),
+            "GCapture" => HotkeyText(Services.SettingsService.Current.GlobalHotkey),
+            "GScroll" => HotkeyText(Services.SettingsService.Current.ScrollHotkey),
             // Only shown where the Video feature is enabled.
             "GRecord" => Services.SettingsService.Current.VideoBeta
-                ? Set(Services.SettingsService.Current.RecordHotkey) : "",
-            "GQuick" => Set(Services.SettingsService.Current.QuickCopyHotkey),
+                ? HotkeyText(Services.SettingsService.Current.RecordHotkey) : "",
+            "GQuick" => HotkeyText(Services.SettingsService.Current.QuickCopyHotkey),
             _ => r.Keys,
         };
 
         /// <summary>A changeable hotkey as a keys string; empty when there is none.</summary>
-        private static string Set(string hotkey)
+        private static string HotkeyText(string hotkey)
             => string.IsNullOrWhiteSpace(hotkey) || hotkey.Trim().Equals("None", StringComparison.OrdinalIgnoreCase)
                 ? "" : hotkey.Trim();
 

@@ -53,7 +53,7 @@ namespace ScreenshotTool.Tools
 
         public override void OnMouseDown(Point pos, MouseButtonEventArgs e)
         {
-            bool shift = (Keyboard.Modifiers & (ModifierKeys.Shift | ModifierKeys.Control)) != 0;
+            bool additive = (Keyboard.Modifiers & (ModifierKeys.Shift | ModifierKeys.Control)) != 0;
 
             var hit = Editor.FindAnnotationAt(pos);
 
@@ -77,7 +77,7 @@ namespace ScreenshotTool.Tools
             // shift double-click adds it to the existing selection.
             if (e.ClickCount == 2 && hit == null)
             {
-                bool shiftAdd = shift && Editor.RegionSelection != null;
+                bool shiftAdd = additive && Editor.RegionSelection != null;
                 Editor.ClearSelection();
                 if (!Editor.TrySmartSelectAt(Editor.ShownAimFor(pos), shiftAdd) && !shiftAdd)
                 {
@@ -87,7 +87,7 @@ namespace ScreenshotTool.Tools
             }
 
             // Click inside an existing region selection → arm a drag-to-lift. Only fire mutations on actual mouse-move.
-            if (!shift && hit == null && Editor.RegionSelection is Rect regRect && regRect.Contains(pos))
+            if (!additive && hit == null && Editor.RegionSelection is Rect regRect && regRect.Contains(pos))
             {
                 _pendingRegionLift = regRect;
                 _dragStartPos = ToStableCoords(e);
@@ -98,7 +98,7 @@ namespace ScreenshotTool.Tools
 
             // Shift+drag on empty canvas → start an additive rubber-band region selection (handled in OnMouseUp).
             // Otherwise drop any area selection.
-            if (!(shift && hit == null && Editor.RegionSelection != null))
+            if (!(additive && hit == null && Editor.RegionSelection != null))
                 Editor.SetRegionSelection(null);
 
             // Double-click on a text/callout annotation → enter edit mode
@@ -111,10 +111,10 @@ namespace ScreenshotTool.Tools
             }
 
             // A magnifier hit, or one whose source square lies under the cursor.
-            var magSubsumes = (hit as Drawing.MagnifierAnnotation)
+            var magnifierHit = (hit as Drawing.MagnifierAnnotation)
                               ?? Editor.Annotations.OfType<Drawing.MagnifierAnnotation>().LastOrDefault(m => m.IsOverSource(pos));
             // Grabbing the source square outside the magnifier's frame drags the source area.
-            if (!shift && magSubsumes is { } magSub)
+            if (!additive && magnifierHit is { } magSub)
             {
                 var magFrame = magSub.LogicalBounds;
                 magFrame.Offset(magSub.Offset.X, magSub.Offset.Y);
@@ -134,7 +134,7 @@ namespace ScreenshotTool.Tools
             // A single click on the toggle mark flips a UI-element panel between open and
             // collapsed. Double-click edits its text instead, so the mark is only live on
             // a single press.
-            if (!shift && e.ClickCount == 1 && hit is UiElementAnnotation uiHit
+            if (!additive && e.ClickCount == 1 && hit is UiElementAnnotation uiHit
                 && Editor.SelectedAnnotations.Count == 1 && Editor.SelectedAnnotation == uiHit
                 && uiHit.IsOnMark(pos))
             {
@@ -147,7 +147,7 @@ namespace ScreenshotTool.Tools
                 // A shape in a group selects the whole group, the same way a rubber-band select
                 // picks the whole group. Shift toggles the whole group as well.
                 var group = Editor.GroupMembers(hit);
-                if (shift)
+                if (additive)
                 {
                     bool wasSelected = Editor.SelectedAnnotations.Contains(hit);
                     foreach (var member in group)
@@ -185,7 +185,7 @@ namespace ScreenshotTool.Tools
             }
             else
             {
-                if (!shift) Editor.ClearSelection();
+                if (!additive) Editor.ClearSelection();
                 // Start a new rubber-band marquee selection
                 _rubberStart = pos;
                 Editor.DrawingSurface.CaptureMouse();
@@ -322,9 +322,8 @@ namespace ScreenshotTool.Tools
                 startLocal.Offset(startOff.X, startOff.Y);
 
                 // Dragged bounds at raw (pre-snap) delta — candidate edges to snap
-                var draggedCandidate = startLocal;
-                draggedCandidate.Offset(delta.X, delta.Y);
-                var dc = draggedCandidate;
+                var dc = startLocal;
+                dc.Offset(delta.X, delta.Y);
 
                 double dCx = (dc.Left + dc.Right)  / 2, dCy = (dc.Top + dc.Bottom) / 2;
 
@@ -333,18 +332,18 @@ namespace ScreenshotTool.Tools
                     double tCx = (t.Left + t.Right) / 2, tCy = (t.Top + t.Bottom) / 2;
 
                     // Y-axis: snap top/bottom/center of dragged to top/bottom/center of target
-                    TryX(t.Top    - dc.Top,    ref bestDy);   // top↔top
-                    TryX(t.Bottom - dc.Bottom, ref bestDy);   // bottom↔bottom
-                    TryX(t.Top    - dc.Bottom, ref bestDy);   // bottom↔top
-                    TryX(t.Bottom - dc.Top,    ref bestDy);   // top↔bottom
-                    TryX(tCy      - dCy,       ref bestDy);   // center↔center
+                    TrySnap(t.Top    - dc.Top,    ref bestDy);   // top↔top
+                    TrySnap(t.Bottom - dc.Bottom, ref bestDy);   // bottom↔bottom
+                    TrySnap(t.Top    - dc.Bottom, ref bestDy);   // bottom↔top
+                    TrySnap(t.Bottom - dc.Top,    ref bestDy);   // top↔bottom
+                    TrySnap(tCy      - dCy,       ref bestDy);   // center↔center
 
                     // X-axis: snap left/right/center of dragged to left/right/center of target
-                    TryX(t.Left  - dc.Left,   ref bestDx);   // left↔left
-                    TryX(t.Right - dc.Right,  ref bestDx);   // right↔right
-                    TryX(t.Left  - dc.Right,  ref bestDx);   // right↔left
-                    TryX(t.Right - dc.Left,   ref bestDx);   // left↔right
-                    TryX(tCx     - dCx,       ref bestDx);   // center↔center
+                    TrySnap(t.Left  - dc.Left,   ref bestDx);   // left↔left
+                    TrySnap(t.Right - dc.Right,  ref bestDx);   // right↔right
+                    TrySnap(t.Left  - dc.Right,  ref bestDx);   // right↔left
+                    TrySnap(t.Right - dc.Left,   ref bestDx);   // left↔right
+                    TrySnap(tCx     - dCx,       ref bestDx);   // center↔center
                 }
             }
 
@@ -365,9 +364,8 @@ namespace ScreenshotTool.Tools
                 var startLocal = ann.LogicalBounds;
                 var startOff   = _dragStartOffsets[ann];
                 startLocal.Offset(startOff.X, startOff.Y);
-                var snapped_candidate = startLocal;
-                snapped_candidate.Offset(snapped.X, snapped.Y);
-                var sc = snapped_candidate;
+                var sc = startLocal;
+                sc.Offset(snapped.X, snapped.Y);
                 double sCx = (sc.Left + sc.Right) / 2, sCy = (sc.Top + sc.Bottom) / 2;
 
                 foreach (var t in staticTargets)
@@ -390,7 +388,7 @@ namespace ScreenshotTool.Tools
         }
 
         // Records a correction if diff is within the snap threshold and better than the existing best.
-        internal static void TryX(double diff, ref double? best)
+        internal static void TrySnap(double diff, ref double? best)
         {
             if (Math.Abs(diff) > 6.0) return;
             if (best is null || Math.Abs(diff) < Math.Abs(best.Value))
@@ -467,8 +465,7 @@ namespace ScreenshotTool.Tools
 
             if (_rubberStart is Point rubberStart)
             {
-                var currentPos = pos;
-                var rect       = MakeRect(rubberStart, currentPos);
+                var rect       = MakeRect(rubberStart, pos);
 
                 Editor.HideRubberBand();
                 _rubberStart = null;

@@ -876,9 +876,9 @@ public partial class BrowseWindow : Window
         while (i < missing.Count)
         {
             // Read from the thumbnail cache off the UI thread.
-            var tasks = missing.Skip(i).Take(chunk)
+            var paths = missing.Skip(i).Take(chunk)
                 .Select(c => c.Screenshot.FilePath).ToList();
-            var loaded = await Task.Run(() => tasks
+            var loaded = await Task.Run(() => paths
                 .Select(p =>
                 {
                     string? key = Services.ThumbnailCache.KeyFor(p);

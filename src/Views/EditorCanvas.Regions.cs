@@ -57,7 +57,7 @@ public partial class EditorCanvas
         menu.Items.Add(new Separator());
 
         AddUndoRedoItems(menu);
-        var pastePaintItem = BuildPasteObjectsItem(at);
+        var pasteObjectsItem = BuildPasteObjectsItem(at);
 
         // --- Zoom (its shortcuts shown) ---
         var zoomFit = new MenuItem
@@ -108,9 +108,9 @@ public partial class EditorCanvas
         var pasteNewItem = BuildPasteAsNewItem();
 
         menu.Items.Add(pasteImgItem);
-        if (pastePaintItem.IsEnabled)
+        if (pasteObjectsItem.IsEnabled)
         {
-            menu.Items.Add(pastePaintItem);
+            menu.Items.Add(pasteObjectsItem);
         }
         if (pasteNewItem.IsEnabled)
         {
@@ -135,7 +135,7 @@ public partial class EditorCanvas
     private void AddRegionHandles(Rect r)
     {
         _regionHandles.Clear();
-        double half = 12;
+        double handleSize = 12;
         var anchors = new (double fx, double fy, Cursor c)[]
         {
             (0, 0, Cursors.SizeNWSE), (0.5, 0, Cursors.SizeNS), (1, 0, Cursors.SizeNESW),
@@ -146,8 +146,8 @@ public partial class EditorCanvas
         {
             var h = new Rectangle
             {
-                Width = half,
-                Height = half,
+                Width = handleSize,
+                Height = handleSize,
                 Fill = Brushes.White,
                 Stroke = Brushes.DodgerBlue,
                 StrokeThickness = 1.5,
@@ -157,8 +157,8 @@ public partial class EditorCanvas
                 RenderTransformOrigin = new Point(.5, .5),
                 RenderTransform = InverseZoom(),
             };
-            Canvas.SetLeft(h, r.X + r.Width * fx - half / 2);
-            Canvas.SetTop(h, r.Y + r.Height * fy - half / 2);
+            Canvas.SetLeft(h, r.X + r.Width * fx - handleSize / 2);
+            Canvas.SetTop(h, r.Y + r.Height * fy - handleSize / 2);
 
             double cfx = fx, cfy = fy;
             bool dragging = false;
@@ -232,11 +232,11 @@ public partial class EditorCanvas
             Canvas.SetLeft(_regionRectVisual, r.X);
             Canvas.SetTop(_regionRectVisual, r.Y);
         }
-        double half = 12;
+        double handleSize = 12;
         foreach (var (h, fx, fy) in _regionHandles)
         {
-            Canvas.SetLeft(h, r.X + r.Width * fx - half / 2);
-            Canvas.SetTop(h, r.Y + r.Height * fy - half / 2);
+            Canvas.SetLeft(h, r.X + r.Width * fx - handleSize / 2);
+            Canvas.SetTop(h, r.Y + r.Height * fy - handleSize / 2);
         }
     }
 

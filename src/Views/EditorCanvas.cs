@@ -123,8 +123,7 @@ public partial class EditorCanvas : UserControl
         var before = (_manualExtendLeft, _manualExtendTop, _manualExtendRight, _manualExtendBottom);
         double fL = Math.Max(_manualExtendLeft, _effectiveExtendLeft);
         double fT = Math.Max(_manualExtendTop, _effectiveExtendTop);
-        var (geR, geB) = EffectiveExtendsRightBottom();
-        double fR = geR, fB = geB;
+        var (fR, fB) = EffectiveExtendsRightBottom();
         UndoStack.Do(new CanvasExtendsAction(this, before,
             (left > 0 ? fL + left : _manualExtendLeft,
              top > 0 ? fT + top : _manualExtendTop,

@@ -201,7 +201,7 @@ namespace ScreenshotTool.Views
             internal bool GetHideCodes() => s.HideCodes ?? false;
             internal void SetHideCodes(bool v) => s.HideCodes = v;
 
-            internal void OnOfferClick(object a, RoutedEventArgs b) { s.OfferHideSensitive = owner.OfferCheck.IsChecked == true; HideSettingsWindow.Save(); }
+            internal void OnOfferClick(object sender, RoutedEventArgs e) { s.OfferHideSensitive = owner.OfferCheck.IsChecked == true; HideSettingsWindow.Save(); }
             internal void SetBrowserMode(int i) => s.BrowserHideOnlyOnRequest = i == WhenOnRequest;
 
             // Templates: WhenOff turns the annotation patterns off.
@@ -240,14 +240,14 @@ namespace ScreenshotTool.Views
             return panel;
         }
 
-        private void OnCloseClick(object a, RoutedEventArgs b) => Close();
+        private void OnCloseClick(object sender, RoutedEventArgs e) => Close();
 
         private sealed class CheckBinder
         {
             public Action<bool> set;
             public CheckBox box;
 
-            internal void OnClick(object a, RoutedEventArgs b) { set(box.IsChecked == true); HideSettingsWindow.Save(); }
+            internal void OnClick(object sender, RoutedEventArgs e) { set(box.IsChecked == true); HideSettingsWindow.Save(); }
         }
 
         private sealed class BrowserPartBinder
@@ -256,7 +256,7 @@ namespace ScreenshotTool.Views
             public CheckBox box;
             public SettingsBinder binder;
 
-            internal void OnClick(object a, RoutedEventArgs b) { binder.s.SetBrowserPart(part, box.IsChecked == true); HideSettingsWindow.Save(); }
+            internal void OnClick(object sender, RoutedEventArgs e) { binder.s.SetBrowserPart(part, box.IsChecked == true); HideSettingsWindow.Save(); }
         }
     }
 }

@@ -239,11 +239,11 @@ public static class MultiMonitorCapture
             _repeatLast = () =>
             {
                 if (!AcceptSecondPress(drawClock.Elapsed.TotalMilliseconds)) return true;
-                if (LastRegion is not { } last0) return false;
-                var monitors0 = monitors.Select(m => new Int32Rect(m.X, m.Y, m.Width, m.Height)).ToList();
-                if (StillOnScreens(last0, monitors0) is not { } last) return false;
-                var i = MonitorHolding(last, monitors0);
-                if (i < 0) i = MostOf(last, monitors0);
+                if (LastRegion is not { } lastRegion) return false;
+                var monitorRects = monitors.Select(m => new Int32Rect(m.X, m.Y, m.Width, m.Height)).ToList();
+                if (StillOnScreens(lastRegion, monitorRects) is not { } last) return false;
+                var i = MonitorHolding(last, monitorRects);
+                if (i < 0) i = MostOf(last, monitorRects);
                 if (i < 0) return false;
                 overlays[i].FinishWithRegion(last);
                 return true;

@@ -358,7 +358,7 @@ namespace ScreenshotTool.Views
             PrivacyLocalLabel.Text = L.T("settings.PrivacyLocal");
             HideSettingsButton.Content = L.T("settings.WhatToHideButton");
             ManagePatternsButton.Content = L.T("menu.ManagePatterns");
-            RefreshPatternsLabel();
+            RefreshPatternsButton();
             SaveFolderLabel.Text = L.T("settings.SaveFolder");
             System.Windows.Automation.AutomationProperties.SetName(FolderBox, L.T("settings.SaveFolder"));
             SaveFolderHintLabel.Text = L.T("settings.SaveFolderHint");
@@ -421,7 +421,7 @@ namespace ScreenshotTool.Views
         }
 
         /// <summary>The button only matters once there is something to remove.</summary>
-        private void RefreshPatternsLabel()
+        private void RefreshPatternsButton()
         {
             ManagePatternsButton.IsEnabled = _settings.AnnotationPatterns.Count > 0 && FreeTier.IsPro;
             RefreshPrivacySummary();
@@ -798,7 +798,7 @@ namespace ScreenshotTool.Views
             ManagePatternsButton.Click += (_, _) =>
             {
                 new PatternsWindow { Owner = this }.ShowDialog();
-                RefreshPatternsLabel();
+                RefreshPatternsButton();
             };
             OnText(FolderBox, v => _settings.SaveFolder = string.IsNullOrWhiteSpace(v) ? null : v, "folder");
             BrowseButton.Click += OnBrowse;

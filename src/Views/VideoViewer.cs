@@ -102,7 +102,7 @@ public class VideoViewer : UserControl
 
         static Button ControlButton(string glyph, string tooltip)
         {
-            var b = new Button
+            return new Button
             {
                 Width = 36, Height = 32, MinWidth = 0, MinHeight = 0, Padding = new Thickness(0),
                 Margin = new Thickness(2, 0, 2, 0),
@@ -112,12 +112,11 @@ public class VideoViewer : UserControl
                 ToolTip = tooltip, Cursor = Cursors.Hand,
                 Content = new TextBlock { Text = glyph, FontFamily = new FontFamily("Segoe MDL2 Assets"), FontSize = 14 }
             };
-            return b;
         }
 
         static Button TextButton(string text, string tooltip)
         {
-            var b = new Button
+            return new Button
             {
                 Height = 32, MinWidth = 0, MinHeight = 0,
                 Padding = new Thickness(10, 0, 10, 0), Margin = new Thickness(2, 0, 2, 0),
@@ -127,7 +126,6 @@ public class VideoViewer : UserControl
                 ToolTip = tooltip, Cursor = Cursors.Hand,
                 Content = text, FontWeight = FontWeights.SemiBold
             };
-            return b;
         }
 
         _playPause = ControlButton("\uE768", L.T("video.Play"));
@@ -309,7 +307,7 @@ public class VideoViewer : UserControl
 
     private static Button PanelButton(string text, bool accent)
     {
-        var b = new Button
+        return new Button
         {
             Height = 30, MinWidth = 0, MinHeight = 0,
             Padding = new Thickness(14, 0, 14, 0), Margin = new Thickness(4, 0, 0, 0),
@@ -321,12 +319,11 @@ public class VideoViewer : UserControl
             Cursor = Cursors.Hand,
             Content = text, FontWeight = accent ? FontWeights.SemiBold : FontWeights.Normal
         };
-        return b;
     }
 
     private static Border TrimHandle(string chevron, string tooltip)
     {
-        var b = new Border
+        return new Border
         {
             Width = GripWidth, Height = TrackHeight, CornerRadius = new CornerRadius(3),
             Background = TrimOrange, Cursor = Cursors.SizeWE, ToolTip = tooltip,
@@ -338,7 +335,6 @@ public class VideoViewer : UserControl
                 Margin = new Thickness(0, -3, 0, 0), FlowDirection = FlowDirection.LeftToRight
             }
         };
-        return b;
     }
 
     private static System.Windows.Shapes.Rectangle Dim() => new()
@@ -461,7 +457,7 @@ public class VideoViewer : UserControl
         if (playing) _timer.Start(); else _timer.Stop();
     }
 
-    private static string F(TimeSpan t) => t.TotalHours >= 1 ? t.ToString(@"h\:mm\:ss") : t.ToString(@"m\:ss");
+    private static string FormatTime(TimeSpan t) => t.TotalHours >= 1 ? t.ToString(@"h\:mm\:ss") : t.ToString(@"m\:ss");
 
     private void UpdateTime()
     {
@@ -470,7 +466,7 @@ public class VideoViewer : UserControl
         var pos = _media.Position;
         if (!_dragging && total.TotalSeconds > 0)
             _position.Value = Math.Clamp(pos.TotalSeconds / total.TotalSeconds, 0, 1);
-        _time.Text = F(pos) + " / " + F(total);
+        _time.Text = FormatTime(pos) + " / " + FormatTime(total);
     }
 
     public bool IsTrimming => _trimStart > 0.0005 || _trimEnd < 0.9995;
@@ -550,9 +546,9 @@ public class VideoViewer : UserControl
         {
             var start = TimeSpan.FromSeconds(_trimStart * total.TotalSeconds);
             var end = TimeSpan.FromSeconds(_trimEnd * total.TotalSeconds);
-            _startTag.Text = F(start);
-            _endTag.Text = F(end);
-            _trimLabel.Text = string.Format(L.T("video.TrimKeeps"), F(end - start));
+            _startTag.Text = FormatTime(start);
+            _endTag.Text = FormatTime(end);
+            _trimLabel.Text = string.Format(L.T("video.TrimKeeps"), FormatTime(end - start));
             var posFrac = Math.Clamp(_media.Position.TotalSeconds / total.TotalSeconds, _trimStart, _trimEnd);
             Canvas.SetLeft(_playhead, Math.Clamp(posFrac * w - 1, x1, Math.Max(x1, x2 - 2)));
             Canvas.SetTop(_playhead, 15);
@@ -613,7 +609,7 @@ public class VideoViewer : UserControl
             {
                 CopyCreated?.Invoke(newPath);
                 if (_path == path) Load(path, poster0); // back to the whole clip
-                ToastWindow.ShowToast(string.Format(L.T("video.TrimmedAsCopy"), F(end - start)));
+                ToastWindow.ShowToast(string.Format(L.T("video.TrimmedAsCopy"), FormatTime(end - start)));
                 return;
             }
 

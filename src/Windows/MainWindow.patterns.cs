@@ -106,20 +106,20 @@ public partial class MainWindow
                     {
                         var spotRect = new System.Windows.Rect(spot.X, spot.Y, crop.Width, crop.Height);
                         var sitsUnderAnnotation = false;
-                        foreach (var kept_ in kept.ToList())
+                        foreach (var placement in kept.ToList())
                         {
-                            if (kept_.Bounds.IsEmpty) continue;
-                            var inter = System.Windows.Rect.Intersect(kept_.Bounds, spotRect);
+                            if (placement.Bounds.IsEmpty) continue;
+                            var inter = System.Windows.Rect.Intersect(placement.Bounds, spotRect);
                             if (inter.IsEmpty || inter.Width * inter.Height <= spotRect.Width * spotRect.Height * 0.5)
                                 continue;
-                            if (Math.Abs(kept_.Bounds.X - spotRect.X) <= 6
-                                && Math.Abs(kept_.Bounds.Y - spotRect.Y) <= 6)
+                            if (Math.Abs(placement.Bounds.X - spotRect.X) <= 6
+                                && Math.Abs(placement.Bounds.Y - spotRect.Y) <= 6)
                             {
                                 sitsUnderAnnotation = true;            // already covered at this spot
                                 break;
                             }
                             else
-                                kept.Remove(kept_);                    // an overlapping placement gives way
+                                kept.Remove(placement);                // an overlapping placement gives way
                         }
                         if (sitsUnderAnnotation) continue;
                         BlurDto? itemBlur = null;
@@ -305,11 +305,10 @@ public partial class MainWindow
 
     private void ShowPinned(System.Windows.Media.Imaging.BitmapSource frozen, string path)
     {
-        var onPath = path;   // pins keep the path they were created from
         var win = new PinnedWindow(frozen, PinScreenPoint(frozen));
         win.Closed += (_, _) => { _pinnedWindows.Remove(win); _pinnedPaths.Remove(win); UpdatePinButton(); };
         _pinnedWindows.Add(win);
-        _pinnedPaths[win] = onPath;
+        _pinnedPaths[win] = path;   // pins keep the path they were created from
         win.Show();
         UpdatePinButton();
     }

@@ -78,23 +78,23 @@ public class PanelRow : Grid
         base.OnVisualChildrenChanged(visualAdded, visualRemoved);
         string full = FullLabel ?? Label;
         _label.ToolTip = full;
-        var nud = Children.OfType<ValueBox>().FirstOrDefault();
+        var valueBox = Children.OfType<ValueBox>().FirstOrDefault();
         foreach (var child in Children.OfType<FrameworkElement>())
         {
             if (child == _label || child == _trailing) continue;
-            if (child == nud) { SetColumn(child, 2); SetColumnSpan(child, 1); continue; }
+            if (child == valueBox) { SetColumn(child, 2); SetColumnSpan(child, 1); continue; }
             SetColumn(child, 1);
-            SetColumnSpan(child, nud == null ? 2 : 1);
+            SetColumnSpan(child, valueBox == null ? 2 : 1);
             if (child != _tallChild) child.VerticalAlignment = VerticalAlignment.Center;
             if (string.IsNullOrEmpty(AutomationProperties.GetName(child))) AutomationProperties.SetName(child, full);
         }
-        if (nud != null)
+        if (valueBox != null)
         {
-            AutomationProperties.SetName(nud, full);
+            AutomationProperties.SetName(valueBox, full);
             if (!_linked && Children.OfType<Slider>().FirstOrDefault() is { } slider)
             {
                 _linked = true;
-                nud.Link(slider);
+                valueBox.Link(slider);
             }
         }
     }

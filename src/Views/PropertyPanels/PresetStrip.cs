@@ -25,7 +25,7 @@ namespace ScreenshotTool.Views.PropertyPanels
         ToolProperties _props;
         Action<object> _onApply;
         Action _syncFromAnnotation;
-        bool _lastRefreshQueued;
+        bool _refreshQueued;
         IReadOnlyList<object> _shownTiles = Array.Empty<object>();
         IReadOnlyList<object> _frozenTiles;
 
@@ -108,9 +108,9 @@ namespace ScreenshotTool.Views.PropertyPanels
         // input priority so clicks are handled first.
         void OnPropsChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (_lastRefreshQueued) return;
-            _lastRefreshQueued = true;
-            Dispatcher.BeginInvoke(new Action(() => { _lastRefreshQueued = false; RebuildBuiltIns(); }),
+            if (_refreshQueued) return;
+            _refreshQueued = true;
+            Dispatcher.BeginInvoke(new Action(() => { _refreshQueued = false; RebuildBuiltIns(); }),
                 System.Windows.Threading.DispatcherPriority.Background);
         }
 
@@ -134,9 +134,9 @@ namespace ScreenshotTool.Views.PropertyPanels
             var extraTile = ExtraBuiltIn?.Invoke();
             if (extraTile != null) _builtInHost.Children.Add(extraTile);
             // Six tiles are drawn smaller so they fit a narrow column.
-            int columns = _builtInHost.Children.Count == 6 ? 33 : 40;
+            int tileSize = _builtInHost.Children.Count == 6 ? 33 : 40;
             foreach (var tile in _builtInHost.Children)
-                PresetPreview.Compact((UIElement)tile, columns);
+                PresetPreview.Compact((UIElement)tile, tileSize);
         }
 
         // Whether a built-in preset looks like the current style, so it isn't shown twice.

@@ -108,14 +108,14 @@ public partial class StickerPropertiesPanel : UserControl
         StickerColorRow.Visibility = category == "faces" ? Visibility.Collapsed : Visibility.Visible;
         UiElementLink.Visibility = category == "controls" ? Visibility.Visible : Visibility.Collapsed;
         EmojiGrid.Children.Clear();
-        string[] faces = category == "faces"
+        string[] stickers = category == "faces"
             ? Emojis
             : VectorStickers.ByCategory[category].Select(n => "vec:" + n).ToArray();
 
         Color color = _annotation is { IsVector: true } ? _annotation.Color : _props.StickerColor;
         string? currentEmoji = _annotation?.Emoji ?? _props.StickerEmoji;
         int n = 0;
-        foreach (string emoji in faces)
+        foreach (string emoji in stickers)
         {
             n++;
             var btn = StickerButton(emoji, color, emoji == currentEmoji && _emojiActive);
@@ -136,12 +136,11 @@ public partial class StickerPropertiesPanel : UserControl
         else
         {
             // Vector emoji in the current line color.
-            var img = new System.Windows.Controls.Image
+            visual = new System.Windows.Controls.Image
             {
                 Source = VectorStickers.Image(emoji, color),
                 Width = 22, Height = 22
             };
-            visual = img;
         }
 
         var btn = new Button

@@ -92,9 +92,9 @@ public class UiElementPropertiesPanel : UserControl
         _checked.Unchecked += (_, _) => SetChecked(false);
         if (_editor != null)
         {
-            _editor.UiStateToggled += Self;
-            Unloaded += (_, _) => _editor.UiStateToggled -= Self;
-            void Self(UiElementAnnotation u)
+            _editor.UiStateToggled += SyncCheckedFromCanvas;
+            Unloaded += (_, _) => _editor.UiStateToggled -= SyncCheckedFromCanvas;
+            void SyncCheckedFromCanvas(UiElementAnnotation u)
             {
                 if (u == _element && _checked.IsChecked != u.Checked)
                     _checked.IsChecked = u.Checked;
