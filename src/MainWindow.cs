@@ -287,7 +287,7 @@ public partial class MainWindow
       var intensity = Editor.Properties.BlurIntensity;
 
       // Lays a blur over an area of the picture, in the style the editor is set to.
-      Annotation BlackoutOver(Rect area) => new BlurAnnotation
+      Annotation BlurOver(Rect area) => new BlurAnnotation
       {
         Source = image,
         StyleValue = style,
@@ -327,11 +327,11 @@ public partial class MainWindow
       foreach (var placement in plan?.Placements ?? (IEnumerable<PatternPlacement>)Array.Empty<PatternPlacement>())
       {
         additions.Add((placement.Dto != null ? AnnotationSerializer.Rebuild(placement.Dto, image) : null)
-          ?? BlackoutOver(placement.Bounds));
+          ?? BlurOver(placement.Bounds));
       }
       foreach (var bar in bars)
       {
-        additions.Add(BlackoutOver(bar));
+        additions.Add(BlurOver(bar));
       }
       foreach (var area in areas ?? Enumerable.Empty<Rect>())
       {

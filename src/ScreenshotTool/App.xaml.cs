@@ -75,16 +75,16 @@ public partial class App : Application
         base.OnStartup(e);
         SettingsService.Load();
         ThemeService.Apply(SettingsService.Current.DarkMode);
-        // YOLO: Existing users keep their saved language; only genuinely new settings follow Windows.
+        // Existing users keep their saved language; only genuinely new settings follow Windows.
         if (string.IsNullOrWhiteSpace(SettingsService.Current.Language))
         {
             SettingsService.Current.Language = L.DetectOsLanguage();
-            // YOLO: A damaged settings file also leaves language empty; do not restart it as a first run.
+            // A damaged settings file also leaves language empty; do not restart it as a first run.
             IsFirstRun = !SettingsService.FileUnreadable && !SettingsService.LoadedFromDamagedFile;
         }
         L.SetLanguage(SettingsService.Current.Language);
-        if (!StartInTray && ShellIntegration.IsPackaged()) // YOLO: Check if packaged activation is happening.
-        { try { var activated = global::Windows.ApplicationModel.AppInstance.GetActivatedEventArgs(); StartInTray = activated?.Kind == global::Windows.ApplicationModel.Activation.ActivationKind.StartupTask; } catch (Exception startupArgs) { ErrorLog.LogException(startupArgs, "ActivationKind"); } }
+        if (!StartInTray && ShellIntegration.IsPackaged()) // Check if packaged activation is happening.
+        { try { var activated = global::Windows.ApplicationModel.AppInstance.GetActivatedEventArgs(); StartInTray = activated?.Kind == global::Windows.ApplicationModel.Activation.ActivationKind.StartupTask; } catch (Exception ex) { ErrorLog.LogException(ex, "ActivationKind"); } }
         StartupRegistration.ApplyFirstRunDefault(IsFirstRun);
         StartupRegistration.RepairStaleEntry();
         LicenseService.Touch();
@@ -92,11 +92,11 @@ public partial class App : Application
         DeletedShots.CleanOnStart();
         SessionEnding += delegate
         {
-            // YOLO: Windows can terminate the process immediately after this returns.
+            // Windows can terminate the process immediately after this returns.
             IsSessionEnding = true;
             try { if (MainWindow is MainWindow w) w.FlushAllPendingSaves(); }
             catch (Exception ex) { ErrorLog.LogException(ex, "SessionEnding"); }
-            if (MainWindow is MainWindow y) y.FinishVideoNow(TimeSpan.FromSeconds(15)); // YOLO: Force a recording to be saved.
+            if (MainWindow is MainWindow window) window.FinishVideoNow(TimeSpan.FromSeconds(15)); // Force a recording to be saved.
         };
         var main = new MainWindow();
         MainWindow = main;
@@ -119,7 +119,7 @@ public partial class App : Application
         AppPaths.DeleteSandbox();
         if (RestartRequested && !LicenseService.IsPreview)
         {
-            // YOLO: Capture data and exit completely before starting the new process.
+            // Capture data and exit completely before starting the new process.
             try { var exe = Environment.ProcessPath; if (!string.IsNullOrEmpty(exe)) Process.Start(new ProcessStartInfo(exe) { UseShellExecute = true }); } catch (Exception restartEx) { ErrorLog.LogException(restartEx, "Restart"); }
         }
         base.OnExit(e);
@@ -147,7 +147,7 @@ public partial class App : Application
     {
         ErrorLog.LogException(e.Exception, "Dispatcher");
         e.Handled = true;
-        // YOLO: One dialog per 60s and never nested, or a throwing renderer floods the user.
+        // One dialog per 60s and never nested, or a throwing renderer floods the user.
         if (!ShouldShowErrorDialog(DateTime.UtcNow, _lastErrorDialog, _errorDialogOpen)) return;
         _lastErrorDialog = DateTime.UtcNow;
         _errorDialogOpen = true;

@@ -314,10 +314,10 @@ public partial class MainWindow : Window
     /// flattened render with no dialog. No remembered target opens the regular destination picker.</summary>
     void SendAgainToLastWindow()
     {
-        if (SendToService.LastTarget() is not { } topo)
+        if (SendToService.LastTarget() is not { } target)
         {
             // Nothing to re-send to — open the destination picker instead.
-            if (SendAgainOverrideForTests is { } owHome) { owHome(null, null); return; }
+            if (SendAgainOverrideForTests is { } sendSink) { sendSink(null, null); return; }
             SendEditorImage();
             return;
         }
@@ -327,8 +327,8 @@ public partial class MainWindow : Window
             Editor.CommitAllEdits();
             var image = ExportService.RenderFlattened(Editor);
             if (image.CanFreeze) image.Freeze();
-            if (SendAgainOverrideForTests is { } ow) { ow(topo, image); return; }   // test sink: no send
-            _ = SendToService.SendAgainAsync(topo, () => image);
+            if (SendAgainOverrideForTests is { } sendSink) { sendSink(target, image); return; }   // test sink: no send
+            _ = SendToService.SendAgainAsync(target, () => image);
         }
         catch (Exception ex) { ErrorLog.LogException(ex, "SendAgainToLastWindow"); }
     }

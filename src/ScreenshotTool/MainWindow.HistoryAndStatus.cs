@@ -179,8 +179,8 @@ public partial class MainWindow
             if (sameEntry is not null)
             {
                 if (ReferenceEquals(sameEntry, Editor.CurrentScreenshot)) { return; } // the open edit session's own entry — nothing to reflect here
-                var now = ExportService.RenderFlattened(Editor);
-                History.UpdateThumbnailImage(sameEntry, now);
+                var flattened = ExportService.RenderFlattened(Editor);
+                History.UpdateThumbnailImage(sameEntry, flattened);
                 return;
             }
             // Otherwise add an entry for the new file. If loading fails, do nothing.
@@ -236,12 +236,12 @@ public partial class MainWindow
     /// <summary>Bottom-right selection status: one object = its kind name, several = object count, each with the aggregate size (width×height). Blank when nothing is selected.</summary>
     private void UpdateStatusSelection()
     {
-        var cx = Editor.SelectedAnnotations;
-        if (cx.Count == 0) { StatusSelection.Text = ""; return; }
+        var selected = Editor.SelectedAnnotations;
+        if (selected.Count == 0) { StatusSelection.Text = ""; return; }
         var bounds = Rect.Empty;
-        foreach (var a in cx) { var b = a.LogicalBounds; b.Offset(a.Offset.X, a.Offset.Y); bounds.Union(b); }
-        var what = cx.Count == 1 ? L.T("btn." + cx[0].Kind)
-            : string.Format(L.T("status.Objects"), cx.Count);
+        foreach (var a in selected) { var b = a.LogicalBounds; b.Offset(a.Offset.X, a.Offset.Y); bounds.Union(b); }
+        var what = selected.Count == 1 ? L.T("btn." + selected[0].Kind)
+            : string.Format(L.T("status.Objects"), selected.Count);
         StatusSelection.Text = bounds.IsEmpty
             ? what
             : string.Format(L.T("status.Selection"), what,

@@ -546,7 +546,7 @@ namespace ScreenshotTool
                     Editor.SelectionChanged -= onSelection!;
                     closeToast?.Invoke();
                 };
-                onSelection = _ => { if (_ != null) CloseFirstSling(); };
+                onSelection = selected => { if (selected != null) CloseFirstSling(); };
                 timer.Tick += (_, _) =>
                 {
                     timer.Stop();

@@ -459,7 +459,7 @@ public partial class MainWindow : Window
                 });
             }
 
-            _ = Task.Run(StartBackgroundSourcesMigration);
+            _ = Task.Run(FillDetailsCache);
 
             var notice = HistoryLoadNotice(unreadable);
             if (notice is not null && IsVisible) ToastWindow.ShowToast(notice);

@@ -411,7 +411,7 @@ public partial class MainWindow
     public int RestoreDeletedShots()
     {
         var restored = DeletedShots.RestoreLast();
-        Screenshot? last = null;
+        Screenshot? first = null;
         foreach (var path in restored)
         {
             var shot = ScreenshotTool.Services.Video.VideoFiles.IsVideo(path)
@@ -419,11 +419,11 @@ public partial class MainWindow
                 : ScreenshotTool.Services.ScreenshotStorage.LoadFromFile(path);
             if (shot == null) continue;
             if (History.FindByPath(path) == null) History.AddScreenshot(shot);
-            last ??= shot;
+            first ??= shot;
         }
         // Show the restored content unless a video is on screen
-        if (last != null && Editor.CurrentScreenshot == null && !VideoView.IsVisible)
-            OnThumbnailSelected(last);
+        if (first != null && Editor.CurrentScreenshot == null && !VideoView.IsVisible)
+            OnThumbnailSelected(first);
         return restored.Count;
     }
 

@@ -551,9 +551,9 @@ namespace ScreenshotTool
                 var sheets = StepsSheet.BuildSheets(steps.Select(s => s.Item2).ToList(), L.T("video.StepTitle"));
                 foreach (var sheet in sheets)
                 {
-                    var step = ScreenshotStorage.Save(sheet);
+                    var sheetShot = ScreenshotStorage.Save(sheet);
                     if (addToHistory)
-                        History.AddScreenshot(step);
+                        History.AddScreenshot(sheetShot);
                 }
                 ErrorLog.LogMessage($"[video] closing: {steps.Count} steps saved as {sheets.Count} sheet(s)");
             }

@@ -117,12 +117,12 @@ public class BlurAnnotation : Annotation
     /// <summary>Mean color over all pixels in crop (w×h), same opaque color everywhere — solid black-box redaction.</summary>
     private static BitmapSource SolidAverage(BitmapSource crop, int w, int h)
     {
-        var fmt = EnsureBgra32(crop);
-        int stride = fmt.PixelWidth * 4;
-        var pix = new byte[fmt.PixelHeight * stride];
-        fmt.CopyPixels(pix, stride, 0);
+        var bgra = EnsureBgra32(crop);
+        int stride = bgra.PixelWidth * 4;
+        var pix = new byte[bgra.PixelHeight * stride];
+        bgra.CopyPixels(pix, stride, 0);
         long sb = 0, sg = 0, sr = 0;
-        int n = fmt.PixelWidth * fmt.PixelHeight;
+        int n = bgra.PixelWidth * bgra.PixelHeight;
         for (int i = 0; i < pix.Length; i += 4)
         {
             sb += pix[i]; sg += pix[i + 1]; sr += pix[i + 2];
@@ -144,11 +144,11 @@ public class BlurAnnotation : Annotation
     /// </summary>
     private static BitmapSource UpscaleNearest(BitmapSource small, int w, int h)
     {
-        var fmt = EnsureBgra32(small);
-        int sw = fmt.PixelWidth, sh = fmt.PixelHeight;
+        var bgra = EnsureBgra32(small);
+        int sw = bgra.PixelWidth, sh = bgra.PixelHeight;
         int sStride = sw * 4;
         var src = new byte[sh * sStride];
-        fmt.CopyPixels(src, sStride, 0);
+        bgra.CopyPixels(src, sStride, 0);
         int dStride = w * 4;
         var dst = new byte[h * dStride];
         for (int y = 0; y < h; y++)

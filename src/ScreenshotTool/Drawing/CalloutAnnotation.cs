@@ -860,8 +860,8 @@ public class CalloutAnnotation : Annotation, INumbered
 
         var delta = tip - from;
         double length = delta.Length;
-        var scratchBox = new Rect(_position.X, _position.Y, _boxWidth, boxHeight);
-        if (length < 2 || scratchBox.Contains(tip)) return body;
+        var bodyBox = new Rect(_position.X, _position.Y, _boxWidth, boxHeight);
+        if (length < 2 || bodyBox.Contains(tip)) return body;
 
         delta.Normalize();
         double baseWidth = Math.Clamp(Math.Min(_boxWidth, boxHeight) * 0.22, 12, 30);

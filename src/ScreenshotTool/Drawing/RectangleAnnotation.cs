@@ -61,9 +61,9 @@ public class RectangleAnnotation : Annotation, IShapeAnnotation
         {
             double l = Math.Min(_start.X, _end.X) - _strokeThickness;
             double t = Math.Min(_start.Y, _end.Y) - _strokeThickness;
-            double r = Math.Abs(_end.X - _start.X) + _strokeThickness * 2;
-            double b = Math.Abs(_end.Y - _start.Y) + _strokeThickness * 2;
-            return new Rect(l, t, r, b);
+            double w = Math.Abs(_end.X - _start.X) + _strokeThickness * 2;
+            double h = Math.Abs(_end.Y - _start.Y) + _strokeThickness * 2;
+            return new Rect(l, t, w, h);
         }
     }
 

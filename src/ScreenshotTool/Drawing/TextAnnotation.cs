@@ -49,17 +49,17 @@ public class TextAnnotation : Annotation, INumbered
 
     private void PlaceBadge()
     {
-        var size = new Rect(_position, new Size(_frame.ActualWidth, _frame.ActualHeight));
-        if (size.Width <= 0)
+        var box = new Rect(_position, new Size(_frame.ActualWidth, _frame.ActualHeight));
+        if (box.Width <= 0)
         {
             _frame.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            size = new Rect(_position, _frame.DesiredSize);
+            box = new Rect(_position, _frame.DesiredSize);
         }
         // Match the badge colour to the text's border when it has one, otherwise to the text colour.
-        var badgeBorder = _borderThicknessValue > 0 ? _borderColor : TextColor;
+        var badgeColor = _borderThicknessValue > 0 ? _borderColor : TextColor;
         // The badge is drawn solid when the text box has a border or a visible background.
         bool badgeSolid = _borderThicknessValue > 0 || BackgroundOpacity > 0.05;
-        _badge.Place(_numbered, _number, size, _badgeSpot, _alignment, _display.FontSize, badgeBorder, !badgeSolid, _badgeShape);
+        _badge.Place(_numbered, _number, box, _badgeSpot, _alignment, _display.FontSize, badgeColor, !badgeSolid, _badgeShape);
     }
 
     // A flashing caret at the insert point while this annotation is being typed into — shown/hidden by the editor.
@@ -372,7 +372,7 @@ public class TextAnnotation : Annotation, INumbered
         // Once in the visual tree, check whether this annotation sits in the editor canvas.
         Loaded += (_, _) =>
         {
-            _inEditor = FindEditor(this);
+            _inEditor = IsInEditorCanvas(this);
             UpdatePlaceholderVisibility();
         };
 
@@ -394,7 +394,7 @@ public class TextAnnotation : Annotation, INumbered
         _frame.SizeChanged += (_, _) => PlaceBadge();
     }
 
-    private static bool FindEditor(DependencyObject start)
+    private static bool IsInEditorCanvas(DependencyObject start)
     {
         for (var node = System.Windows.Media.VisualTreeHelper.GetParent(start); node is not null; node = System.Windows.Media.VisualTreeHelper.GetParent(node))
             if (node is Views.EditorCanvas) return true;

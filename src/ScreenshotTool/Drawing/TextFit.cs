@@ -74,8 +74,8 @@ namespace ScreenshotTool.Drawing
 
             bool Fits(double size)
             {
-                foreach (var h in words)
-                    if (new FormattedText(h, culture, flow, typeface, size, Brushes.Black, 1.0)
+                foreach (var word in words)
+                    if (new FormattedText(word, culture, flow, typeface, size, Brushes.Black, 1.0)
                             .WidthIncludingTrailingWhitespace > maxWidth + 0.5)
                         return false;
                 return true;
