@@ -444,8 +444,7 @@ public partial class MainWindow : Window
             await CaptureDelay(1500);
             if (!IsInEditor(shot)) return;                          // closed in the meantime
 
-            var frozen = image;
-            var lines = await Task.Run(() => RecognizeForRedaction(frozen));
+            var lines = await Task.Run(() => RecognizeForRedaction(image));
 
             var mode = s.SensitiveCategories();
             if (mode == 0) mode = ScreenshotTool.Services.Imaging.SensitiveTextFinder.Category.All;

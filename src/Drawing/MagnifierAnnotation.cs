@@ -153,7 +153,7 @@ public class MagnifierAnnotation : Annotation
         var box = LogicalBounds;
         box.Offset(off.X, off.Y);
         var s = _sourceRect;
-        var list = new List<ResizeHandle>
+        return new List<ResizeHandle>
         {
             // The ZOOM is the bottom-right corner.
             new()
@@ -191,7 +191,6 @@ public class MagnifierAnnotation : Annotation
                     p.X - s.Width / 2, p.Y - s.Height / 2, s.Width, s.Height)
             }
         };
-        return list;
     }
 
     /// <summary>Sets the source area from two corners, at least 8 px each way.</summary>

@@ -66,7 +66,6 @@ public partial class MainWindow : Window
             Editor.UndoStack.Push(new AddAnnotationAction(Editor, ann));
             Editor.SetSelection(ann);                                   // select it so it's easy to grab/move
             Editor.CurrentTool = ToolType.Selection;
-            var pastedImage = source;
 
             // Pasting an image that's as big as the current shot usually means a whole
             // window or screen picture rather than a selection. Offer to open it as its own image.
@@ -76,7 +75,7 @@ public partial class MainWindow : Window
             {
                 ToastWindow.ShowToast(L.T("paste.OntoCapture"),
                     L.T("paste.OpenAsNew"),
-                    () => { TakeBackPaste(Editor, ann); PasteAsNewImage(pastedImage); });
+                    () => { TakeBackPaste(Editor, ann); PasteAsNewImage(source); });
             }
             // Only when the shot has no blur boxes yet.
             if (!Editor.Annotations.OfType<BlurAnnotation>().Any())

@@ -29,7 +29,6 @@ using WpfStretch = System.Windows.Media.Stretch;
 using WpfPixelFormats = System.Windows.Media.PixelFormats;
 using WpfRenderTargetBitmap = System.Windows.Media.Imaging.RenderTargetBitmap;
 using WpfBitmapImage = System.Windows.Media.Imaging.BitmapImage;
-using WpfStream = System.IO.Stream;
 using WpfPoint = System.Windows.Point;
 using WpfSize = System.Windows.Size;
 using WpfRect = System.Windows.Rect;

@@ -179,7 +179,7 @@ namespace ScreenshotTool
             {
                 _keyCursorSpeech = new System.Windows.Threading.DispatcherTimer
                 {
-                    Interval = TimeSpan.FromMilliseconds(400),
+                    Interval = TimeSpan.FromMilliseconds(KeyCursorSpeechMs),
                 };
                 _keyCursorSpeech.Tick += (_, _) =>
                 {

@@ -268,8 +268,7 @@ public partial class MainWindow
         context.Items.Add(new System.Windows.Forms.ToolStripSeparator());
         foreach (var sec in new[] { 3, 5, 10 })
         {
-            var s = sec;
-            context.Items.Add(string.Format(L.T("menu.DelayedCapture"), s), null, (_, _) => Dispatcher.BeginInvoke(new Action(async () => await PerformCaptureAsync(false, s))));
+            context.Items.Add(string.Format(L.T("menu.DelayedCapture"), sec), null, (_, _) => Dispatcher.BeginInvoke(new Action(async () => await PerformCaptureAsync(false, sec))));
         }
         context.Opening += (_, _) => {
             recordItem.Visible = SettingsService.Current.VideoBeta;

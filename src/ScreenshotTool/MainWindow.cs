@@ -261,14 +261,14 @@ public partial class MainWindow : Window
                     Title = title, Description = title, ApplicationPath = exe,
                     Arguments = args, IconResourcePath = shell, IconResourceIndex = icon
                 });
-            AddTask(L.T("quick.Capture"), "--capture", 117);
-            AddTask(L.T("quick.Scroll"), "--scroll", 122);
+            AddTask(L.T("quick.Capture"), "--capture", MainWindow.ShellIcon.Camera);
+            AddTask(L.T("quick.Scroll"), "--scroll", MainWindow.ShellIcon.DownArrow);
             if (SettingsService.Current.VideoBeta)
-                AddTask(L.T(IsRecordingVideo ? "quick.StopRecording" : "quick.Record"), "--record", IsRecordingVideo ? 27 : 129);
+                AddTask(L.T(IsRecordingVideo ? "quick.StopRecording" : "quick.Record"), "--record", IsRecordingVideo ? MainWindow.ShellIcon.Stop : MainWindow.ShellIcon.Video);
             jump.JumpItems.Add(new JumpTask
             {
                 Title = L.T("recent.Title"), Description = L.T("recent.Hint"), ApplicationPath = exe,
-                IconResourcePath = shell, IconResourceIndex = 127, Arguments = "--recent"
+                IconResourcePath = shell, IconResourceIndex = MainWindow.ShellIcon.Picture, Arguments = "--recent"
             });
             foreach (var s in RecentShots(5))
             {
