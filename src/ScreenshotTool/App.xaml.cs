@@ -63,7 +63,7 @@ public partial class App : Application
         LicenseService.PreviewTrialEndMode = previewTrialEnd;
         if (previewFirstRun)
         {
-            // YOLO: Isolate the preview from the user's real settings, trial, and history.
+            // Isolate the preview from the user's real settings, trial, and history.
             AppPaths.UseSandbox(Path.Combine(Path.GetTempPath(), "ScreenSlinger-Preview-" + Guid.NewGuid().ToString("N")));
             LicenseService.BeginFirstRunPreview();
         }

@@ -343,7 +343,7 @@ public partial class EditorCanvas
 
     public bool TryInsertOnRegion(ScreenshotTool.Tools.ToolType tool)
     {
-        // S20: Region Insert is a Pro feature
+        // Region Insert is a Pro feature
         if (!ScreenshotTool.Services.FreeTier.IsPro) return false;
 
         if (_regionSelection is not { } r || r.Width < 5 || r.Height < 5)
@@ -412,7 +412,7 @@ public partial class EditorCanvas
                 return RememberRegion(MakeRegionArrow(r, null, null, null), r);
             case ScreenshotTool.Tools.ToolType.Step:
                 {
-                    // S20: count / step tool respects free tier limit
+                    // Count / step tool respects free tier limit
                     int allowed = ScreenshotTool.Services.FreeTier.AllowedNewSteps(
                         NumberBadge.CountIn(_annotations), 1, ScreenshotTool.Services.FreeTier.IsPro);
                     if (allowed == 0) { ScreenshotTool.Services.FreeTier.Nudge("pro.StepLimit"); return null; }
