@@ -248,6 +248,8 @@ public static class ExportService
         using var cancel = new CancellationTokenSource();
         _copyMany = cancel;
         _copyManyOvertaken = false;
+        // Something newer took over: a single copy, or a newer run of many that replaced this one.
+        bool Overtaken() => _copyManyOvertaken || !ReferenceEquals(_copyMany, cancel);
         Action? closeWaiting = null;   // cancelling takes the waiting note down at once
         using var subscription = cancel.Token.Register(() => { closeWaiting?.Invoke(); closeWaiting = null; });
         var deadline = clock() + CopyManyBudgetMs;
@@ -261,7 +263,7 @@ public static class ExportService
                 while (true)
                 {
                     if (cancel.IsCancellationRequested)
-                        return _copyManyOvertaken || !ReferenceEquals(_copyMany, cancel)
+                        return Overtaken()
                             ? new CopyManyResult(copied, true, false, true)   // it was overtaken, it did not fail
                             : new CopyManyResult(copied, false, true);
                     // Another program put something newer there. Proceeding would overwrite it.
@@ -301,7 +303,7 @@ public static class ExportService
                 await delay(gapMs); // give clipboard readers a moment before the next one
                 watch = null;
             }
-            return new CopyManyResult(copied, false, cancel.IsCancellationRequested && !_copyManyOvertaken && ReferenceEquals(_copyMany, cancel));
+            return new CopyManyResult(copied, false, cancel.IsCancellationRequested && !Overtaken());
         }
         finally
         {
