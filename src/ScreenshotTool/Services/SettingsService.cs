@@ -11,7 +11,7 @@ namespace ScreenshotTool.Services;
 public static class SettingsService
 {
     private static bool _loaded;
-    private static bool _sessionFromDefaults;
+    private static string? _sessionStart;
     private static bool _stillLockedLogged;
     private static bool _realWritesForbidden;
 
@@ -59,7 +59,7 @@ public static class SettingsService
         FileUnreadable = false;
         LoadedFromDamagedFile = false;
         RestoredFromBackup = false;
-        _sessionFromDefaults = false;
+        _sessionStart = null;
         _stillLockedLogged = false;
         try
         {
@@ -70,7 +70,8 @@ public static class SettingsService
                 {
                     ErrorLog.LogMessage("[settings] settings file is locked by another program - using a backup, saving waits until it can be read");
                     FileUnreadable = true;
-                    _sessionFromDefaults = !RestoreNewestBackup();
+                    RestoreNewestBackup();
+                    _sessionStart = JsonSerializer.Serialize(Current);
                     return;
                 }
 
@@ -164,9 +165,10 @@ public static class SettingsService
     }
 
     /// <summary>Once the file another copy was holding has been freed, the
-    /// settings this process collected on defaults are merged over it instead
-    /// of replacing it - so the first change made while the lock was held is
-    /// never the one that decides everything else that file used to contain.</summary>
+    /// settings this process collected on defaults or a backup are merged
+    /// over it instead of replacing it - so the first change made while the
+    /// lock was held is never the one that decides everything else that file
+    /// used to contain.</summary>
     private static void RecoverUnreadableFile()
     {
         if (!FileUnreadable || _loaded) return;
@@ -182,7 +184,7 @@ public static class SettingsService
                 return;
             }
             var fromDisk = JsonSerializer.Deserialize<AppSettings>(json);
-            if (fromDisk != null && _sessionFromDefaults)
+            if (fromDisk != null && _sessionStart != null)
             {
                 fromDisk.ApplyUpgrades();
                 KeepSessionChanges(fromDisk);
@@ -200,19 +202,20 @@ public static class SettingsService
         }
     }
 
-    /// <summary>Writes every property this session moved away from its default
-    /// onto the settings read from disk. The language is left out: the start
-    /// fills it in from Windows, which is no choice of the user's.</summary>
+    /// <summary>Writes every property this session moved away from where it
+    /// started (the defaults or the restored backup) onto the settings read
+    /// from disk. A session that began without a language leaves it out: the
+    /// start fills it in from Windows, which is no choice of the user's.</summary>
     private static void KeepSessionChanges(AppSettings disk)
     {
-        var defaults = new AppSettings();
+        var start = JsonSerializer.Deserialize<AppSettings>(_sessionStart!)!;
         foreach (var prop in typeof(AppSettings).GetProperties(
                      System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Instance))
         {
             if (!prop.CanRead || !prop.CanWrite || prop.GetIndexParameters().Length > 0
-                || prop.Name == nameof(AppSettings.Language)) continue;
+                || (prop.Name == nameof(AppSettings.Language) && string.IsNullOrWhiteSpace(start.Language))) continue;
             var mine = prop.GetValue(Current);
-            if (JsonSerializer.Serialize(mine) != JsonSerializer.Serialize(prop.GetValue(defaults)))
+            if (JsonSerializer.Serialize(mine) != JsonSerializer.Serialize(prop.GetValue(start)))
                 prop.SetValue(disk, mine);
         }
     }
